@@ -1,0 +1,148 @@
+namespace Deployer.Properties {
+    /// <summary>
+    ///   A strongly-typed resource class, for looking up localized strings, etc.
+    /// </summary>
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    internal class Resources {
+        
+        private static global::System.Resources.ResourceManager resourceMan;
+        
+        private static global::System.Globalization.CultureInfo resourceCulture;
+        
+        [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
+        internal Resources() {
+        }
+        
+        /// <summary>
+        ///   Returns the cached ResourceManager instance used by this class.
+        /// </summary>
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Resources.ResourceManager ResourceManager {
+            get {
+                if (object.ReferenceEquals(resourceMan, null)) {
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Deployer.Properties.Resources", typeof(Resources).Assembly);
+                    resourceMan = temp;
+                }
+                return resourceMan;
+            }
+        }
+        
+        /// <summary>
+        ///   Overrides the current thread's CurrentUICulture property for all
+        ///   resource lookups using this strongly typed resource class.
+        /// </summary>
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Globalization.CultureInfo Culture {
+            get {
+                return resourceCulture;
+            }
+            set {
+                resourceCulture = value;
+            }
+        }
+
+        internal static string Deployer_Details {
+            get {
+                return ResourceManager.GetString("Deployer_Details", resourceCulture);
+            }
+        }
+
+        internal static string Result_ResultTextLabelTextFailed {
+            get {
+                return ResourceManager.GetString("Result_ResultTextLabelTextFailed", resourceCulture);
+            }
+        }
+        
+        internal static string Result_ResultTextLabelTextSucceeded {
+            get {
+                return ResourceManager.GetString("Result_ResultTextLabelTextSucceeded", resourceCulture);
+            }
+        }
+        
+        internal static string Result_UpdateResultNoticeOKBtnContent {
+            get {
+                return ResourceManager.GetString("Result_UpdateResultNoticeOKBtnContent", resourceCulture);
+            }
+        }
+        
+        internal static string TitleLabelContent {
+            get {
+                return ResourceManager.GetString("TitleLabelContent", resourceCulture);
+            }
+        }
+        
+        internal static string Updating_NoticeUpdatingTBText {
+            get {
+                return ResourceManager.GetString("Updating_NoticeUpdatingTBText", resourceCulture);
+            }
+        }
+        
+        internal static string Updating_RemainedTimeTipLabelContent {
+            get {
+                return ResourceManager.GetString("Updating_RemainedTimeTipLabelContent", resourceCulture);
+            }
+        }
+        
+        internal static string Updating_RemainedTimeTipMinLabelContent {
+            get {
+                return ResourceManager.GetString("Updating_RemainedTimeTipMinLabelContent", resourceCulture);
+            }
+        }
+        
+        internal static string Updating_RemainedTimeTipSecondLabelContent {
+            get {
+                return ResourceManager.GetString("Updating_RemainedTimeTipSecondLabelContent", resourceCulture);
+            }
+        }
+        
+        internal static string Updating_UpdatingProgramLabelContent {
+            get {
+                return ResourceManager.GetString("Updating_UpdatingProgramLabelContent", resourceCulture);
+            }
+        }
+        
+        internal static string Welcom_ActionExplainLabelContent {
+            get {
+                return ResourceManager.GetString("Welcom_ActionExplainLabelContent", resourceCulture);
+            }
+        }
+        
+        internal static string Welcom_OrUpdateLaterLableContent {
+            get {
+                return ResourceManager.GetString("Welcom_OrUpdateLaterLableContent", resourceCulture);
+            }
+        }
+
+        internal static string Welcom_period_1hour {
+            get {
+                return ResourceManager.GetString("Welcom_period_1hour", resourceCulture);
+            }
+        }
+
+        internal static string Welcom_period_2hours {
+            get {
+                return ResourceManager.GetString("Welcom_period_2hours", resourceCulture);
+            }
+        }
+        
+        internal static string Welcom_period_30mins {
+            get {
+                return ResourceManager.GetString("Welcom_period_30mins", resourceCulture);
+            }
+        }
+        
+        internal static string Welcom_PostponeUpdateBtnLabel {
+            get {
+                return ResourceManager.GetString("Welcom_PostponeUpdateBtnLabel", resourceCulture);
+            }
+        }
+        
+        internal static string Welcom_UpdateNowBtnLabel {
+            get {
+                return ResourceManager.GetString("Welcom_UpdateNowBtnLabel", resourceCulture);
+            }
+        }
+    }
+}
