@@ -520,7 +520,7 @@ namespace Deployer
 
             // Each run uses its own random folder, so a result file from an earlier run cannot be
             // picked up.
-            strInstallResultFolder = Utils.GenerateRandomTempPath(DUPlugin_Temporary_Folder_Prefix);
+            strInstallResultFolder = FileUtils.CreateTempDirectory(Path.GetTempPath(), DUPlugin_Temporary_Folder_Prefix);
             strInstallResultPath = Path.Combine(strInstallResultFolder, "install_result.xml");
             wimUpdateResult = true;
 

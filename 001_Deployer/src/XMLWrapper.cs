@@ -331,7 +331,7 @@ namespace Deployer
                     if (File.Exists(localFilename))
                     {
                         localMD5 = Utils.GenerateMD5FromFile(localFilename);
-                        if (!Utils.isStringEqualIgoreCase(file.FileInfo.MD5, localMD5))
+                        if (!InnerUtils.isStringEqualIgoreCase(file.FileInfo.MD5, localMD5))
                         {
                             Utils.Log.Warning("File's signature isn't matched! File:" + localFilename
                                 + ", MD5 backend:" + file.FileInfo.MD5 + ", local:" + localMD5);

@@ -299,7 +299,7 @@ namespace Mailbox
             string value = tag + ":" + ppid;
 
             // generate the SHA-256 hash code
-            return utilities.Utils.generateSHA256Hash(Encoding.UTF8.GetBytes(value.ToLower()));
+            return utilities.SecureCipher.generateSHA256Hash(Encoding.UTF8.GetBytes(value.ToLower()));
         }
         
         // internal used

@@ -128,7 +128,7 @@ namespace Mailbox
             }
 
             // name is not case-sensitive
-            return Utils.generateSHA256Hash(Encoding.UTF8.GetBytes(name.ToUpper() + User_Name_Password_Separator + paswd + Salt));
+            return utilities.SecureCipher.generateSHA256Hash(Encoding.UTF8.GetBytes(name.ToUpper() + User_Name_Password_Separator + paswd + Salt));
         }
 
         //
@@ -187,29 +187,29 @@ namespace Mailbox
                 return false;
             }
             
-            byte[] hashSeed1 = Utils.generateSHA256Hash(Encoding.UTF8.GetBytes(_seed1));
-            byte[] hashSeed2 = Utils.generateSHA256Hash(Encoding.UTF8.GetBytes(_seed2));
-            byte[] hashSeed3 = Utils.generateSHA256Hash(Encoding.UTF8.GetBytes(_seed3));
+            byte[] hashSeed1 = utilities.SecureCipher.generateSHA256Hash(Encoding.UTF8.GetBytes(_seed1));
+            byte[] hashSeed2 = utilities.SecureCipher.generateSHA256Hash(Encoding.UTF8.GetBytes(_seed2));
+            byte[] hashSeed3 = utilities.SecureCipher.generateSHA256Hash(Encoding.UTF8.GetBytes(_seed3));
 
-            byte[] hashSalt1 = Utils.generateSHA256Hash(Encoding.UTF8.GetBytes(Salt));
-            byte[] hashSalt2 = Utils.generateSHA256Hash(Encoding.UTF8.GetBytes(Salt.ToLower()));  // try to make a little difference
+            byte[] hashSalt1 = utilities.SecureCipher.generateSHA256Hash(Encoding.UTF8.GetBytes(Salt));
+            byte[] hashSalt2 = utilities.SecureCipher.generateSHA256Hash(Encoding.UTF8.GetBytes(Salt.ToLower()));  // try to make a little difference
 
             byte[] concatValue = new byte[(SHA256Length * 2)];
 
             // prepare to generate the first hash value
             hashSeed1.CopyTo(concatValue, 0);
             Array.Copy(hashSalt2, 0, concatValue, SHA256Length, SHA256Length);
-            tempseed1 = Utils.generateSHA256Hash(concatValue);
+            tempseed1 = utilities.SecureCipher.generateSHA256Hash(concatValue);
 
             // prepare to generate the second hash value
             hashSeed2.CopyTo(concatValue, 0);
             Array.Copy(hashSalt1, 0, concatValue, SHA256Length, SHA256Length);
-            tempseed2 = Utils.generateSHA256Hash(concatValue);
+            tempseed2 = utilities.SecureCipher.generateSHA256Hash(concatValue);
 
             // prepare to generate the third hash value
             hashSalt2.CopyTo(concatValue, 0);
             Array.Copy(hashSeed3, 0, concatValue, SHA256Length, SHA256Length);
-            tempseed3 = Utils.generateSHA256Hash(concatValue);
+            tempseed3 = utilities.SecureCipher.generateSHA256Hash(concatValue);
 
             return true;
         }
@@ -229,7 +229,7 @@ namespace Mailbox
             Array.Copy(seed2, 0, concatValue, SHA256Length, SHA256Length);
 
             // and generate it
-            return Utils.generateSHA256Hash(concatValue);
+            return utilities.SecureCipher.generateSHA256Hash(concatValue);
         }
 
         // generate the IV       
@@ -247,7 +247,7 @@ namespace Mailbox
             Array.Copy(seed2, 0, concatValue, SHA256Length, SHA256Length);
 
             // and generate it
-            byte[] hashValue = Utils.generateSHA256Hash(concatValue);
+            byte[] hashValue = utilities.SecureCipher.generateSHA256Hash(concatValue);
             byte[] IV = new byte[MaxIVLength];
 
             // and save the first bytes

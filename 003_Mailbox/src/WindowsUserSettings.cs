@@ -311,7 +311,7 @@ namespace Mailbox
                 if (null != other)
                 {
                     result = string.Equals(this.SID, other.SID) 
-                        && Utils.isStringEqualIgoreCase(this.LocalUserName, other.LocalUserName)
+                        && InnerUtils.isStringEqualIgoreCase(this.LocalUserName, other.LocalUserName)
                         && (this.SOSRole.Equals(other.SOSRole) && this.KeyBoard == other.KeyBoard && this.Language == other.Language && this.DisplayName == other.DisplayName );
 
                     result &= this.AccountInfo.Equals(other.AccountInfo);

@@ -572,7 +572,7 @@ namespace PrisaRix
                 return true;
             }
             targetPath = MainOSPartition.GetLocalFullPath(targetPath);
-            return File.Exists(targetPath) && Utils.isStringEqualIgoreCase(Utils.GenerateMD5FromFile(targetPath), backendFile.FileInfo.MD5);
+            return File.Exists(targetPath) && InnerUtils.isStringEqualIgoreCase(Utils.GenerateMD5FromFile(targetPath), backendFile.FileInfo.MD5);
         }
 
         //If downloadBaseFolder is empty, there is no need to parse the backendFolder and offlineFolder <= No longer true. Also required for VerifyTreeFile

@@ -84,7 +84,7 @@ namespace PrisaRix
                     return result;
                 }
                 string decryptContent = ((SecureCipher)(CommonCipher.GetInstance())).DecryptFile(encryptPath);
-                string decryptPath = Path.Combine(Utils.GenerateRandomTempPath(TEMP_FOLDER_NAME), DorviNor.MainOSContents.strwimFileName);
+                string decryptPath = Path.Combine(FileUtils.CreateTempDirectory(Path.GetTempPath(), TEMP_FOLDER_NAME), DorviNor.MainOSContents.strwimFileName);
 
                 utilities.Utils.Log.Debug("config file path:" + decryptPath);
                 // The decrypted text is written to disk because verifyManifest and

@@ -191,7 +191,7 @@ namespace TelemetryUtility
 
                     // MainModule can throw for processes this one cannot inspect; those are
                     // skipped and not counted.
-                    if (Utils.isStringEqualIgoreCase(exePath, process.MainModule.FileName))
+                    if (InnerUtils.isStringEqualIgoreCase(exePath, process.MainModule.FileName))
                     {
                         count++;
                     }

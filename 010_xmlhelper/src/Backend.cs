@@ -321,7 +321,7 @@ namespace xmlhelper
                         backendManifestName = GenerateBackendURL("manifest_" + PlatformID + ".xml", isPrevious); 
                         break;
                     case ManifestType.Windows:
-                        backendManifestName = GenerateBackendURL(string.Format("windows_manifest-{0}.xml", Utils.GetPlatformName()), isPrevious);
+                        backendManifestName = GenerateBackendURL(string.Format("windows_manifest-{0}.xml", Excal.SystemInfo.GetPlatformName()), isPrevious);
                         Utils.Log.FatalIf(ManifestType.Windows == _type, null);  // need no book keeping any more 
                         break;
                     case ManifestType.CustomAction:

@@ -49,7 +49,7 @@ namespace xmlhelper
             }
             else
             {
-                isSuccessful = Utils.CopyFile(SourceWindowsFileFullPath, DestWindowsFileFullPath);
+                isSuccessful = FileUtils.CopyFile(SourceWindowsFileFullPath, DestWindowsFileFullPath);
             }
 
             // The SOS copy is tried only if the Windows step succeeded.
@@ -62,7 +62,7 @@ namespace xmlhelper
                 }
                 else
                 {
-                    isSuccessful = Utils.CopyFile(SourceSOSFileFullPath, DestSOSFileFullPath);
+                    isSuccessful = FileUtils.CopyFile(SourceSOSFileFullPath, DestSOSFileFullPath);
                 }
             }
             Utils.Log.Info("BackendManifestsCopy.Build isSuccessful:" + isSuccessful.ToString());

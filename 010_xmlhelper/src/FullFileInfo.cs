@@ -116,7 +116,7 @@ namespace xmlhelper
         {
             Utils.Log.FatalIf(URL == null && serverFile.FileInfo.URL != null, "this must be local file, parameter must be server file!");
             // Both the name and the MD5 must match; the MD5 check ignores case.
-            return hasSameFileName(serverFile) && Utils.isStringEqualIgoreCase(this.MD5, serverFile.FileInfo.MD5);
+            return hasSameFileName(serverFile) && InnerUtils.isStringEqualIgoreCase(this.MD5, serverFile.FileInfo.MD5);
         }
 
     }

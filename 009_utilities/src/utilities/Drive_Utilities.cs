@@ -683,7 +683,7 @@ namespace utilities
             for (int i = 0; i < allDrives.Length; i++)
             {
                 string currentDriveName = allDrives[i].Name;
-                if (allDrives[i].IsReady && allDrives[i].DriveType == System.IO.DriveType.Fixed && DeviceAPI.GetDriveType(currentDriveName) == DeviceAPI.DRIVE_FIXED)
+                if (allDrives[i].IsReady && allDrives[i].DriveType == System.IO.DriveType.Fixed && DeviceAPI.GetDriveType(currentDriveName) == DriveTypeValues.DRIVE_FIXED)
                 {
                     if (isInDiagnostics && recoveryPartName == currentDriveName)
                         continue;

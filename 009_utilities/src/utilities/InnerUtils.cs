@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 namespace utilities {
-	internal class InnerUtils {
+	public class InnerUtils {
 		/// <summary>
 		/// Two nulls are equal; a null against a non-null string is not.
 		/// </summary>

@@ -53,7 +53,7 @@ namespace utilities
             }
             catch (Exception e)
             {
-                utilities.MBLog.Logger.Fatal("PartitionPos.assign Exception:" + e);
+                MBLog.Logger.Fatal("PartitionPos.assign Exception:" + e);
                 // Rethrowing with "throw e" resets the stack trace to this line.
                 throw e;
             }

@@ -1,9 +1,11 @@
+extern alias HiveParser;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security;
 using Microsoft.Win32.SafeHandles;
 using Ionic.Zip;
+using Registry = HiveParser::Registry;
 
 
 namespace utilities

@@ -258,7 +258,7 @@ namespace utilities
                 bool filterSuccess = false;
                 foreach (KeyValuePair<string, string> pair in LanguageConversionFilter)
                 {
-                    if (Utils.isStringEqualIgoreCase(pair.Key, currentLangName))
+                    if (InnerUtils.isStringEqualIgoreCase(pair.Key, currentLangName))
                     {
                         lang = pair.Value;
                         filterSuccess = true;
@@ -270,7 +270,7 @@ namespace utilities
                 {
                     foreach (KeyValuePair<string, string> pair in LanguageConversionFilter)
                     {
-                        if (Utils.isStringEqualIgoreCase(pair.Key, currentLang2))
+                        if (InnerUtils.isStringEqualIgoreCase(pair.Key, currentLang2))
                         {
                             lang = pair.Value;
                             filterSuccess = true;
@@ -297,7 +297,7 @@ namespace utilities
             {
                 foreach (LanguageInfo li in SupportedLanguages)
                 {
-                    if (Utils.isStringEqualIgoreCase(li.LanguageName, targetLang))
+                    if (InnerUtils.isStringEqualIgoreCase(li.LanguageName, targetLang))
                     {
                         isSupported = true;
                         break;
@@ -318,7 +318,7 @@ namespace utilities
             {
                 foreach (LanguageInfo li in SupportedLanguages)
                 {
-                    if (Utils.isStringEqualIgoreCase(li.LanguageName, targetLang))
+                    if (InnerUtils.isStringEqualIgoreCase(li.LanguageName, targetLang))
                     {
                         isSupported = true;
                         resAssemblyFolder = li.ResourceAssemblyFolder;

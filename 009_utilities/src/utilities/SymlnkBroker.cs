@@ -1,7 +1,6 @@
 using Torritix.Excalibur.NativeWrapper;
 using DorviNor;
 using MBLog;
-using Registry.SOSMiniHive;
 using System;
 using System.Collections.Generic;
 using System.Management;

@@ -2,7 +2,7 @@ using System;
 
 namespace utilities
 {
-    public class SystemChangedEventArgs : EventArgs
+    public partial class SystemChangedEventArgs : EventArgs
     {
         /// <summary>
         /// Numbered by declaration order starting at 0; append new events at the end.

@@ -5,7 +5,7 @@ namespace utilities
     /// <summary>
     /// Carries the kind of shutdown or reboot being signalled to event handlers.
     /// </summary>
-    public class SystemChangedEventArgs : EventArgs
+    public partial class SystemChangedEventArgs : EventArgs
     {
         /// <summary>
         /// Values start at 1, so default(SystemStatus), which is 0, matches no named member.

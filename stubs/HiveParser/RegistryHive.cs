@@ -1,0 +1,2 @@
+namespace Registry { public class RegistryHive { public RegistryHive(string p){} public bool ParseHive(){return false;} public Abstractions.RegistryKey FindKey(string k){return null;} public System.Collections.Generic.List<Abstractions.RegistryKey> FindKeySubset(string k){return null;} } }
+namespace Registry.Abstractions { public class RegistryKey { public System.Collections.Generic.List<KeyValue> Values; } public class KeyValue { public string ValueName; public object ValueData; } }
