@@ -80,20 +80,25 @@ namespace utilities {
         #endregion
 
         #region strings and paths
-        /// <summary>Turns '/' into '\' and collapses repeated separators; a trailing separator stays.</summary>
+        /// <summary>
+        /// Turns '/' and '\' into the platform's separator ('\' on Windows) and collapses repeated
+        /// separators; a trailing separator stays.
+        /// </summary>
         public static string UnifyFileFullName(string name)
         {
             if (string.IsNullOrEmpty(name))
             {
                 return name;
             }
-            string unified = name.Replace('/', '\\');
+            char sep = Path.DirectorySeparatorChar;
+            string twoSeps = new string(sep, 2);
+            string unified = name.Replace('/', sep).Replace('\\', sep);
             // A UNC or \\?\ prefix keeps its two leading separators.
-            string prefix = unified.StartsWith(@"\\") ? @"\\" : string.Empty;
+            string prefix = unified.StartsWith(twoSeps) ? twoSeps : string.Empty;
             unified = unified.Substring(prefix.Length);
-            while (unified.Contains(@"\\"))
+            while (unified.Contains(twoSeps))
             {
-                unified = unified.Replace(@"\\", @"\");
+                unified = unified.Replace(twoSeps, sep.ToString());
             }
             return prefix + unified;
         }
