@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Xml;
 using System.Xml.Linq;
-using Common;
+using static xmlhelper.Common;
 using DorviNor;
 using utilities;
 using System.Text;
@@ -364,6 +364,7 @@ namespace xmlhelper
                 {
                     temp2 = downloadRootDir + Utils.PATH_SEPARATOR_WINDOWS_STRING + Temp1._localManifestRelativeName;
                 }
+                temp2 = Utils.UnifyFileFullName(temp2);
                 // The directory of the returned file is created here, so callers can write to the
                 // path at once.
                 Utils.CreateFileDirectory(temp2);

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 using System.Collections.Generic;
-using Common;
+using static xmlhelper.Common;
 using DorviNor;
 using utilities;
 

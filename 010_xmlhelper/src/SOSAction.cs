@@ -379,9 +379,7 @@ namespace xmlhelper
                             }
                             catch (Exception ex)
                             {
-                                // This resets copies, not delNodes, so a partly filled delNodes
-                                // list is still returned after an error.
-                                copies = null;
+                                delNodes = null;
                                 isSuccessful = false;
                                 Utils.Log.Fatal("Parse CopyItem Exception:" + ex);
                                 break;

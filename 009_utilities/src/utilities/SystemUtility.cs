@@ -93,14 +93,12 @@ namespace utilities {
             char sep = Path.DirectorySeparatorChar;
             string twoSeps = new string(sep, 2);
             string unified = name.Replace('/', sep).Replace('\\', sep);
-            // A UNC or \\?\ prefix keeps its two leading separators.
-            string prefix = unified.StartsWith(twoSeps) ? twoSeps : string.Empty;
-            unified = unified.Substring(prefix.Length);
+            // Leading separators collapse too: FullFileInfo compares "\" + path for paths with and without one.
             while (unified.Contains(twoSeps))
             {
                 unified = unified.Replace(twoSeps, sep.ToString());
             }
-            return prefix + unified;
+            return unified;
         }
 
         public static bool IsWhiteSpaceIncluded(string str)
