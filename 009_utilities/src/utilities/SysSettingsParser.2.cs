@@ -20,7 +20,7 @@ namespace utilities
             Reload();
         }
 
-        private static string Default_Sys_Settings_Win_Path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "torritix\\saremediation\\settings\\sys_settings_win.xml");
+        private static string Default_Sys_Settings_Win_Path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "torritix", "saremediation", "settings", "sys_settings_win.xml");
         private static SysWinSettingsParser _instance = null;
         private static readonly object _mutex = new object();
 
@@ -57,7 +57,7 @@ namespace utilities
         private static SysSosSettingsParser _instance = null;
         private static readonly object _mutex = new object();
         private const string BaseFileName = "sys_settings_sos.xml";
-        private const string DebugFileName = @"data\sys_settings_sos.xml";
+        private static readonly string DebugFileName = Path.Combine("data", BaseFileName);
 
         private static void InitalConfigPath()
         {
@@ -107,7 +107,7 @@ namespace utilities
         /// </summary>
         public static void ReSetFilePath(string dir)
         {
-            Base_Sys_Settings_Sos_Path = Path.Combine(dir, @"apps\bin", BaseFileName);
+            Base_Sys_Settings_Sos_Path = Path.Combine(dir, "apps", "bin", BaseFileName);
             Debug_Sys_Settings_Sos_Path = Path.Combine(dir, DebugFileName);
         }
 
