@@ -445,7 +445,8 @@ namespace utilities {
                 using (RegistryKey root = RegistryKey.OpenBaseKey(hive, view))
                 using (RegistryKey key = root.CreateSubKey(subKey))
                 {
-                    key.SetValue(name, value, kind);
+                    // As .NET Framework does, a String value is stored as the value's text (the switch setters pass bools); Mono would throw.
+                    key.SetValue(name, kind == RegistryValueKind.String && value != null ? value.ToString() : value, kind);
                     return true;
                 }
             }

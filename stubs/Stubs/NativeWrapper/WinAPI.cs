@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
@@ -112,9 +113,11 @@ namespace Torritix.Excalibur.NativeWrapper
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         public struct TokenEntry { public ushort TokenID, Location, Value; }
 
-        // .NET Framework has no setter for Marshal.GetLastWin32Error, so the error of the last failed call is kept here.
+        // .NET Framework has no setter for Marshal.GetLastWin32Error, so the error of the last failed call is kept here;
+        // Mono has a non-public one, used to keep Marshal.GetLastWin32Error in step (Fail(0): the call succeeded).
         [ThreadStatic] static int lastError;
-        static void Fail(int error) { lastError = error; }
+        static readonly MethodInfo monoSetLastError = typeof(Marshal).GetMethod("SetLastWin32Error", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+        static void Fail(int error) { lastError = error; if (monoSetLastError != null) monoSetLastError.Invoke(null, new object[] { error }); }
 
         public static int GetLastError() { return lastError; }
         public static IntPtr GetCurrentProcess() { return new IntPtr(-1); }
@@ -239,6 +242,7 @@ namespace Torritix.Excalibur.NativeWrapper
             string file = Environment.GetEnvironmentVariable("STUB_SMBIOS_TABLE");
             if (provider != Provider.RSMB || string.IsNullOrEmpty(file) || !File.Exists(file)) { Fail(ERROR_FILE_NOT_FOUND); return 0; }
             byte[] table = File.ReadAllBytes(file);
+            Fail(0);
             if (buffer == IntPtr.Zero || size < table.Length) return table.Length;
             Marshal.Copy(table, 0, buffer, table.Length);
             return table.Length;
