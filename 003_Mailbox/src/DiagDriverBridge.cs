@@ -389,13 +389,13 @@ namespace Mailbox
         }
 
         /// <summary>
-        /// The set result is only logged. The value returned is read from IsSosEnabled.
+        /// The set result is only logged. The value returned is read back from IsBiosConnectedEnabled.
         /// </summary>
         public bool EanbleBIOSConnected(bool enabled)
         {
             _mut.WaitOne();
             utilities.Utils.Log.Debug(factory.BiosInterop.SetBiosConnectedEnabled(enabled) ? "SetBiosConnectedEnabled success" : "SetBiosConnectedEnabled failure");
-            bool result = factory.BiosInterop.IsSosEnabled();
+            bool result = factory.BiosInterop.IsBiosConnectedEnabled();
             utilities.Utils.Log.Info("BiosConnected status is set to:" + enabled);
             _mut.ReleaseMutex();
             return result;

@@ -6,7 +6,7 @@ namespace Mailbox {
 
     internal class GProtoBufferPersistableMailbox : IPersistableMailbox {
         private const string _version = "1.0";
-        private static bool _excludePrivateFields = false;
+        private bool _excludePrivateFields = false;
         private const MailboxProtobuf.UserRole Default_Proto_Role = MailboxProtobuf.UserRole.Guest;
         private const Mailbox.UserRole Default_Win_Role = Mailbox.UserRole.Guest;
         private const MailboxProtobuf.AcctType Default_Proto_AcctType = MailboxProtobuf.AcctType.Unknown;
@@ -21,7 +21,7 @@ namespace Mailbox {
             _excludePrivateFields = excludePrivateFields;
         }
 
-        public static bool ShouldExcludePrivateFieldsFromSave {
+        public bool ShouldExcludePrivateFieldsFromSave {
             get {
                 return _excludePrivateFields;
             }
@@ -652,7 +652,7 @@ namespace Mailbox {
             return userPrefBld.Build();
         }
 
-        private static Mailbox.WindowsUserSettings getWinUser(MailboxProtobuf.UserPreference userPB) {
+        private Mailbox.WindowsUserSettings getWinUser(MailboxProtobuf.UserPreference userPB) {
             Mailbox.WindowsUserSettings userWin = null;
             Mailbox.IAccountInfo acctInfo = null;
 

@@ -34,10 +34,10 @@ namespace Mailbox
 
 		public byte[] AsByteArray(IMailBox data)
 		{
-            // Blanking works on the caller's mailbox object itself: its Wi-Fi and user lists are
-            // replaced, so the in-memory passwords are lost as well.
+            // Blanking works on a copy, so the caller's mailbox keeps its passwords and users.
             if (ShouldExcludePrivateFieldsFromSave)
             {
+                data = Utils.AsJSONObject(Utils.AsJSONBytes(data), typeof(MailboxData)) as IMailBox;
                 //clear wifi password
                 var networkList = data.GetWifiNetworks();
 

@@ -19,7 +19,7 @@ namespace Mailbox
         /// The system drive root plus a fixed folder; for example,
         /// C:\temp\Torritix\SARemediation\mailbox\mailbox.data.
         /// </summary>
-        public static readonly string Local_Flush_Mailbox_File_FullPath = Path.Combine(Path.GetPathRoot(System.Environment.SystemDirectory), @"temp\Torritix\SARemediation\mailbox\" + Local_Flush_Mailbox_FileName);
+        public static readonly string Local_Flush_Mailbox_File_FullPath = Path.Combine(Utils.GetSystemDrive(), @"temp\Torritix\SARemediation\mailbox\" + Local_Flush_Mailbox_FileName);
         private static bool _hadSetCipherSeedsBeenCalled = false;
         private static volatile MainMailBox _mainmailbox = null;
         private static bool initialized = false;
@@ -396,10 +396,11 @@ namespace Mailbox
 
                         // The background flush thread is started once, on the first load. After
                         // Dispose the thread clears _threadFlush, so a later load would start a
-                        // new one.
+                        // new one. It does not keep the process alive; Dispose runs its last flush.
                         if (null == _threadFlush)
                         {
                             _threadFlush = new Thread(_flushDataTaskProc);
+                            _threadFlush.IsBackground = true;
                             _threadFlush.Start();
                         }
                     }
