@@ -16,7 +16,7 @@ namespace Tests.Mailbox
     /// and the debug local file. MainMailBox and MBoxCipher are process-wide, so these tests run one at a time.
     /// </summary>
     [Collection("Mailbox")]
-    public class MailboxTests
+    public class MailboxTests : IDisposable
     {
         static readonly string Root = Path.Combine(Path.GetTempPath(), "mailbox-tests-" + Guid.NewGuid().ToString("N"));
 
@@ -32,8 +32,18 @@ namespace Tests.Mailbox
 
         static MainMailBox Open(bool localFile)
         {
-            ExcalDebugSwitcher.SetDebugRegistryValue(ExcalDebugSwitcher.Agent_Debug_HKLM_Regsitry_Entry, "UseLocalFileSysForMailbox", localFile.ToString(), RegistryValueKind.String);
+            UseLocalFile(localFile);
             return MainMailBox.GetInstance();
+        }
+
+        static void UseLocalFile(bool localFile)
+        {
+            ExcalDebugSwitcher.SetDebugRegistryValue(ExcalDebugSwitcher.Agent_Debug_HKLM_Regsitry_Entry, "UseLocalFileSysForMailbox", localFile.ToString(), RegistryValueKind.String);
+        }
+
+        public void Dispose()
+        {
+            UseLocalFile(false);
         }
 
         static WindowsUserSettings LocalUser(int i, string password)

@@ -5,8 +5,8 @@ using pb = global::Google.ProtocolBuffers;
 using scg = global::System.Collections.Generic;
 namespace MailboxProtobuf {
   // The message types of the schema that MailboxProtobufWrapper parses, in its order, with the members the
-  // mailbox uses. Accessor index i of a message is its i-th field in declaration order; numbers, labels,
-  // defaults and enum values come from the parsed descriptor.
+  // mailbox uses. Accessor index i of a message is its i-th field in declaration order; field numbers,
+  // labels and enum values come from the parsed descriptor.
   #region Enums
   public enum WifiSecurity {
     None,
@@ -86,7 +86,6 @@ namespace MailboxProtobuf {
     protected override pb::FieldAccess.FieldAccessorTable<IPv6IP, IPv6IP.Builder> InternalFieldAccessors {
       get { return global::MailboxProtobuf.MailboxProtobufWrapper.internal__static_Torritix_IPv6IP__FieldAccessorTable; }
     }
-    public static Builder CreateBuilder() { return new Builder(); }
     public sealed partial class Builder : pb::GeneratedBuilder<IPv6IP, Builder> {
     }
   }
@@ -95,7 +94,6 @@ namespace MailboxProtobuf {
     protected override pb::FieldAccess.FieldAccessorTable<IPV6Configuration, IPV6Configuration.Builder> InternalFieldAccessors {
       get { return global::MailboxProtobuf.MailboxProtobufWrapper.internal__static_Torritix_IPV6Configuration__FieldAccessorTable; }
     }
-    public static Builder CreateBuilder() { return new Builder(); }
     public sealed partial class Builder : pb::GeneratedBuilder<IPV6Configuration, Builder> {
     }
   }
