@@ -246,7 +246,7 @@ namespace PrisaRix
                 if (install_entries == null || install_entries.Length == 0)
                 { 
                     MBLog.Logger.Warn(_log_pref + "no entry to install");
-                    _gentor.add_returncode(InstallResultCode.CommandExecutionFailed);
+                    _gentor.add_returncode(InstallResultCode.FAIL_UNKNOWN);
                     return false;
                 }
 
@@ -255,7 +255,7 @@ namespace PrisaRix
                         MBLog.Logger.Error(_log_pref + "MD5 mismatch @ " + ie.src);
                         // The first mismatching entry ends the check; later entries are not
                         // verified.
-                        _gentor.add_returncode(InstallResultCode.LocalSystemCheckFailed); // used for one or more file md5 mismatch
+                        _gentor.add_returncode(InstallResultCode.FAIL_CHECKSUM_ERROR); // used for one or more file md5 mismatch
                         return false;
                     }
                 }
@@ -309,7 +309,7 @@ namespace PrisaRix
                 result = InternalInstallResult.SET_SOSENABLE_FLAG_FAIL;
                 MBLog.Logger.Error("{0} {1}\r\n{2}", _log_pref, ex.Message, ex.StackTrace);
                 _gentor.add_warning_message(_log_pref + result.ToString());
-                _gentor.add_returncode(InstallResultCode.CommandExecutionFailed);
+                _gentor.add_returncode(InstallResultCode.FAIL_UNKNOWN);
             }
             return result;
         } // set_enablesos_flag
@@ -357,7 +357,7 @@ namespace PrisaRix
             catch (Exception ex)
             {
                 result = InternalInstallResult.INSTALL_MAINOS_FAIL;
-                _gentor.add_returncode(InstallResultCode.CommandExecutionFailed);
+                _gentor.add_returncode(InstallResultCode.FAIL_UNKNOWN);
                 MBLog.Logger.Error("{0} {1}\r\n{2}", _log_pref, ex.Message, ex.StackTrace);
             }
 
@@ -375,7 +375,7 @@ namespace PrisaRix
             string _log_pref = _global_log_pref + "INST-DELLSUPPORT: ";
             // Throws if install_entries is null; start only calls this after needStartInstall
             // rejected null or empty arrays.
-            int installCount = install_entries.Count(e => e.partition.Equals("DELLSUPPORT", StringComparison.OrdinalIgnoreCase));
+            int installCount = install_entries.Count(e => e.partition.Equals(Backend.TorritixSupportPart, StringComparison.OrdinalIgnoreCase));
 
             MBLog.Logger.Info(_log_pref + "begin, count:" + installCount);
             
@@ -390,7 +390,7 @@ namespace PrisaRix
             {
                 // A mount failure ends this step, and start skips the MainOS and ESP steps because
                 // the result is not SUCCESS.
-                _gentor.add_returncode(InstallResultCode.InvalidDestinationPackageLanguage);
+                _gentor.add_returncode(InstallResultCode.FAIL_SOS_PARTITION_MOUNT);
                 _gentor.add_fail_reason(_log_pref + result.ToString());
                 try_umount_dellsupport();
                 return result;
@@ -401,7 +401,7 @@ namespace PrisaRix
                 // copy manifest to TorritixSupport push folder
                 foreach (InstallEntry ie in install_entries)
                 {
-                    if (ie.partition.Equals("DELLSUPPORT", StringComparison.OrdinalIgnoreCase))
+                    if (ie.partition.Equals(Backend.TorritixSupportPart, StringComparison.OrdinalIgnoreCase))
                     {
                         string dest = ie.dest;
 
@@ -428,7 +428,7 @@ namespace PrisaRix
             catch (Exception ex)
             {
                 result = InternalInstallResult.INSTALL_DELLSUPPORT_FAIL;
-                _gentor.add_returncode(InstallResultCode.CommandExecutionFailed);
+                _gentor.add_returncode(InstallResultCode.FAIL_UNKNOWN);
                 MBLog.Logger.Error("{0} {1}\r\n{2}", _log_pref, ex.Message, ex.StackTrace);
             }
 
@@ -458,7 +458,7 @@ namespace PrisaRix
             result = try_mount_esp();
             if (result != InternalInstallResult.SUCCESS)
             {
-                _gentor.add_returncode(InstallResultCode.CommandExecutionFailed);
+                _gentor.add_returncode(InstallResultCode.FAIL_UNKNOWN);
                 _gentor.add_fail_reason(_log_pref + result.ToString());
                 try_umount_esp();
                 return result;
@@ -489,7 +489,7 @@ namespace PrisaRix
             catch (Exception ex)
             {
                 result = InternalInstallResult.INSTALL_ESP_FAIL;
-                _gentor.add_returncode(InstallResultCode.CommandExecutionFailed);
+                _gentor.add_returncode(InstallResultCode.FAIL_UNKNOWN);
                 MBLog.Logger.Info("{0} {1}\r\n{2}", _log_pref, ex.Message, ex.StackTrace);
             }
 
@@ -539,7 +539,7 @@ namespace PrisaRix
 
                 _gentor.add_need_restart(false);
                 // Defaults to success; later failures overwrite this code.
-                _gentor.add_returncode(InstallResultCode.Success);
+                _gentor.add_returncode(InstallResultCode.SUCCESS);
 
                 // minimal check
                 if (!needStartInstall(install_entries))
@@ -561,7 +561,7 @@ namespace PrisaRix
                     set_enablesos_flag(false);
                     // Reset to success after the precheck path, overwriting the failure code set
                     // by needStartInstall.
-                    _gentor.add_returncode(InstallResultCode.Success);
+                    _gentor.add_returncode(InstallResultCode.SUCCESS);
                     _gentor.dump(install_result_path);
                     return result;
                 }
@@ -774,13 +774,13 @@ namespace PrisaRix
             try
             {
                 List<BackendFileInfo> files = null;
-                if (partitionFiles != null && partitionFiles.ContainsKey(PartitionType.DELLSUPPORT))
+                if (partitionFiles != null && partitionFiles.ContainsKey(PartitionType.TorritixSupport))
                 {
-                    files = partitionFiles[PartitionType.DELLSUPPORT];
+                    files = partitionFiles[PartitionType.TorritixSupport];
                 }
                 foreach (DeleteNodeInfo node in delNodes)
                 {
-                    if (node.Partition == PartitionType.DELLSUPPORT && !node.IsRegisterKey && String.IsNullOrEmpty(node.Container))
+                    if (node.Partition == PartitionType.TorritixSupport && !node.IsRegisterKey && String.IsNullOrEmpty(node.Container))
                     {
                         // Set as soon as a matching node is seen, even if its deletion later
                         // fails.

@@ -10,7 +10,7 @@ using System.Reflection;
 using Microsoft.Dism;
 
 using utilities;
-using sosinstaller;
+using static PrisaRix.sosinstaller;
 using PrisaRix;
 
 namespace PrisaRix
