@@ -333,7 +333,7 @@ namespace PrisaRix
                 {
                     if (ie.partition.Equals("MainOS", StringComparison.CurrentCultureIgnoreCase))
                     {
-                        string dest = ie.dest;
+                        string dest = Utils.UnifyFileFullName(ie.dest);
 
                         // A leading separator is stripped so the destination is treated as
                         // relative; otherwise it would be taken as rooted.
@@ -644,7 +644,7 @@ namespace PrisaRix
             bool wildcard = false;
             // If the first listed target path begins with a separator, all comparisons keep a
             // leading separator; otherwise relative paths are compared.
-            if (backendLists[0].FileInfo.TargetPath[0] == Path.DirectorySeparatorChar)
+            if (Utils.UnifyFileFullName(backendLists[0].FileInfo.TargetPath)[0] == Path.DirectorySeparatorChar)
             {
                 wildcard = true;
             }
@@ -679,7 +679,7 @@ namespace PrisaRix
                     {
                         filepath = Path.DirectorySeparatorChar + filepath;
                     }
-                    if (!backendLists.Exists(e => e.FileInfo.TargetPath.Equals(filepath, StringComparison.CurrentCultureIgnoreCase)))
+                    if (!backendLists.Exists(e => Utils.UnifyFileFullName(e.FileInfo.TargetPath).Equals(filepath, StringComparison.CurrentCultureIgnoreCase)))
                     {
                         file.Delete();
                         Utils.Log.Debug("delte file: " + filepath);
@@ -713,7 +713,7 @@ namespace PrisaRix
 
             try
             {
-                deletePath = Path.Combine(preDir, node.TargetPath);
+                deletePath = Path.Combine(preDir, Utils.UnifyFileFullName(node.TargetPath));
                 if (File.Exists(deletePath))
                 {
                     File.Delete(deletePath);

@@ -45,7 +45,7 @@ namespace utilities
                 Utils.Log.Debug("Mountdir :" + strMountdir + "relative dir:" + eachdir.Key);
                 try
                 {
-                    string s_full_path = Path.Combine(strMountdir, eachdir.Key);
+                    string s_full_path = Path.Combine(strMountdir, Utils.UnifyFileFullName(eachdir.Key));
                     if (!Directory.Exists(s_full_path) || eachdir.Value.Count == 0)
                     {
                         continue;
