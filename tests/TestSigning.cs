@@ -1,105 +1,46 @@
-// Test helper shared by the parts' tests: signs manifests the way utilities.UpdateChecker checks them
-// (enveloping XML-DSig: root ds:Signature, SignedInfo references "#<Id>" of the ds:Object holding the
-// content), with a test certificate made at run time that TrustTestCertificate names in MANIFEST_TRUST_CERT.
+// Test helper shared by all parts' tests: signs manifests and settings files with the test certificate
+// (tests/009_utilities/data/test_signing.pfx, password "test") and makes UpdateChecker trust it.
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
-using System.Text;
 using System.Xml;
+using utilities;
+
+// Tests share process-wide state (environment settings, Mono's registry, singletons): run them one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 public static class TestSigning
 {
-    private static readonly object _lock = new object();
-    private static X509Certificate2 _certificate;
-    private static RSA _key;
-    private static string _cerPath;
+    private static readonly string DataFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "009_utilities", "data");
+    public static readonly string CertificateFile = Path.Combine(DataFolder, "test_signing.cer");
+    private static readonly X509Certificate2 Signer =
+        new X509Certificate2(Path.Combine(DataFolder, "test_signing.pfx"), "test", X509KeyStorageFlags.Exportable);
 
-    /// <summary>Makes utilities.UpdateChecker trust the test certificate (env MANIFEST_TRUST_CERT).</summary>
+    /// <summary>Points MANIFEST_TRUST_CERT at the test certificate, so that what SignManifest writes verifies.</summary>
     public static void TrustTestCertificate()
     {
-        Certificate();
-        Environment.SetEnvironmentVariable(utilities.UpdateChecker.TrustedCertificateSetting, _cerPath);
+        Environment.SetEnvironmentVariable(UpdateChecker.TrustedCertificateSetting, CertificateFile);
     }
 
-    /// <summary>Writes contentXml, signed, as the ds:Object (Id "WindowsManifest") of an enveloping signature.</summary>
+    /// <summary>
+    /// Writes contentXml (one or more elements) to outPath as an enveloping signature: root ds:Signature whose
+    /// SignedInfo references "#content", the ds:Object holding the content. Unqualified content elements are in
+    /// the ds namespace, as in the manifests and settings files the code reads.
+    /// </summary>
     public static void SignManifest(string contentXml, string outPath)
     {
-        const string id = "WindowsManifest";
-        XmlDocument doc = new XmlDocument() { PreserveWhitespace = true };
-        doc.LoadXml("<Signature xmlns=\"" + SignedXml.XmlDsigNamespaceUrl + "\"><Object Id=\"" + id + "\">" + contentXml + "</Object></Signature>");
-        X509Certificate2 certificate = Certificate();
-        SignedXml signedXml = new SignedXml(doc) { SigningKey = _key };
-        signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA256Url;
-        signedXml.AddReference(new Reference("#" + id) { DigestMethod = SignedXml.XmlDsigSHA256Url });
-        signedXml.KeyInfo.AddClause(new KeyInfoX509Data(certificate));
-        signedXml.ComputeSignature();
-
-        XmlNode signature = doc.ImportNode(signedXml.GetXml(), true);
-        signature.AppendChild(doc.DocumentElement.LastChild);
-        doc.ReplaceChild(signature, doc.DocumentElement);
+        var doc = new XmlDocument { PreserveWhitespace = true };
+        doc.LoadXml("<Signature xmlns=\"" + SignedXml.XmlDsigNamespaceUrl + "\"><Object Id=\"content\">" + contentXml + "</Object></Signature>");
+        var signed = new SignedXml(doc) { SigningKey = Signer.PrivateKey };
+        signed.AddReference(new Reference("#content"));
+        signed.ComputeSignature();
+        XmlElement signature = signed.GetXml();
+        foreach (string part in new[] { "SignatureValue", "SignedInfo" })
+        {
+            doc.DocumentElement.PrependChild(doc.ImportNode(signature[part, SignedXml.XmlDsigNamespaceUrl], true));
+        }
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outPath)));
         doc.Save(outPath);
-    }
-
-    private static X509Certificate2 Certificate()
-    {
-        lock (_lock)
-        {
-            if (_certificate == null)
-            {
-                // Mono has no CertificateRequest: the self-signed X.509 v1 certificate is DER-encoded here.
-                _key = RSA.Create();
-                _key.KeySize = 2048;
-                RSAParameters pub = _key.ExportParameters(false);
-                byte[] algorithm = Der(0x30, Oid("2A864886F70D01010B"), new byte[] { 0x05, 0x00 });
-                byte[] name = Der(0x30, Der(0x31, Der(0x30, Oid("550403"), Der(0x0C, Encoding.UTF8.GetBytes("Manifest Test Signer")))));
-                byte[] validity = Der(0x30, Time(DateTime.UtcNow.AddDays(-1)), Time(DateTime.UtcNow.AddYears(1)));
-                byte[] publicKey = Der(0x30, Der(0x30, Oid("2A864886F70D010101"), new byte[] { 0x05, 0x00 }),
-                    Der(0x03, new byte[] { 0 }, Der(0x30, Integer(pub.Modulus), Integer(pub.Exponent))));
-                byte[] tbs = Der(0x30, Integer(new byte[] { 1 }), algorithm, name, validity, name, publicKey);
-                byte[] signature = _key.SignData(tbs, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                _certificate = new X509Certificate2(Der(0x30, tbs, algorithm, Der(0x03, new byte[] { 0 }, signature)));
-                _cerPath = Path.Combine(Path.GetTempPath(), "manifest-test-signer-" + System.Diagnostics.Process.GetCurrentProcess().Id + ".cer");
-                File.WriteAllBytes(_cerPath, _certificate.Export(X509ContentType.Cert));
-            }
-            return _certificate;
-        }
-    }
-
-    private static byte[] Der(byte tag, params byte[][] parts)
-    {
-        byte[] body = parts.SelectMany(p => p).ToArray();
-        List<byte> result = new List<byte>() { tag };
-        if (body.Length < 0x80)
-        {
-            result.Add((byte)body.Length);
-        }
-        else
-        {
-            byte[] length = BitConverter.GetBytes(body.Length).Reverse().SkipWhile(b => b == 0).ToArray();
-            result.Add((byte)(0x80 | length.Length));
-            result.AddRange(length);
-        }
-        result.AddRange(body);
-        return result.ToArray();
-    }
-
-    private static byte[] Integer(byte[] value)
-    {
-        return Der(0x02, (value[0] & 0x80) != 0 ? new byte[] { 0 } : new byte[0], value);
-    }
-
-    private static byte[] Oid(string hex)
-    {
-        return Der(0x06, Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray());
-    }
-
-    private static byte[] Time(DateTime utc)
-    {
-        return Der(0x17, Encoding.ASCII.GetBytes(utc.ToString("yyMMddHHmmss") + "Z"));
     }
 }

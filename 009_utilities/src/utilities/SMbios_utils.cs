@@ -86,9 +86,9 @@ namespace utilities
 					oEMString = (WinAPI.OEMString)Marshal.PtrToStructure(intPtr2, typeof(WinAPI.OEMString));
 					IntPtr startPtr = intPtr2 + (int)oEMString.Length;
 					string empty = string.Empty;
-					// The loop starts at 1 and getBIOSTableString returns string i-1, so the first
-					// pass returns an empty string. The last OEM string is never checked.
-					for (int i = 1; i < (int)oEMString.Count; i++)
+					// getBIOSTableString returns string i-1, so the first pass returns an empty
+					// string and the loop runs to Count + 1 to reach the last OEM string.
+					for (int i = 1; i <= (int)oEMString.Count + 1; i++)
 					{
 						empty = getBIOSTableString(startPtr, i);
 						if (empty.StartsWith("1"))
