@@ -1,4 +1,3 @@
-using Excal.Telemetry.DACObjects;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -267,7 +267,7 @@ namespace Excal.Telemetry
             try
             {
                 System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
-                doc.Load(EventPath);
+                doc.LoadXml(File.ReadAllText(EventPath));
 
                 // empty or corrupted
                 System.Xml.XmlNodeList nodeLst = doc.LastChild.ChildNodes;
@@ -450,7 +450,7 @@ namespace Excal.Telemetry
                     // Request or environment issues are dropped like accepted events and are not
                     // resent. Any other result leaves the event at the head, so it is sent again
                     // next iteration and each try counts toward MaxEventPost.
-                    if (LogEvent.Result.ACCEPTED == status || LogEvent.Result.REQ_OR_ENV_ISSUE == status)
+                    if (LogEvent.Result.RESPONSE_RECEIVED == status || LogEvent.Result.REQ_OR_ENV_ISSUE == status)
                     {
                         utilities.Utils.Log.Info(string.Format("Event sent ok:{0}", status));
                         // RemoveEvent receives the head before it is removed from the queue.

@@ -8,7 +8,7 @@ namespace Excal.Telemetry
     /// </summary>
     public class EventQueue : List<LogEvent>
     {
-        public LogEvent Head() { if (0 < Count) return ElementAt(0); else return null; }
+        public LogEvent Head() { if (0 < Count) return this[0]; else return null; }
 
         public void RemoveHead() { if (0 < Count) RemoveAt(0); }
     }

@@ -84,6 +84,10 @@ namespace Excal.Telemetry
         public const string N_ADDITIONALDATA1 = "additionalData1";
         public const string N_ADDITIONALDATA2 = "additionalData2";
         public const string N_EVENTTRACKINGCODE = "eventTrackingCode";
+        /// <summary>
+        /// Name of the first additionalData1 parameter, e.g. Track=SOS_BOOT:Telemetry-2.0.0.0.
+        /// </summary>
+        public const string Track = "Track";
 
         #region 
         /// <summary>
@@ -546,7 +550,7 @@ namespace Excal.Telemetry
             string power_data = NOTFOUND;
             try
             {
-                utilities.SMbios_utils.GetManufacturingDate(ref manu_data, ref power_data);
+                utilities.SMbios_utils.GetManufacturingDate(out manu_data, out power_data);
             }
             catch (Exception){ }
             Params.Set("ManufactureDate", string.IsNullOrEmpty(manu_data)?NOTFOUND: manu_data);

@@ -317,7 +317,7 @@ namespace Excal.Telemetry
                     // Results that are neither Failed nor Passed are left out of every list.
                     switch (item.ResultStatus)
                     {
-                        case DiagResultStatus.Failed:
+                        case DiagResultStatus.Fail:
                             builderfailed.Append(item.ModuleName);
                             // Failed names and error codes are added in step, so the nth code
                             // belongs to the nth failed module. For example, A failing with E1 and
@@ -326,7 +326,7 @@ namespace Excal.Telemetry
                             builderfailed.Append(';');
                             builderErrorCode.Append(';');
                             break;
-                        case DiagResultStatus.Passed:
+                        case DiagResultStatus.Pass:
                             builderpassed.Append(item.ModuleName);
                             // Passed modules are separated by ',' rather than ';'. Each list keeps
                             // its trailing separator.

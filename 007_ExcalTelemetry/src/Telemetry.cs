@@ -1,7 +1,6 @@
 using DawsClient;
 using System;
 using System.Collections;
-using Excal.Plugin;
 using System.IO;
 using utilities;
 

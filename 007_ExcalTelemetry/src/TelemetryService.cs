@@ -57,7 +57,7 @@ namespace Excal.Telemetry
             ExcalEvent.InVokerName = Comp;
             ExcalEvent.InVokerVersion = version;
             _mailbox = MainMailBox.GetInstance();
-            bool isDsMounted = PartitionHelper.TryMountPartition(PartitionHelper.CompID.Dellsupport, _dellsupport_mp);
+            bool isDsMounted = PartitionHelper.TryMountPartition(PartitionHelper.CompID.SOS, _dellsupport_mp);
             bool isESPMounted = PartitionHelper.TryMountPartition(PartitionHelper.CompID.ESP, _esp_mp);
             // A null ESP path is the signal for "not mounted". The Telemetry layer, the diags log
             // reader and Dispose all receive or check it. Because the field is static, it stays
@@ -240,7 +240,7 @@ namespace Excal.Telemetry
             localAccountCount = 0;
             msAccountCount = 0;
             List<String> msAdminNames = new List<string>();
-            bool msGot = AccountUtils.GetAllMSAAccountNames(ref msAdminNames);
+            bool msGot = AccountUtils.GetAllMSAAccountNames(out msAdminNames);
             List<string> localAdminNames;
             bool localGot = AccountUtils.GetAllLocalAdminAccountNames(out localAdminNames);
             int msAdminCount_elevated = 0;
@@ -278,16 +278,16 @@ namespace Excal.Telemetry
             {
                 foreach (var wu in winUsers)
                 {
-                    // Only users whose SOS role is Assigned are counted. Account types other than
+                    // Only users whose SOS role is Admin are counted. Account types other than
                     // local and Microsoft are ignored.
-                    if (Mailbox.UserRole.Assigned != wu.SOSRole)
+                    if (Mailbox.UserRole.Admin != wu.SOSRole)
                         continue;
                     switch (wu.GetAcctType())
                     {
-                        case Mailbox.AccountType.LocalAccount:
+                        case Mailbox.AccountType.Local:
                             mbLac++;
                             break;
-                        case Mailbox.AccountType.MicrosoftAccount:
+                        case Mailbox.AccountType.MSA:
                             mbMac++;
                             break;
                     }
@@ -419,7 +419,15 @@ namespace Excal.Telemetry
         {
             Utils.Log.Info(string.Format("TelemetryService.CheckDellsupportStatus()"));
             sosStatus = PartititonSummary.Status.Missing;
-            bool isSosImgAvailable = PartitionHelper.IsSOSBootWimAvaialable();
+            bool isSosImgAvailable = false;
+            try
+            {
+                isSosImgAvailable = PartitionHelper.IsSOSBootWimAvaialable();
+            }
+            catch (Exception e)
+            {
+                Utils.Log.Error(string.Format("Exception on finding the SOS boot image: {0}", e.Message));
+            }
 
             // Good requires the boot image to be reported available and sources/sos.wim to exist.
             // If the image is reported but the file is missing, the status is Mountable. Otherwise
@@ -483,7 +491,7 @@ namespace Excal.Telemetry
                 {
                     wreStatus = PartititonSummary.Status.Good;
                 }
-                success = PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.WinReTools, WRETOOLS_mp);
+                success = PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.WRE, WRETOOLS_mp);
                 Utils.Log.Info(string.Format("PartitionHelper.TryUnmountPartition(): {0}", success));
             }
             catch (Exception e)
@@ -499,7 +507,7 @@ namespace Excal.Telemetry
             string ddre = null;
             string tmplog = null;
 
-            bool isDellsupportLinked = PartitionHelper.TestMountPartition(PartitionHelper.CompID.Dellsupport,
+            bool isDellsupportLinked = PartitionHelper.TestMountPartition(PartitionHelper.CompID.SOS,
                 System.IO.Path.Combine(MainOSContents.ExcaliburDataFolder, DorviNor.MainOSContents.ExcaliburTorritixSupportTestlink));
             // Only one location is checked. When the support link test passes, only the log on
             // that partition is read; otherwise only the OEM log in the main OS is read.
@@ -549,7 +557,7 @@ namespace Excal.Telemetry
                     Utils.Log.Info("repairSessionID :" + repairSessionID);
                     Utils.Log.Info("SOSRepairStatus :" + _mailbox.GetSOSRepairStatus());
 
-                    if (_mailbox.GetSOSRepairStatus() == Mailbox.SosRepairStatus.HasPerformed)
+                    if (_mailbox.GetSOSRepairStatus() == Mailbox.SosRepairStatus.Passed)
                     {
                         // Reports each repair session once. The session ID is stored before the
                         // event is generated, so if generating fails, that session is not reported
