@@ -156,11 +156,19 @@ namespace TelemetryUtility
             {
                 if (sendtimes > 0)
                 {
-                    if (telemetryservice.telemetry.getSendTimes() > sendtimes)
+                    try
                     {
-                        telemetryservice.Stop();
+                        if (telemetryservice.telemetry.getSendTimes() > sendtimes)
+                        {
+                            telemetryservice.Stop();
 
-                        Utils.Log.Info(string.Format("DUPlugin Telemetry Try max time"));
+                            Utils.Log.Info(string.Format("DUPlugin Telemetry Try max time"));
+                            return;
+                        }
+                    }
+                    catch (NullReferenceException)
+                    {
+                        // WaitToStop has disposed the telemetry: the run is over.
                         return;
                     }
                 }
