@@ -21,8 +21,8 @@ using Microsoft.Win32;
 using MBLog;
 
 using xmlhelper;
-using xmlhelper.Backend;
-using xmlhelper.Common;
+using static xmlhelper.Backend;
+using static xmlhelper.Common;
 using xmlhelper.Result;
 
 using utilities;
@@ -315,7 +315,7 @@ namespace PrisaRix
                 // The post-install manifest is added before the early-return checks, but those
                 // checks return null, so the list is only handed out when every check passes.
                 ResourceInfo backendPropertyFileInfo = new ResourceInfo();
-                ManifestType mType = ManifestType.Common_PostInstall_XML;
+                ManifestType mType = ManifestType.CustomAction;
                 backendPropertyFileInfo.resourceLocation = ManifestConfig.GetBackendManifestName(mType, false);
                 backendPropertyFileInfo.absolutePath = ManifestConfig.GetLocalManifestName(mType, _downloadFilesBaseDir);
                 resources.Add(backendPropertyFileInfo);
@@ -355,14 +355,14 @@ namespace PrisaRix
                     resources.Add(backendPropertyFileInfo);
                 }
                 {
-                    mType = ManifestType.Backend_SCAR_XML;
+                    mType = ManifestType.SOS;
                     backendPropertyFileInfo = new ResourceInfo();
                     backendPropertyFileInfo.resourceLocation = ManifestConfig.GetBackendManifestName(mType, false);
                     backendPropertyFileInfo.absolutePath = ManifestConfig.GetLocalManifestName(mType, _downloadFilesBaseDir);
                     resources.Add(backendPropertyFileInfo);
                 }
                 {
-                    mType = ManifestType.Backend_SCAW_XML;
+                    mType = ManifestType.Windows;
                     backendPropertyFileInfo = new ResourceInfo();
                     backendPropertyFileInfo.resourceLocation = ManifestConfig.GetBackendManifestName(mType, false);
                     backendPropertyFileInfo.absolutePath = ManifestConfig.GetLocalManifestName(mType, _downloadFilesBaseDir);
@@ -383,14 +383,14 @@ namespace PrisaRix
                     resources.Add(backendPropertyFileInfo);
 
                     {
-                        ManifestType mType2 = ManifestType.Backend_SCAR_XML;
+                        ManifestType mType2 = ManifestType.SOS;
                         backendPropertyFileInfo = new ResourceInfo();
                         backendPropertyFileInfo.resourceLocation = ManifestConfig.GetBackendManifestName(mType2, true);
                         backendPropertyFileInfo.absolutePath = ManifestConfig.GetLocalManifestName(mType2, previousPath);
                         resources.Add(backendPropertyFileInfo);
                     }
                     {
-                        ManifestType mType2 = ManifestType.Backend_SCAW_XML;
+                        ManifestType mType2 = ManifestType.Windows;
                         backendPropertyFileInfo = new ResourceInfo();
                         backendPropertyFileInfo.resourceLocation = ManifestConfig.GetBackendManifestName(mType2, true);
                         backendPropertyFileInfo.absolutePath = ManifestConfig.GetLocalManifestName(mType2, previousPath);
@@ -782,7 +782,7 @@ namespace PrisaRix
 
             // The SOS partition state also decides whether failed manifest downloads are counted
             // at all.
-            isSOSReady = WimScanner.IsValidPartition(WimScanner.CompID.COMP_SOSWIM);
+            isSOSReady = WimScanner.IsValidPartition(WimScanner.CompID.SOS);
             if (isSOSReady)
             {
                 CheckDownloadFailCount(manifestsFailed);
@@ -800,7 +800,7 @@ namespace PrisaRix
                     excludedFlag = false;
                     // Check if SOS manifest exists or not.
                     ResourceInfo backendSOSInfo
-                        = GetManifestResource(manifestsSuccessful, ManifestType.Backend_SCAR_XML, isPrevious);
+                        = GetManifestResource(manifestsSuccessful, ManifestType.SOS, isPrevious);
                     if (null != backendSOSInfo)
                     {
                         isUpdateFound = true;
@@ -838,7 +838,7 @@ namespace PrisaRix
                                         + " Backend SOS version: " + newMinVer);
 
                                     Version cursosver = null;
-                                    if(SOSVerConfig.TryParseVersion(oldsosver, ref cursosver))
+                                    if(SOSVerConfig.TryParseVersion(oldsosver, out cursosver))
                                     {
                                         isSOSCondPassed = (0 >= cursosver.CompareTo(newMinVer));
                                     }
@@ -948,7 +948,7 @@ namespace PrisaRix
                 Utils.Log.Debug("SOS manifest exceptions in blacklist: " + excludedFlag);
                 if (!isBlackList)
                 {
-                    string sosManifestPath = ManifestConfig.GetLocalManifestName(ManifestType.Backend_SCAR_XML,
+                    string sosManifestPath = ManifestConfig.GetLocalManifestName(ManifestType.SOS,
                         _downloadFilesBaseDir);
                     isSOSCondPassed = CheckBackendExptionInfo(sosManifestPath);
                     if (!isSOSCondPassed)
@@ -964,7 +964,7 @@ namespace PrisaRix
                 // The Windows manifest is taken from the same set (current or previous) that the
                 // SOS release passed in.
                 ResourceInfo backendWinInfo
-                    = GetManifestResource(manifestsSuccessful, ManifestType.Backend_SCAW_XML, isPrevious);
+                    = GetManifestResource(manifestsSuccessful, ManifestType.Windows, isPrevious);
                 if (null != backendWinInfo)
                 {
                     excludedFlag = false;
@@ -1045,7 +1045,7 @@ namespace PrisaRix
                 if (isSuccessful)
                 {
                     // BEG Generate manifest
-                    isWinREReady = WimScanner.IsValidPartition(WimScanner.CompID.COMP_WREWIM);
+                    isWinREReady = WimScanner.IsValidPartition(WimScanner.CompID.WRE);
                     Utils.Log.Info("DoUpdateCheck isValidPartSOS:" + isSOSReady
                         + ", isValidWinRE:" + isWinREReady);
                     foreach (PartitionFileListManage p in partitionFileListMngs)
@@ -1053,10 +1053,10 @@ namespace PrisaRix
                         // Files for partitions that are not valid on this machine are dropped: the
                         // support, ESP and SOS WIM partitions without a valid SOS, and WinPE
                         // without a valid WinRE.
-                        if ((false == isSOSReady && (xmlhelper.PartitionType.Dellsupport == p.Type
-                                || xmlhelper.PartitionType.Esp == p.Type
-                                || xmlhelper.PartitionType.Soswim == p.Type))
-                            || (false == isWinREReady && xmlhelper.PartitionType.Winpe == p.Type))
+                        if ((false == isSOSReady && (xmlhelper.PartitionType.TorritixSupport == p.Type
+                                || xmlhelper.PartitionType.ESP == p.Type
+                                || xmlhelper.PartitionType.SOSWIM == p.Type))
+                            || (false == isWinREReady && xmlhelper.PartitionType.WINREWIM == p.Type))
                         {
                             p.Reset();
                             Utils.Log.Info("DoUpdateCheck cleared invlid partition files. Type: " + p.Type);
@@ -1111,7 +1111,7 @@ namespace PrisaRix
             if (downloadInfo?.listResources?.Count > 0)
                 try
                 {
-                    ResourceInfo resourceInfo = GetManifestResource(manifestList, ManifestType.Backend_SCAR_XML, isPrevious);
+                    ResourceInfo resourceInfo = GetManifestResource(manifestList, ManifestType.SOS, isPrevious);
                     if (resourceInfo != null)
                     {
                         var releaseVersion = ManifestConfig.GetBackendSOSVersion(resourceInfo.absolutePath);
@@ -1141,7 +1141,7 @@ namespace PrisaRix
         private ResourceInfo GetPostInstallToolInfo(DownloadInfo manifestList)
         {
             ResourceInfo packageInfo = null;
-            ResourceInfo manifestInfo = GetManifestResource(manifestList, ManifestType.Common_PostInstall_XML, false);
+            ResourceInfo manifestInfo = GetManifestResource(manifestList, ManifestType.CustomAction, false);
 
             if (null != manifestInfo)
             {
@@ -1152,7 +1152,7 @@ namespace PrisaRix
                 {
                     if (_postInstallConfig.isValid())
                     {
-                        ManifestConfig manifestConfig = ManifestConfig.GetManifestConfig(ManifestType.Common_PostInstall_XML);
+                        ManifestConfig manifestConfig = ManifestConfig.GetManifestConfig(ManifestType.CustomAction);
                         packageInfo = new ResourceInfo();
                         packageInfo.absolutePath = Utils.UnifyFileFullName(_downloadFilesBaseDir
                             + manifestConfig.BackendURLComponentPath + "\\" + _postInstallConfig.Path);
@@ -1234,8 +1234,8 @@ namespace PrisaRix
         {
             bool inTotalSameChk = false;
             string combinedHash = null;
-            ResourceInfo resource = GetManifestResource(manifestList, ManifestType.Backend_SCAW_XML, isPrevious);
-            ResourceInfo resource2 = GetManifestResource(manifestList, ManifestType.Backend_SCAR_XML, isPrevious);
+            ResourceInfo resource = GetManifestResource(manifestList, ManifestType.Windows, isPrevious);
+            ResourceInfo resource2 = GetManifestResource(manifestList, ManifestType.SOS, isPrevious);
             // See if the same manifest (as detected by hash of the file content) has repeated
             combinedHash = BackendManifestsCopy.GenCombinedFilesHash(resource.absolutePath, resource2.absolutePath);
             string signature = UpdaterUtils.GetLastUpdateSignature();
@@ -1290,7 +1290,7 @@ namespace PrisaRix
                 }
 
                 // for delenode action
-                if (xmlhelper.PartitionType.Winpe != p.Type
+                if (xmlhelper.PartitionType.WINREWIM != p.Type
                     && true != bDelNode)
                 {
                     if (isSameManifest)
@@ -1316,7 +1316,7 @@ namespace PrisaRix
 
                 string localPath = null;
                 info = new ResourceInfo();
-                ManifestType mType = ManifestType.Backend_SCAW_XML;
+                ManifestType mType = ManifestType.Windows;
                 localPath = ManifestConfig.GetLocalManifestName(mType,
                     previousPath);
                 if (File.Exists(localPath))
@@ -1328,7 +1328,7 @@ namespace PrisaRix
                 }
                 else
                 {
-                    mType = ManifestType.Backend_SCAR_XML;
+                    mType = ManifestType.SOS;
                     localPath = ManifestConfig.GetLocalManifestName(mType,
                         previousPath);
                     if (File.Exists(localPath))
@@ -1405,7 +1405,7 @@ namespace PrisaRix
         {
             Utils.Log.Info("DoUpdateCheck NotifyAgentService:");
             ServiceController service = null;
-            if (ServiceHelper.GetService(MainOSContents.WinServiceAppName, ref service))
+            if (ServiceHelper.GetService(MainOSContents.WinServiceAppName, out service))
             {
                 Utils.Log.Info("DoUpdateCheck NotifyAgentService send command: " + command);
                 service.ExecuteCommand(command);
@@ -1509,13 +1509,13 @@ namespace PrisaRix
                 Utils.Log.Error("Aborting the update as all the files needed for this update are not downloaded!");
                 List<InstallResult> isrresult = new List<InstallResult>() { new InstallResult {
                         appName = SOS_Installer_DisplayName,
-                        status = InstallResultCode.InitFailed.ToString(),
+                        status = InstallResultCode.FAIL_LACK_FILE.ToString(),
                         version = string.IsNullOrEmpty(_downloadedVersion) ? MeaninglessString : _downloadedVersion,
                         logPath = MeaninglessString
                     } };
                 updateResult.installResults = isrresult;
                 UpdaterUtils.SetSourceToReadOnly(true);
-                SaveErrorInfo(downloadDir, InstallResultCode.InitFailed.ToString());
+                SaveErrorInfo(downloadDir, InstallResultCode.FAIL_LACK_FILE.ToString());
                 return updateResult;
             }
 
@@ -1555,7 +1555,7 @@ namespace PrisaRix
                 List<InstallResult> isrresult =
                     new List<InstallResult>() { new InstallResult {
                         appName = SOS_Installer_DisplayName,
-                        status = InstallResultCode.InvalidUpdPackage.ToString(),
+                        status = InstallResultCode.FAIL_LACK_FILE.ToString(),
                         version = MeaninglessString,
                         logPath= MeaninglessString} };
                 updateResult.installResults = isrresult;
@@ -1630,7 +1630,7 @@ namespace PrisaRix
                 string retryCode = "";
                 List<InstallResultInfo> deployResults = null;
                 bool bRestartSystem = deployResultWrapper.Parse(downloadDir
-                    , ref retryCode, ref deployResults);
+                    , out retryCode, out deployResults);
                 Utils.Log.WarningIf(bRestartSystem, "deployResultWrapper.Parse failed");
                 // Despite its name, bRestartSystem is the parse result. When it is true, a retry
                 // code takes precedence; otherwise each deploy result becomes an install result.
@@ -1671,7 +1671,7 @@ namespace PrisaRix
                             }
                             // The update counts as successful only if every deployed item reports
                             // Success. An empty result list also counts as successful.
-                            isSuccessful &= (resultItem.ResultCode == InstallResultCode.Success);
+                            isSuccessful &= (resultItem.ResultCode == InstallResultCode.SUCCESS);
 
                             results.Add(new InstallResult()
                             {
@@ -1721,7 +1721,7 @@ namespace PrisaRix
                     results = new List<InstallResult>()
                     { new InstallResult {
                         appName = SOS_Installer_DisplayName,
-                        status = InstallResultCode.InitFailed.ToString(),
+                        status = InstallResultCode.FAIL_LACK_FILE.ToString(),
                         version = MeaninglessString,
                         logPath = MeaninglessString} };
                 }
@@ -1732,7 +1732,7 @@ namespace PrisaRix
                 results = new List<InstallResult>()
                     { new InstallResult {
                         appName = SOS_Installer_DisplayName,
-                        status = InstallResultCode.InstallNotStart.ToString(),
+                        status = InstallResultCode.FAIL_CREATE_PROCESS.ToString(),
                         version = MeaninglessString,
                         logPath = MeaninglessString}};
             }
@@ -2176,7 +2176,7 @@ namespace PrisaRix
 
             // 2. retrieve from registry failed, then try PE resource file
             // 2.1 try MainUI.exe product version
-            if (PartitionHelper.TryMountPartition(PartitionHelper.CompID.COMP_SOSWIM, SosMP, null))
+            if (PartitionHelper.TryMountPartition(PartitionHelper.CompID.SOS, SosMP, null))
             {
                 FileInfo mainUiFile = null;
                 string mainUIFilePath = Path.Combine(SosMP, "apps\\bin", "MainUI.exe");
@@ -2242,7 +2242,7 @@ namespace PrisaRix
                     }
                 }
 
-                PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.COMP_SOSWIM, SosMP);
+                PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.SOS, SosMP);
             }
 
             return currentVersion;
@@ -2267,11 +2267,11 @@ namespace PrisaRix
 
                 // The support partition is reached through the SOS WIM mount point, and it is
                 // unmounted again once its nodes are filtered.
-                if (xmlhelper.PartitionType.Dellsupport == partMng.Type)
+                if (xmlhelper.PartitionType.TorritixSupport == partMng.Type)
                 {
                     if (false == isDPMounted)
                     {
-                        if (false == PartitionHelper.TryMountPartition(PartitionHelper.CompID.COMP_SOSWIM, SosMP, null))
+                        if (false == PartitionHelper.TryMountPartition(PartitionHelper.CompID.SOS, SosMP, null))
                         {
                             return false;
                         }
@@ -2318,7 +2318,7 @@ namespace PrisaRix
 
                     if (isDPMounted)
                     {
-                        PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.COMP_SOSWIM, SosMP);
+                        PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.SOS, SosMP);
                         isDPMounted = false;
                     }
                 } // end of TorritixSupport
@@ -2377,11 +2377,11 @@ namespace PrisaRix
                     partMng.DelNodesList = filteredNodes;
                 } // end of Windows
 
-                if (xmlhelper.PartitionType.Esp == partMng.Type)
+                if (xmlhelper.PartitionType.ESP == partMng.Type)
                 {
                     if (false == isDPMounted)
                     {
-                        if (false == PartitionHelper.TryMountPartition(PartitionHelper.CompID.COMP_ESP, ESPMP, null))
+                        if (false == PartitionHelper.TryMountPartition(PartitionHelper.CompID.ESP, ESPMP, null))
                         {
                             Utils.Log.Warning("mount ESP failed, mount point: " + ESPMP);
                             continue;
@@ -2433,7 +2433,7 @@ namespace PrisaRix
 
                     if (isDPMounted)
                     {
-                        PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.COMP_ESP, ESPMP);
+                        PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.ESP, ESPMP);
                         isDPMounted = false;
                     }
                 } // end of Esp type
@@ -2506,9 +2506,9 @@ namespace PrisaRix
         {
             bool ret = false;
             ResourceInfo backendSOSInfo
-                = GetManifestResource(manifestsSuccessful, ManifestType.Backend_SCAR_XML, isPrevious);
+                = GetManifestResource(manifestsSuccessful, ManifestType.SOS, isPrevious);
             ResourceInfo backendWinInfo
-                = GetManifestResource(manifestsSuccessful, ManifestType.Backend_SCAW_XML, isPrevious);
+                = GetManifestResource(manifestsSuccessful, ManifestType.Windows, isPrevious);
             if (null != backendSOSInfo || null != backendWinInfo)
             {
                 ret = true;

@@ -229,14 +229,14 @@ namespace PrisaRix
                 // new Uri throws on a relative or malformed location, and nothing here catches it.
                 Uri uri = new Uri(info.resourceLocation);
                 resourceHash = null;
-                // The signature is a hex SHA-256 digest. An empty or unconvertible value leaves
+                // The signature is the file's hex MD5 digest. An empty or unconvertible value leaves
                 // the hash null, so that item is requested without a hash check.
                 if (!string.IsNullOrEmpty(info.signature))
                 {
                     var inArray = Utils.HexStrToByte(info.signature);
                     if (inArray != null)
                     {
-                        resourceHash = new Hash(HashAlgorithmName.SHA256, inArray);
+                        resourceHash = new Hash(HashAlgorithmName.MD5, inArray);
                     }
                 }
                 var item = new RequestItemInfo(uri, info.absolutePath, webCredential, resourceHash, metadata);
@@ -342,7 +342,7 @@ namespace PrisaRix
                 // Not modified
                 if (filesEqual)
                 {
-                    UpdateResult updateResult = _plugin.InitiateUpdate(installInfoOk);
+                    UpdateResult updateResult = _plugin.InitiateUpdate(installInfoOk, null);
                     updateInfo = ExtractUpdateInfo(updateResult);
                 }
             }

@@ -17,10 +17,10 @@ namespace PrisaRix
         /// a type missing here makes LoadLocalManifestFile throw.
         /// </summary>
         private readonly static Dictionary<PartitionType, long> _localMFSizeLimits = new Dictionary<PartitionType, long>() {
-                { PartitionType.SYSTEM, 500000},	//0.5M in case the local maniest grows too big when it's updated
-                { PartitionType.BOOTSTRACK, 500000},	//0.5M in case the local maniest grows too big when it's updated
-                { PartitionType.DRIVERS, 10000000},		//10M in case the local maniest grows too big when it's updated
-                { PartitionType.MANAGED, 10000000},	//10M in case the local maniest grows too big when it's updated
+                { PartitionType.TorritixSupport, 500000},	//0.5M in case the local maniest grows too big when it's updated
+                { PartitionType.ESP, 500000},	//0.5M in case the local maniest grows too big when it's updated
+                { PartitionType.SOSWIM, 10000000},		//10M in case the local maniest grows too big when it's updated
+                { PartitionType.WINREWIM, 10000000},	//10M in case the local maniest grows too big when it's updated
             };
         private const string m_bootfile = @"\EFI\Torritix\SOS\bootx64.efi";
         #endregion
@@ -128,7 +128,7 @@ namespace PrisaRix
                 if (xmlRootNodes != null && 1 == xmlRootNodes.Count)
                 {
                     xmlRootNode = xmlRootNodes[0];
-                    bRet = Backend.ReqiredDUPVerConfig.Parse(xmlRootNode, ref minDUPVersion);
+                    bRet = Backend.ReqiredDUPVerConfig.Parse(xmlRootNode, out minDUPVersion);
                     if (!bRet)
                     {
                         // A bad required-version section stops parsing and returns false.
@@ -142,7 +142,7 @@ namespace PrisaRix
                             List<BackendFileInfo> targetFullPathOfFiles = null;
                             List<DeleteNodeInfo> deleteNds = null;
                             List<RegistryChangeInfo> regChangeNodes = null;
-                            bRet = partitionConfig.ParseAllSubFiles(xmlRootNode, ref targetFullPathOfFiles, ref deleteNds, ref regChangeNodes);
+                            bRet = partitionConfig.ParseAllSubFiles(xmlRootNode, out targetFullPathOfFiles, out deleteNds, out regChangeNodes);
                             if (!bRet)
                             {
                                 // Leaves only the partition loop, so bRet stays false and the loop
@@ -154,7 +154,7 @@ namespace PrisaRix
                             {
                                 foreach (BackendFileInfo f in targetFullPathOfFiles)
                                 {
-                                    if(partition.Type == PartitionType.MAINOS)
+                                    if(partition.Type == PartitionType.MainOS)
                                     {
                                         string targetPath = f.FileInfo.TargetPath;
                                         // MainOS validity is checked on the path without its
@@ -293,7 +293,7 @@ namespace PrisaRix
                 xmlRootNodes = Utils.SelectNodes(contentNode, manifestConfig.XmlRootNodeTag);
                 if(xmlRootNodes != null && 1 == xmlRootNodes.Count)
                 {
-                    bRet = Backend.SOSVerConfig.Parse(xmlRootNodes[0], ref version);
+                    bRet = Backend.SOSVerConfig.Parse(xmlRootNodes[0], out version);
                     if (bRet)
                         break;//get it just break now
                     // Both branches break, so only the first manifest with a single root node is
@@ -329,7 +329,7 @@ namespace PrisaRix
                             // localFiles is passed by ref and may hold the last result, so it is
                             // added only when the parse succeeds and the type matches.
                             if (partition.Type == manifestConfig.Type &&
-                                manifestConfig.ParseAllSubFiles(xmlRootNodes[0], ref localFiles))
+                                manifestConfig.ParseAllSubFiles(xmlRootNodes[0], out localFiles))
                             {
                                 if (localFiles != null && 0 < localFiles.Count)
                                 {
@@ -401,7 +401,7 @@ namespace PrisaRix
                     //because the mirrorfolder path is not same as local file name need remove these files.
                     foreach (LocalFileInfo info in localeList)
                     {
-                        if (PartitionType.DRIVERS == node.Partition)
+                        if (PartitionType.SOSWIM == node.Partition)
                         {
                             Utils.Log.Debug("localemanidest target: " + info.TargetPath);
                         }
@@ -454,17 +454,17 @@ namespace PrisaRix
                     // Without a local manifest config, MainOS excepted, nothing is compared and
                     // every backend file is treated as updated. FatalIf logs unless the partition
                     // is APPLICATIONS, and the reverse holds in the else branch.
-                    if (localManifestConfig == null && PartitionType.MAINOS != partition.Type)
+                    if (localManifestConfig == null && PartitionType.MainOS != partition.Type)
                     {
-                        Utils.Log.FatalIf(PartitionType.APPLICATIONS == partition.Type, null);
+                        Utils.Log.FatalIf(PartitionType.Windows == partition.Type, null);
                     }
                     else
                     {
-                        Utils.Log.FatalIf(!(PartitionType.APPLICATIONS == partition.Type), null);
+                        Utils.Log.FatalIf(!(PartitionType.Windows == partition.Type), null);
 
                         // Delete nodes are cleared for MANAGED; BuildManifestForDeployer does not
                         // read them for that partition anyway.
-                        if (partition.Type == PartitionType.MANAGED)
+                        if (partition.Type == PartitionType.WINREWIM)
                         {
                             if (partition.DelNodesList != null)
                             {
@@ -488,7 +488,7 @@ namespace PrisaRix
                             LocalFileInfo matchedLocalFile = existsObsoleteLocalFiles.Find(delegate(LocalFileInfo o) { return o.hasSameFileName(backendFile); });
                             // MainOS files are checked against the disk: already present with the
                             // same MD5, or not a valid MainOS path, means no download.
-                            if(partition.Type == PartitionType.MAINOS && hasSameMainOSLocalFile(backendFile))
+                            if(partition.Type == PartitionType.MainOS && hasSameMainOSLocalFile(backendFile))
                             {
                                 existsUpdatedFiles.Remove(backendFile);
                                 alreadyRemoved = true;
@@ -512,11 +512,11 @@ namespace PrisaRix
                             // An injected driver whose path and MD5 match the SOS driver manifest
                             // is already installed and is not downloaded. That manifest is read
                             // once per partition, on first need.
-                            if (partition.Type == PartitionType.DRIVERS && backendFile.FileInfo.DriverInject)
+                            if (partition.Type == PartitionType.SOSWIM && backendFile.FileInfo.DriverInject)
                             {
                                 if (driveMFileInfoList == null)
                                 {
-                                    SOSDrvManifest.GetDrvInfoList(ref driveMFileInfoList);
+                                    SOSDrvManifest.GetDrvInfoList(out driveMFileInfoList);
                                 }
                                 if(driveMFileInfoList != null && driveMFileInfoList.Count > 0)
                                 {
@@ -533,7 +533,7 @@ namespace PrisaRix
 
                             // The bootstrap bootloader is skipped when it already exists on the
                             // ESP. alreadyRemoved avoids acting on a file that is already gone.
-                            if (partition.Type == PartitionType.BOOTSTRACK && !alreadyRemoved &&
+                            if (partition.Type == PartitionType.ESP && !alreadyRemoved &&
                                 Utils.UnifyFileFullName(backendFile.FileInfo.TargetPath).Contains(m_bootfile) &&
                                 sosinstaller.IsEspFileExist(m_bootfile))
                             {
@@ -593,7 +593,7 @@ namespace PrisaRix
                 if (partition.UpdatedFiles != null)
                 {
                     Local.LocalFolderConfig localFolderConfig = Local.LocalFolderConfig.FindLocalFolderConfig(partition.Type);
-                    if (PartitionType.APPLICATIONS == partition.Type)
+                    if (PartitionType.Windows == partition.Type)
                     {
                         string prefFullPath = localFolderConfig.GetFullPath();
                         foreach (BackendFileInfo f in partition.UpdatedFiles)
@@ -627,7 +627,7 @@ namespace PrisaRix
 
                 // Delete nodes are gathered only from SYSTEM, DRIVERS and BOOTSTRACK, in
                 // partition-list order.
-                if (partition.Type == PartitionType.SYSTEM || partition.Type == PartitionType.DRIVERS || partition.Type == PartitionType.BOOTSTRACK) // / Skip Managed, and we also have to priortize Bootstrap partition over APM
+                if (partition.Type == PartitionType.TorritixSupport || partition.Type == PartitionType.SOSWIM || partition.Type == PartitionType.ESP) // / Skip Managed, and we also have to priortize Bootstrap partition over APM
                 {
                     if (partition.DelNodesList != null && partition.DelNodesList.Count() > 0)
                     {
@@ -636,7 +636,7 @@ namespace PrisaRix
                     }
                 }
                 // Registry changes are gathered only from SYSTEM, DRIVERS and MANAGED.
-                if (partition.Type == PartitionType.SYSTEM || partition.Type == PartitionType.DRIVERS || partition.Type == PartitionType.MANAGED) // / Skip BootStrap partition, because BIOS should install later
+                if (partition.Type == PartitionType.TorritixSupport || partition.Type == PartitionType.SOSWIM || partition.Type == PartitionType.WINREWIM) // / Skip BootStrap partition, because BIOS should install later
                 {
                     if (partition.RegChangesList != null && partition.RegChangesList.Count() > 0)
                     {

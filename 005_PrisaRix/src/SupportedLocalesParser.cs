@@ -3,7 +3,7 @@ using System.IO;
 using System.Xml;
 using utilities;
 using xmlhelper;
-using xmlhelper.Common;
+using static xmlhelper.Common;
 
 namespace PrisaRix
 {

@@ -54,7 +54,7 @@ namespace PrisaRix
             string version = null;
 
             // Use reg32 value
-            bool hasLegacyPrisaRix = ProgramInfo.IsAppInstalled(LEGACY_PRISARIX_DISPLAY_NAME, ref version, RegistryView.Registry32);
+            bool hasLegacyPrisaRix = ProgramInfo.IsAppInstalled(LEGACY_PRISARIX_DISPLAY_NAME, out version, RegistryView.Registry32);
             // Installed with no version string still counts as legacy, and so does a version that
             // fails to parse, because the catch leaves the flag set.
             if (!string.IsNullOrEmpty(version) && hasLegacyPrisaRix)

@@ -141,7 +141,7 @@ namespace PrisaRix
             // if SOS or WINRE exist
             if (checkSos)
             {
-                this.Check(WimScanner.SosWimReadyFullPath, PartitionHelper.CompID.DSP);
+                this.Check(WimScanner.SosWimReadyFullPath, PartitionHelper.CompID.SOS);
             }
 
             if (checkWre)
@@ -169,7 +169,7 @@ namespace PrisaRix
 
                 switch (partitionID)
                 {
-                    case PartitionHelper.CompID.DSP:
+                    case PartitionHelper.CompID.SOS:
                         PartitionHelper.mount_dellsupport(wimRecoveryMP, null, true, SOSProfile.dsp_wim_check_paths);
                         targetWimFullPath = Path.Combine(wimRecoveryMP, WimScanner.SosWimRelPath);
                         break;
