@@ -640,8 +640,7 @@ namespace PrisaRix
                 pickMinDupVer = updateRequirement.DUPMinVersion;
             }
             // When this plugin is too old, the parsed files are cleared for the other side only:
-            // for an SOS manifest, every partition except Windows; otherwise, only Windows. Note
-            // that both calls in DoUpdateCheck use the default isSOS = true.
+            // for an SOS manifest, every partition except Windows; otherwise, only Windows.
             isSuccessful = isSupportedUpdate(pickMinDupVer);
             if (false == isSuccessful)
             {
@@ -987,7 +986,7 @@ namespace PrisaRix
                     if (isSuccessful)
                     {
                         isSuccessful = CheckBackendManifest(updateRequirement, ref partitionFileListMngs,
-                            manifestPath);
+                            manifestPath, false);
                     }
                 }
                 else
@@ -1194,9 +1193,9 @@ namespace PrisaRix
         private bool IsSilentUpdateAgent(UpdateRequirement ur)
         {
             bool silentFlag = true;
-            // ur is dereferenced without a null check; DoUpdateCheck passes the requirement from
-            // the overrides file.
-            if (ur.SilentAgentMaxVersion == null && ur.SilentAgentMinVersion == null)
+            // DoUpdateCheck passes the requirement from the overrides file, null when that file
+            // is missing, unverified or has no entry for this platform: no bounds, not silent.
+            if (ur?.SilentAgentMaxVersion == null && ur?.SilentAgentMinVersion == null)
             {
                 Utils.Log.Info("silentagent max version and silentagent min version are both null");
                 silentFlag = false;
@@ -1237,7 +1236,7 @@ namespace PrisaRix
             ResourceInfo resource = GetManifestResource(manifestList, ManifestType.Windows, isPrevious);
             ResourceInfo resource2 = GetManifestResource(manifestList, ManifestType.SOS, isPrevious);
             // See if the same manifest (as detected by hash of the file content) has repeated
-            combinedHash = BackendManifestsCopy.GenCombinedFilesHash(resource.absolutePath, resource2.absolutePath);
+            combinedHash = BackendManifestsCopy.GenCombinedFilesHash(resource?.absolutePath, resource2?.absolutePath);
             string signature = UpdaterUtils.GetLastUpdateSignature();
             if (!string.IsNullOrEmpty(combinedHash) && String.Equals(signature, combinedHash))
             {
@@ -1524,7 +1523,7 @@ namespace PrisaRix
             {
                 installPath = installPath + Utils.PATH_SEPARATOR_WINDOWS_STRING;
             }
-            string deployerProgramName = installPath + Deployer_Program_Name;
+            string deployerProgramName = Utils.UnifyFileFullName(installPath + Deployer_Program_Name);
 
             int deployeeProcessExitCode = INVALID_EXITCODE;
             bool prisaRixResultFileGenerated = false;

@@ -156,7 +156,7 @@ namespace PrisaRix
                                 {
                                     if(partition.Type == PartitionType.MainOS)
                                     {
-                                        string targetPath = f.FileInfo.TargetPath;
+                                        string targetPath = Utils.UnifyFileFullName(f.FileInfo.TargetPath);
                                         // MainOS validity is checked on the path without its
                                         // leading separator.
                                         if(targetPath.StartsWith(Path.DirectorySeparatorChar.ToString()))
@@ -561,7 +561,7 @@ namespace PrisaRix
         //false :if target MD5 != local MD5  ,Add
         private static bool hasSameMainOSLocalFile(BackendFileInfo backendFile)
         {
-            string targetPath = backendFile.FileInfo.TargetPath;
+            string targetPath = Utils.UnifyFileFullName(backendFile.FileInfo.TargetPath);
             if(targetPath.StartsWith(Path.DirectorySeparatorChar.ToString()))
             {
                 targetPath = targetPath.Substring(1);

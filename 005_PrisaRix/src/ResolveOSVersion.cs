@@ -66,7 +66,7 @@ namespace PrisaRix
 
                            Version versionMax;
                            // checking for Max version
-                           if (null != MaxVersion && !String.Equals(MaxVersion, "any"))
+                           if (null != MaxVersion && !String.Equals(MaxVersion, "any", StringComparison.OrdinalIgnoreCase))
                            {
                                Logger.Debug("maxValue " + MaxVersion);
                                Excal.SystemBuildInfo.GetInstace();
@@ -84,7 +84,7 @@ namespace PrisaRix
                            Version versionMin;
                            // Checked only if the maximum passed. With max 10.0.19045 and min
                            // 10.0.17763, a client at 10.0.18363 is in range.
-                           if (isInRange && null != MinVersion && !String.Equals(MinVersion, "any"))
+                           if (isInRange && null != MinVersion && !String.Equals(MinVersion, "any", StringComparison.OrdinalIgnoreCase))
                            {
                                Logger.Debug("minValue " + MinVersion);
                                versionMin = systemInfo.GetBuildVersion(MinVersion);

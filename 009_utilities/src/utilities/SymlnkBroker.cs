@@ -680,7 +680,15 @@ namespace utilities
                     else
                     {
                         MBLog.Logger.Warn("FindPartObjects() failed to find by MSFT_PartitionToVolume without key files! Try find_comp_by_files... GptType: " + spc_gpt_guid_str);
-                        ManagementObject foundPart = find_comp_by_files(keyfiles, targetGptType);
+                        ManagementObject foundPart = null;
+                        try
+                        {
+                            foundPart = find_comp_by_files(keyfiles, targetGptType);
+                        }
+                        catch (Exception e)
+                        {
+                            MBLog.Logger.Error("FindPartObjects() find_comp_by_files exception:" + e);
+                        }
                         if (null == foundPart)
                         {
                             MBLog.Logger.Warn("FindPartObjects() failed to find by both MSFT_PartitionToVolume and find_comp_by_files!");

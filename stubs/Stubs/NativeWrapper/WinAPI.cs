@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
@@ -241,6 +242,8 @@ namespace Torritix.Excalibur.NativeWrapper
             byte[] table = File.ReadAllBytes(file);
             if (buffer == IntPtr.Zero || size < table.Length) return table.Length;
             Marshal.Copy(table, 0, buffer, table.Length);
+            // Callers check Marshal.GetLastWin32Error() as after a P/Invoke, which clears it; the file reads above may have set it.
+            typeof(Marshal).GetMethod("SetLastWin32Error", BindingFlags.NonPublic | BindingFlags.Static)?.Invoke(null, new object[] { 0 });
             return table.Length;
         }
     }
