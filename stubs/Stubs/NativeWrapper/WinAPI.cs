@@ -245,8 +245,6 @@ namespace Torritix.Excalibur.NativeWrapper
             Fail(0);
             if (buffer == IntPtr.Zero || size < table.Length) return table.Length;
             Marshal.Copy(table, 0, buffer, table.Length);
-            // Callers check Marshal.GetLastWin32Error() as after a P/Invoke, which clears it; the file reads above may have set it.
-            typeof(Marshal).GetMethod("SetLastWin32Error", BindingFlags.NonPublic | BindingFlags.Static)?.Invoke(null, new object[] { 0 });
             return table.Length;
         }
     }
