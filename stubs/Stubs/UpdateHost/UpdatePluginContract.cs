@@ -34,16 +34,13 @@ namespace Torritix.Asimov.Update
         public string Password { get; private set; }
     }
 
+    /// <summary>What a request is part of; the host stand-in does not use it.</summary>
     public class ComponentRequestMetadata
     {
         public ComponentRequestMetadata(string id, DateTime releaseDate, Version version, string name, long size,
             ComponentType componentType, Category category, Criticality criticality, string displayName, string description)
         {
-            Name = name;
-            Version = version;
         }
-        public string Name { get; private set; }
-        public Version Version { get; private set; }
     }
 
     public class RequestItemInfo
