@@ -295,8 +295,7 @@ namespace OSRIUtils
         /// </summary>
         private void InitializeStatusData()
         {
-            DirectoryInfo systemDirInfo = new DirectoryInfo(Environment.SystemDirectory);
-            s_statusDataPath = Path.Combine(systemDirInfo.Root.Name, AUDIT_STATUS_JSON_PATH);
+            s_statusDataPath = Path.Combine(Utils.GetSystemDrive(), AUDIT_STATUS_JSON_PATH);
 
             if (!Directory.Exists(s_statusDataPath))
             {
@@ -332,8 +331,7 @@ namespace OSRIUtils
             // file, so the static readers never cause the status to exist.
             if (string.IsNullOrEmpty(s_statusDataPath))
             {
-                DirectoryInfo systemDirInfo = new DirectoryInfo(Environment.SystemDirectory);
-                s_statusDataPath = Path.Combine(systemDirInfo.Root.Name, AUDIT_STATUS_JSON_PATH);
+                s_statusDataPath = Path.Combine(Utils.GetSystemDrive(), AUDIT_STATUS_JSON_PATH);
                 s_statusDataPath = Path.Combine(s_statusDataPath, AUDIT_STATUS_JSON_NAME);
             }
         }

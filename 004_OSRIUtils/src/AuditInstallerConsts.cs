@@ -44,6 +44,11 @@ namespace OSRIUtils
         public const string SA_INSTALLER_DIR = @"torritix\apps\sa";
         public const string DUP_EXE_INSTALLER_PARAM = " /factoryinstall /s";
 
+        public const string EXE_SUFFIX = ".exe";
+        public const string MSI_SUFFIX = ".msi";
+        public const string MSP_SUFFIX = ".msp";
+        public const string ZIP_SUFFIX = ".zip";
+
         public const int MAX_APP_TITLE_LENGTH = 75;
         public const string ELLIPSIS = "...";
         /// <summary>

@@ -105,7 +105,7 @@ namespace OSRIUtils
             string kioskAppZip = string.Empty;
             if (type == CloudOSRIType.USB_STICK)
             {
-                kioskAppZip = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
+                kioskAppZip = Utils.GetSystemDrive();
             }
             else if (type == CloudOSRIType.LOCAL_DOWNLOAD ||
                      type == CloudOSRIType.LOCAL_DOWNLOADED)
@@ -169,7 +169,7 @@ namespace OSRIUtils
             string auditInstallerZip = string.Empty;
             if (type == CloudOSRIType.USB_STICK)
             {
-                auditInstallerZip = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
+                auditInstallerZip = Utils.GetSystemDrive();
             }
             else if (type == CloudOSRIType.LOCAL_DOWNLOAD ||
                      type == CloudOSRIType.LOCAL_DOWNLOADED)
@@ -225,7 +225,7 @@ namespace OSRIUtils
             string afterImageZip = string.Empty;
             if (type == CloudOSRIType.USB_STICK)
             {
-                afterImageZip = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
+                afterImageZip = Utils.GetSystemDrive();
             }
             else if (type == CloudOSRIType.LOCAL_DOWNLOAD ||
                      type == CloudOSRIType.LOCAL_DOWNLOADED)

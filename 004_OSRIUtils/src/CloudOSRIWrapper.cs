@@ -19,10 +19,10 @@ namespace OSRIUtils
         #region 变量
         // 准备完成标识
         bool m_isReady = false;
-        CloudOSRIPar m_par = null;
+        CloudOSRIPar m_par = new CloudOSRIPar();
         string m_productKeyBase64 = string.Empty;
         ProgressWithDescriptionCallback m_callback = null;
-        CloudOSRIType m_type = CloudOSRIType.NONE;
+        CloudOSRIType m_type = CloudOSRIType.UNKNOWN;
         string m_sysCultureName = string.Empty;
 
         public CloudOSRIType Type
@@ -125,7 +125,7 @@ namespace OSRIUtils
                         if (m_callback != null)
                             m_callback(CloudOSRIMsgTag.CheckUSBStick, 50);
                         var err = objOSRIPartition.CreateNTFSPartiton(objUsbStick);
-                        if (OSRIPartitionWrapper.ReturnCode.Success != err)
+                        if (USB_FAIL_NTFS.No_Error != err)
                         {
                             return false;
                         }
@@ -135,7 +135,7 @@ namespace OSRIUtils
                         if (m_callback != null)
                             m_callback(CloudOSRIMsgTag.CheckUSBStick, 50);
                         var err = objOSRIPartition.ShrinkAndCreatePartition(strUsbDriveLetter, objUsbStick);
-                        if (OSRIPartitionWrapper.ReturnCode.Success != err)
+                        if (USB_FAIL_NTFS.No_Error != err)
                         {
                             return false;
                         }

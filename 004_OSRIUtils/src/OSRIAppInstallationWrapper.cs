@@ -42,7 +42,7 @@ namespace OSRIUtils
             int intExploreredInstaller;
 
             // Copy app installer - HelperTool
-            var helperToolMsiPath = Path.Combine(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)),
+            var helperToolMsiPath = Path.Combine(Utils.GetSystemDrive(),
                                         OSRIUtils.AuditInstallerConsts.AUDIT_INSTALLER_PATH.Replace("AuditInstaller.zip", @"HelperTool.msi"));
             var helperToMsiName = Path.GetFileName(helperToolMsiPath);
             var msiTargetPath = Path.Combine(strApplicationTargetDir,  helperToMsiName);
@@ -52,7 +52,7 @@ namespace OSRIUtils
             }
 
             //copy zip files in mainOs dir
-            string mainOSInstallerDir = Path.Combine(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)),
+            string mainOSInstallerDir = Path.Combine(Utils.GetSystemDrive(),
                 AuditInstallerConsts.MAINOS_APPS_INSTALLER_DIR);
 
             // Copy failures from here on are only logged. The command list is still built from

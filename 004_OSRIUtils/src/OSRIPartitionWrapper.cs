@@ -11,6 +11,7 @@ namespace OSRIUtils
     using System.Reflection;
     using System.Text.RegularExpressions;
     using utilities;
+    using Partition = diskmgmt.Partition;
 
     /// <summary>
     /// Wipes a chosen disk and rebuilds its partitions from a layout manifest, and shrinks a
@@ -177,7 +178,7 @@ namespace OSRIUtils
             // Compares volume roots, for example "E:\" against "C:\", to tell whether the running
             // program sits on the OS volume.
             string currentAssemblyPath = Path.GetPathRoot(Assembly.GetEntryAssembly().Location);
-            string sysLetter = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
+            string sysLetter = Utils.GetSystemDrive();
 
             // The parent process is not on the same volume as the OS.
             if (string.Compare(currentAssemblyPath, sysLetter, true) != 0)
@@ -487,6 +488,7 @@ namespace OSRIUtils
             bool assignLetter = false;
 
             List<int> expandPartitionIndexs = new List<int>();
+            List<string> expandWeights = new List<string>();
 
             for (int iIndex = 0; iIndex < partitionSchemas.Count; iIndex++)
             {
@@ -510,7 +512,9 @@ namespace OSRIUtils
 
                 if (kind == "EXPAND")
                 {
-                    expandPartitionIndexs.Add(iIndex);
+                    // Position in the returned list, which leaves SHRINK entries out.
+                    expandPartitionIndexs.Add(list.Count);
+                    expandWeights.Add(partitionSchemas[iIndex].Weight);
                 }
 
 
@@ -543,14 +547,12 @@ namespace OSRIUtils
                     // never loses bytes. Example: 100 GB left, one 30% entry: 30 GB then 70 GB.
                     if (iIndex == expandPartitionIndexs.Count - 1)
                     {
-                        // Indexes the list by schema position; this holds only when no SHRINK
-                        // entry comes before an EXPAND one.
                         list[id].Size = restSize - totalCalculatedSize;
                         list[id].Freespace = list[id].Size;
                     }
                     else
                     {
-                        float weightValue = ToWeightValue(partitionSchemas[id].Weight);
+                        float weightValue = ToWeightValue(expandWeights[iIndex]);
                         list[id].Size = Convert.ToInt64(restSize * weightValue);
                         list[id].Freespace = list[id].Size;
                         totalCalculatedSize += list[id].Size;
@@ -1023,9 +1025,8 @@ namespace OSRIUtils
 
         }
         /// <summary>
-        /// Leaves 2 GiB on the USB partition and gives the rest to a new NTFS partition. Only the
-        /// first volume enumerated is examined: a different letter ends the search with
-        /// Size_Not_Supported.
+        /// Leaves 2 GiB on the USB partition and gives the rest to a new NTFS partition. A USB
+        /// partition of 2 GiB or less gives Size_Not_Supported.
         /// </summary>
         public USB_FAIL_NTFS ShrinkAndCreatePartition(string argUSBDriveName, MSFT_DISK disk)
         {
@@ -1045,8 +1046,6 @@ namespace OSRIUtils
                     // 2 GiB = 2147483648 bytes; the UL suffix keeps the product from overflowing
                     // int.
                     const ulong twoG = (ulong)(2 * 1024 * 1024 * 1024UL);
-                    // A matching partition of 2 GiB or less falls through to the next volume
-                    // instead of returning.
                     if (partSize > twoG)
                     {
                         if (!PartitionUtils.ShrinkPartition((int)(parti.DiskNumber), (int)(parti.PartitionNumber), partSize - twoG))
@@ -1054,12 +1053,13 @@ namespace OSRIUtils
                             Utils.Log.Error(string.Format("Failed to shrink partition {0} of disk {1} ", parti.PartitionNumber, parti.DiskNumber));
                             return USB_FAIL_NTFS.Shrink_Partition_Fail;
                         }
-                        return CreateNTFSPartiton(disk);
+                        // The disk is read again, so that the space freed by the shrink counts.
+                        return CreateNTFSPartiton(getUnallocatedSize((int)parti.DiskNumber, out _));
                     }
-                }
-                else
-                {
-                    return USB_FAIL_NTFS.Size_Not_Supported;
+                    else
+                    {
+                        return USB_FAIL_NTFS.Size_Not_Supported;
+                    }
                 }
             }
             return USB_FAIL_NTFS.Others;

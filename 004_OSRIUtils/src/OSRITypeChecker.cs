@@ -14,7 +14,7 @@ namespace OSRIUtils
             // The drive holding the running executable is compared with the drive holding the
             // system folder to decide where recovery was started from.
             var appDrive = Path.GetPathRoot(Assembly.GetEntryAssembly().Location);
-            var sysRoot = Path.GetPathRoot(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System));
+            var sysRoot = Utils.GetSystemDrive();
 
             Utils.Log.Info(String.Format("The root is {0}, the sysRoot is {1}", appDrive, sysRoot));
             // Matching roots, compared case-insensitively, are treated as booting from the USB

@@ -47,7 +47,7 @@ namespace OSRIUtils
             try
             {
                 // verify winre tools
-                string winreZipFile = Path.Combine(Path.GetPathRoot(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System)), @"apps\bin\osri\winre\winre_util.zip");
+                string winreZipFile = Path.Combine(Utils.GetSystemDrive(), @"apps\bin\osri\winre\winre_util.zip");
                 if (!File.Exists(winreZipFile))
                 {
                     Utils.Log.Error("Could not find winre_util.zip");
@@ -121,7 +121,7 @@ namespace OSRIUtils
                 string winreTool = Path.Combine(new string[]{_partitions.csOsPartition + @"Windows\System32\reagentc.exe"});
                 string argString = @"-store " + Path.Combine(_partitions.csEspPartition, @"EFI\Microsoft\Boot\BCD -enum {default} -v");
                 string cmdOutput = string.Empty;
-                ProcessHelper.ExecuteCMD(@"bcdedit.exe", argString, ref cmdOutput);
+                ProcessHelper.ExecuteCMD(@"bcdedit.exe", argString, out cmdOutput);
                 Utils.Log.Debug("Main os bcd enty: " + cmdOutput);
                 // A GUID in braces is 38 characters long, for example
                 // {12345678-1234-1234-1234-123456789abc}. If "identifier" is missing, IndexOf

@@ -1,29 +1,36 @@
 // Stand-in for the outside generated WMI wrapper Microsoft.WMI.Storage (root\cimv2 Win32_Volume).
-// There is no WMI here: the volumes are a list kept in memory that the process fills.
+// There is no WMI here: the volumes are those of the in-memory StorageMachine, each object a snapshot.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Microsoft.WMI.Storage
 {
     public class Win32_Volume
     {
-        public static readonly List<Win32_Volume> Volumes = new List<Win32_Volume>();
+        readonly StorageMachine.MachinePartition state;
 
-        public string Label { get; set; }
-        public ulong BlockSize { get; set; }
-        public string FileSystem { get; set; }
+        Win32_Volume(StorageMachine.MachinePartition partition)
+        {
+            state = partition;
+            Label = partition.Label;
+            BlockSize = partition.BlockSize;
+            FileSystem = partition.FileSystem;
+        }
+
+        public string Label { get; private set; }
+        public ulong BlockSize { get; private set; }
+        public string FileSystem { get; private set; }
 
         public static List<Win32_Volume> GetInstances()
         {
-            lock (Volumes) return new List<Win32_Volume>(Volumes);
+            return StorageMachine.AllPartitions().Where(p => p.FileSystem != null).Select(p => new Win32_Volume(p)).ToList();
         }
 
         /// <summary>Formats the volume: it takes the new file system and label; 0 is success, 1 an unsupported file system.</summary>
         public uint Format(uint clusterSize, bool enableCompression, string fileSystem, string label, bool quickFormat, uint version)
         {
-            if (fileSystem != "NTFS" && fileSystem != "FAT32" && fileSystem != "exFAT" && fileSystem != "ReFS") return 1;
-            FileSystem = fileSystem;
-            Label = label;
-            if (clusterSize != 0) BlockSize = clusterSize;
+            if (!StorageMachine.Format(state, fileSystem, label)) return 1;
+            if (clusterSize != 0) state.BlockSize = clusterSize;
             return 0;
         }
     }
