@@ -13,8 +13,7 @@ using Xunit;
 
 namespace OSRIUtilsTests
 {
-    /// <summary>The jobs of OSRIUtils; one collection, as they share the stand-in machine, settings and static state.</summary>
-    [Collection("004_OSRIUtils")]
+    /// <summary>The jobs of OSRIUtils, each on a fresh stand-in machine and system drive folder.</summary>
     public class OSRIUtilsTests : IDisposable
     {
         const ulong MiB = 1024UL * 1024, GiB = 1024 * MiB;

@@ -80,22 +80,25 @@ namespace utilities {
         #endregion
 
         #region strings and paths
-        /// <summary>Turns '/' into '\' and collapses repeated separators; a trailing separator stays.</summary>
+        /// <summary>
+        /// Turns '/' and '\' into the platform's separator ('\' on Windows) and collapses repeated
+        /// separators; a trailing separator stays.
+        /// </summary>
         public static string UnifyFileFullName(string name)
         {
             if (string.IsNullOrEmpty(name))
             {
                 return name;
             }
-            string unified = name.Replace('/', '\\');
-            // A UNC or \\?\ prefix keeps its two leading separators.
-            string prefix = unified.StartsWith(@"\\") ? @"\\" : string.Empty;
-            unified = unified.Substring(prefix.Length);
-            while (unified.Contains(@"\\"))
+            char sep = Path.DirectorySeparatorChar;
+            string twoSeps = new string(sep, 2);
+            string unified = name.Replace('/', sep).Replace('\\', sep);
+            // Leading separators collapse too: FullFileInfo compares "\" + path for paths with and without one.
+            while (unified.Contains(twoSeps))
             {
-                unified = unified.Replace(@"\\", @"\");
+                unified = unified.Replace(twoSeps, sep.ToString());
             }
-            return prefix + unified;
+            return unified;
         }
 
         public static bool IsWhiteSpaceIncluded(string str)
@@ -445,7 +448,8 @@ namespace utilities {
                 using (RegistryKey root = RegistryKey.OpenBaseKey(hive, view))
                 using (RegistryKey key = root.CreateSubKey(subKey))
                 {
-                    key.SetValue(name, value, kind);
+                    // As .NET Framework does, a String value is stored as the value's text (the switch setters pass bools); Mono would throw.
+                    key.SetValue(name, kind == RegistryValueKind.String && value != null ? value.ToString() : value, kind);
                     return true;
                 }
             }
