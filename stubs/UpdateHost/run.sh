@@ -14,7 +14,7 @@ csharp -e '
 var hklm = Microsoft.Win32.Registry.LocalMachine;
 var os = hklm.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
 os.SetValue("CurrentMajorVersionNumber", 10); os.SetValue("CurrentMinorVersionNumber", 0);
-os.SetValue("CurrentBuildNumber", "19045"); os.SetValue("UBR", 3803);
+os.SetValue("CurrentBuildNumber", "19045");
 hklm.CreateSubKey(@"HARDWARE\DESCRIPTION\System\BIOS").SetValue("SystemProductName", "SampleBook-15");
 hklm.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall").Close();
 hklm.CreateSubKey(@"SOFTWARE\TORRITIX\SARemediation\Plugin\Debug").SetValue("UpdateRequestCount", "3");'

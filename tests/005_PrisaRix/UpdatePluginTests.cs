@@ -237,6 +237,7 @@ namespace PrisaRixTests
         [Theory]
         [InlineData("20H2", "22H2", true)]
         [InlineData("20H2", "20H2", false)]
+        [InlineData("21H2", "21H2", true)]
         [InlineData("22H2", null, false)]
         [InlineData("20H2", null, true)]
         [InlineData("any", "ANY", true)]

@@ -77,16 +77,16 @@ namespace Excal
             return Convert.ToString(ReadHKLM(WindowsKey, "ProductName"));
         }
 
-        /// <summary>Windows version as major.minor.build.revision; null when it is not recorded.</summary>
+        /// <summary>Windows version as major.minor.build (the build that manifests name); null when it is not recorded.</summary>
         public static string GetOsVer()
         {
             object major = ReadHKLM(WindowsKey, "CurrentMajorVersionNumber"), minor = ReadHKLM(WindowsKey, "CurrentMinorVersionNumber");
-            object build = ReadHKLM(WindowsKey, "CurrentBuildNumber"), ubr = ReadHKLM(WindowsKey, "UBR");
+            object build = ReadHKLM(WindowsKey, "CurrentBuildNumber");
             if (major == null || minor == null || build == null)
             {
                 return null;
             }
-            return string.Format("{0}.{1}.{2}.{3}", major, minor, build, ubr ?? 0);
+            return string.Format("{0}.{1}.{2}", major, minor, build);
         }
 
         public static string GetOsType()
