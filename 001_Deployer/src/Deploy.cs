@@ -9,8 +9,8 @@ using System.Threading;
 using System.Windows;
 using utilities;
 using xmlhelper;
-using xmlhelper.Common;
-using xmlhelper.Local;
+using static xmlhelper.Common;
+using static xmlhelper.Local;
 using xmlhelper.Result;
 using xmlhelper.Win;
 using PrisaRix;
@@ -156,7 +156,7 @@ namespace Deployer
             // A cancelled run is reported as a user exit of the SOS installer.
             List<InstallResultInfo> resultsToTorritix = new List<InstallResultInfo>(
                 new InstallResultInfo[]{
-		            new InstallResultInfo( InstallResultCode.ERROR_INSTALL_USEREXIT , false,
+		            new InstallResultInfo( InstallResultCode.FAIL_USER_REJECT , false,
 			            SOS_Installer_ProgramInfo, null, null, null)
                 });
 
@@ -327,7 +327,7 @@ namespace Deployer
             {
                 Utils.Log.Info("Deployer.DeployTaskFunc() _xmlWrapper.GetDeployInfo failed");
                 insResult = new InstallResultInfo(
-                        InstallResultCode.ParseDriverMetadataFailed, false,
+                        InstallResultCode.FAIL_LACK_FILE, false,
                         SOS_Installer_ProgramInfo, null,
                         ERROR_MSG_PARSE_INFO_FAILED, null);
                 WindowHelper.NotifyError(insResult.ResultCode);
@@ -343,7 +343,7 @@ namespace Deployer
                 {
                     res = false;
                     insResult = new InstallResultInfo(
-                            InstallResultCode.ParseDriverMetadataFailed, false,
+                            InstallResultCode.FAIL_LACK_FILE, false,
                             SOS_Installer_ProgramInfo, null,
                             ERROR_MSG_WIN_FILES_SIGNATURE_ERROR, null);
                     errCode += "Windows:FAIL_CHECKSUM_ERROR,";
@@ -367,7 +367,7 @@ namespace Deployer
 
             if (null != soswiminstall_entries && 0 != soswiminstall_entries.Length)
             {
-                estimatedSosWimSeconds = this.ComputeWimDeployerTime(this._downloadRootPath, PartitionType.UEFI_OS);
+                estimatedSosWimSeconds = this.ComputeWimDeployerTime(this._downloadRootPath, PartitionType.SOSWIM);
                 whole_wim_install_exec += estimatedSosWimSeconds;
                 whole_wim_install_exec += whole_soswim_install_exec;
             }
@@ -380,7 +380,7 @@ namespace Deployer
 
             if (null != winrewim_install_entries && 0 != winrewim_install_entries.Length)
             {
-                estimatedWreSeconds = this.ComputeWimDeployerTime(this._downloadRootPath, PartitionType.UEFI_WRE);
+                estimatedWreSeconds = this.ComputeWimDeployerTime(this._downloadRootPath, PartitionType.WINREWIM);
                 whole_wim_install_exec += estimatedWreSeconds;
                 whole_wim_install_exec += whole_winrewim_update_exec;
             }
@@ -409,7 +409,7 @@ namespace Deployer
                 {
                     DeleteNodeInfo delNode = delNodes[i];
                     Utils.Log.Info("Delete node path: " + delNode.TargetPath + " partition: " + delNode.Partition.ToString());
-                    if (delNode.Partition == PartitionType.WINDOWS && delNode.IsRegisterKey)
+                    if (delNode.Partition == PartitionType.Windows && delNode.IsRegisterKey)
                     {
                         Utils.Log.Info("Try to delete windows register key: " + delNode.TargetPath);
                         string regPath = delNode.TargetPath;
@@ -491,7 +491,7 @@ namespace Deployer
                         }
                     }
                 }
-                PrisaRix.sosinstaller.uninstall(delNodes, group_files, ref bMountDellsupportWimdeploy);
+                PrisaRix.sosinstaller.uninstall(delNodes, group_files, out bMountDellsupportWimdeploy);
             }
 
             // Null lists are replaced with empty arrays so the length checks below need no null
@@ -527,8 +527,8 @@ namespace Deployer
             //execute wim update of UEFI_OS and UEFI_WRE  if needed
             //delete nodes in ESP/SOS partition , REGISTER
             bool need_deploy = (soswiminstall_entries.Length != 0 || winrewim_install_entries.Length != 0 ||
-                    (delNodes != null && delNodes.Exists(e => e.Partition == PartitionType.UEFI_OS)) ||
-                    (registryChanges != null && registryChanges.Exists(e => e.Partition == PartitionType.UEFI_OS)));
+                    (delNodes != null && delNodes.Exists(e => e.Partition == PartitionType.SOSWIM)) ||
+                    (registryChanges != null && registryChanges.Exists(e => e.Partition == PartitionType.SOSWIM)));
 
             if (need_deploy)
             {
@@ -559,9 +559,9 @@ namespace Deployer
                 }
 
                 List<BackendFileInfo> uefi_os_files = null;
-                if (group_files != null && group_files.ContainsKey(PartitionType.UEFI_OS))
+                if (group_files != null && group_files.ContainsKey(PartitionType.SOSWIM))
                 {
-                    uefi_os_files = group_files[PartitionType.UEFI_OS];
+                    uefi_os_files = group_files[PartitionType.SOSWIM];
                 }
                 wimUpdateResult = wiminstaller.StartWimUpdate(
                            soswiminstall_entries,
@@ -739,12 +739,12 @@ namespace Deployer
                                 // An MSI without a valid signature is not run. Break leaves the
                                 // retry loop at once, so it is not retried, and it is recorded as
                                 // SignatureVerificationFailed.
-                                if (!Utils.IsSignedByTorritix(strInstallFullPath))
+                                if (!Utils.IsSignedByTorritix(strInstallFullPath.Trim('"')))
                                 {
                                     Utils.Log.Error("The file " + strInstallFullPath + " is not signed by Torritix.Ignoring this installer");
-                                    insResult = new InstallResultInfo(InstallResultCode.SignatureVerificationFailed, false,
+                                    insResult = new InstallResultInfo(InstallResultCode.FAIL_INVALID_SIGNATURE, false,
                 				                            installer.Program, null, null, null);
-                                    errCode += installer.Program.DisplayName + ": " + InstallResultCode.SignatureVerificationFailed.ToString() + ",";
+                                    errCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_INVALID_SIGNATURE.ToString() + ",";
                                     break;
                                 }
                                 psInfo = new ProcessStartInfo
@@ -820,10 +820,10 @@ namespace Deployer
                                 {
                                     Utils.Log.Info("Deployer.DeployTaskFunc() _xmlWrapper.ParseInstallResult failed");
                                     insResult = new InstallResultInfo(
-                                            InstallResultCode.FAIL_NO_RESULT_FILE, false,
+                                            InstallResultCode.FAIL_LACK_FILE, false,
                                             installer.Program, null,
                                             LACK_INSTALL_RESULT_FILE, null);
-                                    errCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_NO_RESULT_FILE.ToString() + ",";
+                                    errCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_LACK_FILE.ToString() + ",";
                                 }
                                 else
                                 {
@@ -836,9 +836,9 @@ namespace Deployer
                         catch (System.ComponentModel.Win32Exception)
                         {
                             Utils.Log.Info("Deployer.DeployTaskFunc() System.ComponentModel.Win32Exception");
-                            insResult = new InstallResultInfo(InstallResultCode.ERROR_INSTALL_USEREXIT, false,
+                            insResult = new InstallResultInfo(InstallResultCode.FAIL_USER_REJECT, false,
                                             installer.Program, null, null, null);
-                            errCode += installer.Program.DisplayName + ": " + InstallResultCode.ERROR_INSTALL_USEREXIT.ToString() + ",";
+                            errCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_USER_REJECT.ToString() + ",";
                         }
                         catch (Exception ex)
                         {
@@ -917,7 +917,7 @@ namespace Deployer
             int estimatedSeconds = 1;
             try
             {
-                string strFolder = LocalFolderConfig.GetWimSubFolder(type);
+                string strFolder = LocalFolderConfig.FindLocalFolderConfig(type).GetFullPath();
 
                 long totalSize = FileSysUtils.CalculateFolderSize(Path.Combine(strWimRoot, strFolder));
 
@@ -971,12 +971,12 @@ namespace Deployer
                     resCode = InstallResultCode.SUCCESS;
                     break;
                 case (int)NativeWrapper.MSIErrCode.ERROR_INSTALL_USEREXIT:
-                    resCode = InstallResultCode.ERROR_INSTALL_USEREXIT;
+                    resCode = InstallResultCode.FAIL_USER_REJECT;
                     break;
-                // 1632 is mapped separately from other unknown codes so it can be reported under
-                // its own code.
-                case 1632:
-                    resCode = InstallResultCode.ERROR_INSTALL_ALREADY_RUNNING;
+                // 1618 (ERROR_INSTALL_ALREADY_RUNNING) is mapped separately from other unknown codes
+                // so it can be reported under its own code.
+                case 1618:
+                    resCode = InstallResultCode.FAIL_CREATE_PROCESS;
                     break;
                 default:
                     // Any other code is FAIL_UNKNOWN, which makes the caller retry the installer

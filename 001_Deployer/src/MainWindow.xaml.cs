@@ -47,7 +47,7 @@ namespace Deployer
             }
             catch (WrongParameterException ex)
             {
-                WindowHelper.NotifyError(xmlhelper.Result.InstallResultCode.WrongParameter);
+                WindowHelper.NotifyError(xmlhelper.Result.InstallResultCode.FAIL_WRONG_PARAMETER);
                 // In case UI can't show in some case
                 WindowHelper.ShowAutoCloseMessageBox(ex.Message, "Wrong parameter",
                     WRONG_PARAMETER_MESSAGE_TIMEOUT_MS, WinAPI.MsgBoxStyle.IconError);
@@ -135,7 +135,7 @@ namespace Deployer
         private void OnPostponeDeployment(object sender, RoutedEventArgs e)
         {
             string postponePeriodStr = (string)this.PostponePeriodCombo.SelectedItem;
-            xmlhelper.Result.InstallResultCode retryCode = xmlhelper.Result.InstallResultCode.DeployRetryOneDay;
+            xmlhelper.Result.InstallResultCode retryCode = xmlhelper.Result.InstallResultCode.RETRY_AFTER_120M;
 
             utilities.Utils.Log.Info("user delay :" + postponePeriodStr);
 
@@ -144,15 +144,15 @@ namespace Deployer
 
             if (postponePeriodStr == Resx.Resources.Welcom_period_30mins)
             {
-                retryCode = xmlhelper.Result.InstallResultCode.DeployRetryOneHalfHour;
+                retryCode = xmlhelper.Result.InstallResultCode.RETRY_AFTER_30M;
             }
             else if (postponePeriodStr == Resx.Resources.Welcom_period_1hour)
             {
-                retryCode = xmlhelper.Result.InstallResultCode.DeployRetryOneHour;
+                retryCode = xmlhelper.Result.InstallResultCode.RETRY_AFTER_60M;
             }
             else if (postponePeriodStr == Resx.Resources.Welcom_period_2hours)
             {
-                retryCode = xmlhelper.Result.InstallResultCode.DeployRetryOneDay;
+                retryCode = xmlhelper.Result.InstallResultCode.RETRY_AFTER_120M;
             }
             else
             {

@@ -45,17 +45,20 @@ namespace Deployer
         protected void onPowerModeChanged(object sender, PowerModeChangedEventArgs ev)
         {
             // Any status in the first group, including INVALID, counts as permission to continue;
-            // UNKNOWN, UNINSTALLED and anything unlisted keep Continue disabled.
+            // Undefined, UNINSTALLED and anything unlisted keep Continue disabled.
             switch (utilities.OSUtilities.GetBatteryStatus())
             {
-                case utilities.OSUtilities.BatteryStatus.CHARGING:
-                case utilities.OSUtilities.BatteryStatus.FULL:
-                case utilities.OSUtilities.BatteryStatus.LOW:
-                case utilities.OSUtilities.BatteryStatus.CRITICAL:
+                case utilities.OSUtilities.BatteryStatus.Charging:
+                case utilities.OSUtilities.BatteryStatus.ChargingAndHigh:
+                case utilities.OSUtilities.BatteryStatus.ChargingAndLow:
+                case utilities.OSUtilities.BatteryStatus.ChargingAndCritical:
+                case utilities.OSUtilities.BatteryStatus.FullyCharged:
+                case utilities.OSUtilities.BatteryStatus.Low:
+                case utilities.OSUtilities.BatteryStatus.Critical:
                 case utilities.OSUtilities.BatteryStatus.INVALID:
                     btnContinue.IsEnabled = true;
                     break;
-                case utilities.OSUtilities.BatteryStatus.UNKNOWN:
+                case utilities.OSUtilities.BatteryStatus.Undefined:
                 case utilities.OSUtilities.BatteryStatus.UNINSTALLED:
                 default:
                     btnContinue.IsEnabled = false;

@@ -94,12 +94,12 @@ namespace Deployer
         /// </summary>
         public static void NotifyError(InstallResultCode resultCode)
         {
-            if (resultCode != InstallResultCode.Success)
+            if (resultCode != InstallResultCode.SUCCESS)
             {
                 Utils.Log.Info("WindowHelper.NotifyError() resultCode:" + resultCode);
                 InstallResultCode lastErrorResuleCode = (InstallResultCode)System.Environment.ExitCode;
 
-                if (lastErrorResuleCode == InstallResultCode.Success)
+                if (lastErrorResuleCode == InstallResultCode.SUCCESS)
                 {
                     System.Environment.ExitCode = (int)resultCode;
                 }

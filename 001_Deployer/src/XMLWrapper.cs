@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using xmlhelper;
-using PrisaRix.sosinstaller;
+using static PrisaRix.sosinstaller;
 using utilities;
 using System.IO;
-using xmlhelper.Local;
+using static xmlhelper.Local;
 using xmlhelper.Result;
 using xmlhelper.Win;
 using Utils = utilities.Utils;
@@ -74,9 +74,9 @@ namespace Deployer
                 return false;
             }
 
-            if (partitionFiles.ContainsKey(PartitionType.TORRITIX_UTILITY))
+            if (partitionFiles.ContainsKey(PartitionType.Windows))
             {
-                windowsFiles = partitionFiles[PartitionType.TORRITIX_UTILITY];
+                windowsFiles = partitionFiles[PartitionType.Windows];
                 Utils.Log.FatalIf(null == windowsFiles, "XMLWrapper.GetDeployInfo null != windowsFiles");
             }
             else
@@ -119,9 +119,9 @@ namespace Deployer
                                                         Utils.PATH_SEPARATOR_WINDOWS_STRING + parameters.Winre_base_folder);
 						
 
-           if (partitionFiles.ContainsKey(PartitionType.TORRITIX_SUPPORT))
+           if (partitionFiles.ContainsKey(PartitionType.TorritixSupport))
             {
-                dspFiles = partitionFiles[PartitionType.TORRITIX_SUPPORT];
+                dspFiles = partitionFiles[PartitionType.TorritixSupport];
                 Utils.Log.FatalIf(null == dspFiles && 0 < dspFiles.Count, null);
             }
             else
@@ -159,9 +159,9 @@ namespace Deployer
                 Utils.Log.Warning("No files for WINREWIM in backend manifest");
                 rewimFiles = new List<BackendFileInfo>();
             }
-            if (partitionFiles.ContainsKey(PartitionType.MAIN_OS))
+            if (partitionFiles.ContainsKey(PartitionType.MainOS))
             {
-                mainOsFiles = partitionFiles[PartitionType.MAIN_OS];
+                mainOsFiles = partitionFiles[PartitionType.MainOS];
                 Utils.Log.FatalIf(null == mainOsFiles && 0 < mainOsFiles.Count, null);
             }
             else
@@ -175,8 +175,7 @@ namespace Deployer
 				List<BackendFileInfo> targetFiles;
 				if (item.IsDSPUpdate())
 				{
-					 targetFiles = dspFiles;
-					targetFiles.AddRange(soswimFiles);
+					targetFiles = dspFiles.Concat(soswimFiles).ToList();
 				}
 				else if(item.IsMainOSUpdate())
 				{
@@ -324,7 +323,7 @@ namespace Deployer
 
                 string localFilename;
                 string localMD5;
-                LocalFolderConfig folder = LocalFolderConfig.FindLocalFolderConfig(PartitionType.TORRITIX_UTILITY);
+                LocalFolderConfig folder = LocalFolderConfig.FindLocalFolderConfig(PartitionType.Windows);
                 foreach (BackendFileInfo file in windowsFiles)
                 {
                     localFilename = folder.GetLocalSavedFileFullPath(_downloadRootPath, file.FileInfo.TargetPath);

@@ -69,7 +69,15 @@ namespace utilities
             /// <summary>
             /// 
             /// </summary>
-            PartiallyCharged
+            PartiallyCharged,
+            /// <summary>
+            /// Not a status that the battery reports (the Deployer's power dialog names it)
+            /// </summary>
+            INVALID,
+            /// <summary>
+            /// No battery installed (the Deployer's power dialog names it)
+            /// </summary>
+            UNINSTALLED
         }
 
         // Constants for BCD object
