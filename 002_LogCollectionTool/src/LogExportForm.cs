@@ -69,7 +69,7 @@ namespace LogCollectionTool
         /// <summary>
         /// Root of the system drive, for example "C:\".
         /// </summary>
-        static readonly string SystemDirectory = Path.GetPathRoot(Environment.SystemDirectory);
+        static readonly string SystemDirectory = Utils.GetSystemDrive();
         static readonly string winre_mount = Path.Combine(SystemDirectory, "tmp");
         /// <summary>
         /// This is computed once per process, so every work and mount path in one run shares the
@@ -95,7 +95,7 @@ namespace LogCollectionTool
         static readonly string exp_dir_backendmanifest = Path.Combine(dest_work_path, "BackendManifest");
         static readonly string exp_dir_syssetting = Path.Combine(dest_work_path, "sys_setting");
 
-        static readonly string src_srv_path = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), srv_file);
+        static readonly string src_srv_path = Path.Combine(Utils.GetSystemDrive(), srv_file);
         static readonly string dest_srv_path = Path.Combine(dest_work_path, srv_file);
 
         static readonly string wre_mnt_base = Path.Combine(mnt_root, "winre");
@@ -185,8 +185,7 @@ namespace LogCollectionTool
         {
             // Root of the system drive, for example "C:\". With "Recovery\OEM\Logs" this gives
             // "C:\Recovery\OEM\Logs".
-            DirectoryInfo info = new DirectoryInfo(Environment.SystemDirectory);
-            return Path.Combine(info.Root.Name, argSubPath);
+            return Utils.UnifyFileFullName(Path.Combine(Utils.GetSystemDrive(), argSubPath));
         }
 
         private void DisableSosComponets()
@@ -400,7 +399,7 @@ namespace LogCollectionTool
                 // succeeds or throws.
                 using (Mailbox.MainMailBox obj = Mailbox.MainMailBox.GetInstance())
                 {
-                    obj.Export2LocalFile(dstfilepath, Mailbox.MailboxType.All, true);
+                    obj.Export2LocalFile(dstfilepath, Mailbox.MailboxType.Json, true);
                 }
                 return true;
             }
@@ -498,7 +497,7 @@ namespace LogCollectionTool
                     Directory.CreateDirectory(mnt_root);
                 }
                 PartitionHelper.mount_dellsupport(dsp_mnt_base);
-                string soswimPath = Path.Combine(dsp_mnt_base + "\\" + "sources\\sos.wim");
+                string soswimPath = Path.Combine(dsp_mnt_base, "sources", "sos.wim");
                 WimVersionUtils wimUtils = new WimVersionUtils();
                 wimUtils.Collectwimversion(dstfile, soswimPath);
 
@@ -533,7 +532,7 @@ namespace LogCollectionTool
                     System.IO.Directory.CreateDirectory(mnt_root);
                 }
                 PartitionHelper.mount_dellsupport(dsp_mnt_base);
-                string teleFile = Path.Combine(dsp_mnt_base + "\\" + "telemetry\\events.xml");
+                string teleFile = Path.Combine(dsp_mnt_base, "telemetry", "events.xml");
                 string dstfile = Path.Combine(dest_work_path, "telemetry.xml");
                 if (File.Exists(teleFile))
                 {
@@ -1075,17 +1074,17 @@ namespace LogCollectionTool
             try
             {
                 string system_directory = Environment.SystemDirectory;
-                DirectoryInfo info = new DirectoryInfo(system_directory);
+                string root = Utils.GetSystemDrive();
 
 
-                string windows_setup_log = Path.Combine(info.Root.Name, @"Windows\Panther\setupact.log");
-                string gc_setup_log = Path.Combine(info.Root.Name, @"Windows\Panther\UnattendGC\setupact.log");
+                string windows_setup_log = Utils.UnifyFileFullName(Path.Combine(root, @"Windows\Panther\setupact.log"));
+                string gc_setup_log = Utils.UnifyFileFullName(Path.Combine(root, @"Windows\Panther\UnattendGC\setupact.log"));
                 // This is under the system directory itself, for example
                 // C:\Windows\System32\Recovery\ReAgent.xml, not under the drive root like the
                 // files above.
                 string reagent_xml = Path.Combine(system_directory, @"Recovery\ReAgent.xml");
                 //CSUP files from C:/windows
-                string csup_txt = Path.Combine(info.Root.Name, @"Windows\csup.txt");
+                string csup_txt = Utils.UnifyFileFullName(Path.Combine(root, @"Windows\csup.txt"));
                 string destinationRoot = Path.Combine(dest_work_path, "WindowsSetup");
                 if (!System.IO.Directory.Exists(destinationRoot))
                     System.IO.Directory.CreateDirectory(destinationRoot);
@@ -1192,10 +1191,9 @@ namespace LogCollectionTool
         {
             try
             {
-                DirectoryInfo info = new DirectoryInfo(Environment.SystemDirectory);
                 // $SysReset\Logs is under the root of the system drive, not under the Windows
                 // folder.
-                string source = Path.Combine(info.Root.Name, @"$SysReset\Logs\");
+                string source = Utils.UnifyFileFullName(Path.Combine(Utils.GetSystemDrive(), @"$SysReset\Logs\"));
                 if(Directory.Exists(source))
                 {
                     List<string> destFiles = new List<string>();
@@ -1655,7 +1653,7 @@ namespace LogCollectionTool
                 DisableSosComponets();
             }
             // Locale cycling is available only in non-release builds, with Ctrl+Alt+T.
-            if (Program.IsReleaseBuild()==false && e.Control && e.Alt && e.KeyCode==Keys.T)
+            if (Utils.IsReleaseBuild()==false && e.Control && e.Alt && e.KeyCode==Keys.T)
             {
                 TraverseAllSupportedLocales();
             }

@@ -39,7 +39,7 @@ namespace Mailbox
             {
                 data = Utils.AsJSONObject(Utils.AsJSONBytes(data), typeof(MailboxData)) as IMailBox;
                 //clear wifi password
-                var networkList = data.GetWifiNetworks();
+                var networkList = data.GetWifiNetworks() ?? new System.Collections.Generic.List<WifiNetwork>();
 
                 foreach (var item in networkList)
                 {
@@ -48,7 +48,7 @@ namespace Mailbox
                 data.SetWifiNetworks(networkList);
 
                 //clear local user password
-                var list = data.GetWindowsUsers();
+                var list = data.GetWindowsUsers() ?? new System.Collections.Generic.List<WindowsUserSettings>();
                 var tmpList = new System.Collections.Generic.List<WindowsUserSettings>();
 
                 // Only users whose account is a WinAcctLocal of type Local are kept. Every other

@@ -698,16 +698,27 @@ namespace utilities {
             }
         }
 
-        /// <summary>Lists the WIM images on the Image partition with their versions into destFile.</summary>
+        /// <summary>
+        /// Mounts the Image partition at imageRoot (a link; its parent folder must exist), lists its
+        /// WIM images with their versions into destFile and unmounts it again.
+        /// </summary>
         public static void ExportWimsInImagePartition(string destFile, string imageRoot)
         {
-            using (StreamWriter sw = new StreamWriter(destFile, true))
+            SymlnkBroker.mk_image_lnk(imageRoot);
+            try
             {
-                foreach (string wim in Directory.GetFiles(imageRoot, "*.wim", SearchOption.AllDirectories)
-                    .Concat(Directory.GetFiles(imageRoot, "*.swm", SearchOption.AllDirectories)))
+                using (StreamWriter sw = new StreamWriter(destFile, true))
                 {
-                    sw.WriteLine(wim + " " + new FileInfo(wim).Length + " " + DismUtils.Instance.GetWimVersion(wim));
+                    foreach (string wim in Directory.GetFiles(imageRoot, "*.wim", SearchOption.AllDirectories)
+                        .Concat(Directory.GetFiles(imageRoot, "*.swm", SearchOption.AllDirectories)))
+                    {
+                        sw.WriteLine(wim + " " + new FileInfo(wim).Length + " " + DismUtils.Instance.GetWimVersion(wim));
+                    }
                 }
+            }
+            finally
+            {
+                PartitionHelper.remove_mp_dir(imageRoot);
             }
         }
         #endregion
