@@ -36,6 +36,7 @@ namespace LogCollectionToolTests
             Environment.SetEnvironmentVariable("SystemDrive", Path.Combine(root, "sd"));
             Environment.SetEnvironmentVariable("ProgramW6432", Path.Combine(root, "pf"));
             Environment.SetEnvironmentVariable("STUB_SOS_FLASH_DIR", Path.Combine(root, "flash"));
+            TestMachine.SetIds();
             mainOsLogs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Torritix", "SARemediation", "log", Path.GetFileName(root));
         }

@@ -25,13 +25,13 @@ namespace Tests.Mailbox
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("SystemDrive", Root);
             Environment.SetEnvironmentVariable("STUB_SOS_FLASH_DIR", Path.Combine(Root, "flash"));
-            Environment.SetEnvironmentVariable("STUB_SERVICE_TAG", "TAG1234");
-            Environment.SetEnvironmentVariable("STUB_BOARD_PPID", "PPID-0001");
-            Environment.SetEnvironmentVariable("STUB_PLATFORM_ID", "0A1B");
+            TestMachine.SetIds();
         }
 
         static MainMailBox Open(bool localFile)
         {
+            // The file's path is fixed once per process, from the system drive of the first test that used the mailbox.
+            Directory.CreateDirectory(Path.GetDirectoryName(MainMailBox.Local_Flush_Mailbox_File_FullPath));
             UseLocalFile(localFile);
             return MainMailBox.GetInstance();
         }

@@ -75,6 +75,7 @@ namespace SystemHelper
             {
                 throw new ArgumentException("A flash page holds " + SOSPageSize + " bytes");
             }
+            Directory.CreateDirectory(Folder);
             File.WriteAllBytes(PagePath(index), page);
         }
 
@@ -136,6 +137,7 @@ namespace SystemHelper
 
         private static bool Write(string name, string value)
         {
+            Directory.CreateDirectory(Folder);
             File.WriteAllText(Path.Combine(Folder, name), value);
             return true;
         }
