@@ -201,19 +201,7 @@ namespace utilities {
 
         public static string GenerateMD5FromFile(string file)
         {
-            try
-            {
-                using (MD5 md5 = MD5.Create())
-                using (FileStream fs = File.OpenRead(file))
-                {
-                    return ToHex(md5.ComputeHash(fs));
-                }
-            }
-            catch (Exception e)
-            {
-                Log.Error("GenerateMD5FromFile failed: " + file + ", " + e.Message);
-                return string.Empty;
-            }
+            return HashFile(MD5.Create(), file);
         }
 
         public static bool isFileMD5Matched(string file, string md5)
@@ -223,17 +211,23 @@ namespace utilities {
 
         public static string GenSHA256HashStringFromFile(string file)
         {
+            return HashFile(SHA256.Create(), file);
+        }
+
+        /// <summary>Hex digest of the file; "" when it can't be read.</summary>
+        private static string HashFile(HashAlgorithm algorithm, string file)
+        {
             try
             {
-                using (SHA256 sha = SHA256.Create())
+                using (algorithm)
                 using (FileStream fs = File.OpenRead(file))
                 {
-                    return ToHex(sha.ComputeHash(fs));
+                    return ToHex(algorithm.ComputeHash(fs));
                 }
             }
             catch (Exception e)
             {
-                Log.Error("GenSHA256HashStringFromFile failed: " + file + ", " + e.Message);
+                Log.Error("Hashing failed: " + file + ", " + e.Message);
                 return string.Empty;
             }
         }
