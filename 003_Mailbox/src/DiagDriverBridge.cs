@@ -389,13 +389,13 @@ namespace Mailbox
         }
 
         /// <summary>
-        /// The set result is only logged. The value returned is read back from IsBiosConnectedEnabled.
+        /// The set result is only logged. The value returned is read from IsSosEnabled.
         /// </summary>
         public bool EanbleBIOSConnected(bool enabled)
         {
             _mut.WaitOne();
             utilities.Utils.Log.Debug(factory.BiosInterop.SetBiosConnectedEnabled(enabled) ? "SetBiosConnectedEnabled success" : "SetBiosConnectedEnabled failure");
-            bool result = factory.BiosInterop.IsBiosConnectedEnabled();
+            bool result = factory.BiosInterop.IsSosEnabled();
             utilities.Utils.Log.Info("BiosConnected status is set to:" + enabled);
             _mut.ReleaseMutex();
             return result;

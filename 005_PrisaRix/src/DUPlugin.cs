@@ -2448,7 +2448,7 @@ namespace PrisaRix
         {
             string downloadedSysSettingsFile = Path.Combine(Environment
                 .GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                @"torritix\saremediation\settings\sys_settings_win.xml");
+                "torritix", "saremediation", "settings", "sys_settings_win.xml");
             if (!File.Exists(downloadedSysSettingsFile))
             {
                 Utils.Log.Debug(String.Format("System setting file {0} does not exist.", downloadedSysSettingsFile));
@@ -2471,7 +2471,9 @@ namespace PrisaRix
             if (string.IsNullOrEmpty(bcURL) ||
                 (0 != string.Compare(bcURL, cloudsos, true)))
             {
-                OSUtilities.SetBcURL(Encoding.UTF8.GetBytes(cloudsos));
+                byte[] bcURLBuffer = Encoding.UTF8.GetBytes(cloudsos);
+                Array.Resize(ref bcURLBuffer, 2048);
+                OSUtilities.SetBcURL(bcURLBuffer);
                 Utils.Log.Info("Set biosconnect base url: " + cloudsos);
             }
         }

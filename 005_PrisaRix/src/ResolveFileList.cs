@@ -326,7 +326,7 @@ namespace PrisaRix
                     {
                         foreach (PartitionFileListManage partition in partitionFileListMngs)
                         {
-                            // localFiles is passed by ref and may hold the last result, so it is
+                            // localFiles is set again by each parse (an out argument), so it is
                             // added only when the parse succeeds and the type matches.
                             if (partition.Type == manifestConfig.Type &&
                                 manifestConfig.ParseAllSubFiles(xmlRootNodes[0], out localFiles))
@@ -453,7 +453,7 @@ namespace PrisaRix
                     Local.ManifestConfig localManifestConfig = Local.ManifestConfig.GetManifestConfig(partition.Type);
                     // Without a local manifest config, MainOS excepted, nothing is compared and
                     // every backend file is treated as updated. FatalIf logs unless the partition
-                    // is APPLICATIONS, and the reverse holds in the else branch.
+                    // is Windows, and the reverse holds in the else branch.
                     if (localManifestConfig == null && PartitionType.MainOS != partition.Type)
                     {
                         Utils.Log.FatalIf(PartitionType.Windows == partition.Type, null);
@@ -462,7 +462,7 @@ namespace PrisaRix
                     {
                         Utils.Log.FatalIf(!(PartitionType.Windows == partition.Type), null);
 
-                        // Delete nodes are cleared for MANAGED; BuildManifestForDeployer does not
+                        // Delete nodes are cleared for WINREWIM; BuildManifestForDeployer does not
                         // read them for that partition anyway.
                         if (partition.Type == PartitionType.WINREWIM)
                         {
@@ -578,7 +578,7 @@ namespace PrisaRix
         //If downloadBaseFolder is empty, there is no need to parse the backendFolder and offlineFolder <= No longer true. Also required for VerifyTreeFile
         public static bool BuildManifestForDeployer(string downloadBaseFolder, List<PartitionFileListManage> partitionFileListMngs, bool isPrevious = false)
         {
-            // Merges all partitions into one Deployment build. APPLICATIONS files become
+            // Merges all partitions into one Deployment build. Windows files become
             // installers under the local full path; other partitions become copy items under the
             // partition sub-path.
             bool bRet;
@@ -625,9 +625,9 @@ namespace PrisaRix
 
                 }
 
-                // Delete nodes are gathered only from SYSTEM, DRIVERS and BOOTSTRACK, in
+                // Delete nodes are gathered only from TorritixSupport, SOSWIM and ESP, in
                 // partition-list order.
-                if (partition.Type == PartitionType.TorritixSupport || partition.Type == PartitionType.SOSWIM || partition.Type == PartitionType.ESP) // / Skip Managed, and we also have to priortize Bootstrap partition over APM
+                if (partition.Type == PartitionType.TorritixSupport || partition.Type == PartitionType.SOSWIM || partition.Type == PartitionType.ESP) // / Skip WINREWIM, and we also have to priortize ESP partition over APM
                 {
                     if (partition.DelNodesList != null && partition.DelNodesList.Count() > 0)
                     {
@@ -635,8 +635,8 @@ namespace PrisaRix
                         delList.AddRange(partition.DelNodesList);
                     }
                 }
-                // Registry changes are gathered only from SYSTEM, DRIVERS and MANAGED.
-                if (partition.Type == PartitionType.TorritixSupport || partition.Type == PartitionType.SOSWIM || partition.Type == PartitionType.WINREWIM) // / Skip BootStrap partition, because BIOS should install later
+                // Registry changes are gathered only from TorritixSupport, SOSWIM and WINREWIM.
+                if (partition.Type == PartitionType.TorritixSupport || partition.Type == PartitionType.SOSWIM || partition.Type == PartitionType.WINREWIM) // / Skip ESP partition, because BIOS should install later
                 {
                     if (partition.RegChangesList != null && partition.RegChangesList.Count() > 0)
                     {

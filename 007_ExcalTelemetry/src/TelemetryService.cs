@@ -419,15 +419,7 @@ namespace Excal.Telemetry
         {
             Utils.Log.Info(string.Format("TelemetryService.CheckDellsupportStatus()"));
             sosStatus = PartititonSummary.Status.Missing;
-            bool isSosImgAvailable = false;
-            try
-            {
-                isSosImgAvailable = PartitionHelper.IsSOSBootWimAvaialable();
-            }
-            catch (Exception e)
-            {
-                Utils.Log.Error(string.Format("Exception on finding the SOS boot image: {0}", e.Message));
-            }
+            bool isSosImgAvailable = PartitionHelper.IsSOSBootWimAvaialable();
 
             // Good requires the boot image to be reported available and sources/sos.wim to exist.
             // If the image is reported but the file is missing, the status is Mountable. Otherwise

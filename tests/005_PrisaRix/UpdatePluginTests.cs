@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using PrisaRix;
 using Torritix.Asimov;
@@ -232,6 +233,34 @@ namespace PrisaRixTests
             Assert.Equal(reason != "unsupported platform", manifestRequest != null);
             Assert.Null(request);
             Assert.False(File.Exists(DeploymentFile));
+        }
+
+        [Fact]
+        public async Task Initialize_WritesTheCloudUrlOfTheSystemSettingsToTheFirmware()
+        {
+            // Under Mono CommonApplicationData is /usr/share: this test needs root, and puts the file back.
+            string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                "torritix", "saremediation", "settings", "sys_settings_win.xml");
+            byte[] saved = File.Exists(settings) ? File.ReadAllBytes(settings) : null;
+            TestSigning.SignManifest("<settings><platform name='any'><setting name='cloudsos.url'>https://cloud.example.test/sos/</setting></platform></settings>", settings);
+            IUpdatePlugin plugin = new DUPluginAdapter();
+            try
+            {
+                Assert.True(await plugin.InitializeAsync(this, CancellationToken.None));
+                Assert.Equal("https://cloud.example.test/sos/", OSUtilities.GetBcURL());
+            }
+            finally
+            {
+                await plugin.CleanupAsync(CancellationToken.None);
+                if (saved == null)
+                {
+                    File.Delete(settings);
+                }
+                else
+                {
+                    File.WriteAllBytes(settings, saved);
+                }
+            }
         }
 
         [Theory]

@@ -44,7 +44,7 @@ namespace UtilitiesTests
         /// <summary>
         /// Raw SMBIOS table (RawSMBIOSData header, then structures) as GetSystemFirmwareTable('RSMB') gives it:
         /// type 11 OEM strings with platform ID "1[PLAT9]", type 218 token list (with token 0x800F when capable), end.
-        /// getPlatformID reads all OEM strings but the last two, so three are written.
+        /// getPlatformID takes the ID from the OEM string that starts with "1"; two other strings follow it.
         /// </summary>
         protected string WriteSmbiosTable(bool capable)
         {
