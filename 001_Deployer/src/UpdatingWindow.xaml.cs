@@ -210,7 +210,10 @@ namespace Deployer
                 RemainingTimeMinuteLable.Content = minute;
                 RemainingTimeSecondLable.Content = seconds;
                 //update progress bar
-                RemainedTimeProgressBar.Value = (RemainedTimeProgressBar.Maximum - RemainedTimeProgressBar.Minimum) * (_totalSecsRemaining - remaindSeconds) / _totalSecsRemaining + RemainedTimeProgressBar.Minimum;
+                if (_totalSecsRemaining != 0)
+                {
+                    RemainedTimeProgressBar.Value = (RemainedTimeProgressBar.Maximum - RemainedTimeProgressBar.Minimum) * (_totalSecsRemaining - remaindSeconds) / _totalSecsRemaining + RemainedTimeProgressBar.Minimum;
+                }
             }));
         }
 
