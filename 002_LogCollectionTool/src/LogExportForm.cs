@@ -248,7 +248,7 @@ namespace LogCollectionTool
             catch (Exception ex)
             {
                 Console.WriteLine(ex.GetBaseException().Message);
-                _logThread.Abort();
+                utilities.Utils.Log.Error("SaveAllLogsIntoZipArchive failed with exception:" + ex);
             }
             
             logProgressBar.Hide();
@@ -1065,6 +1065,17 @@ namespace LogCollectionTool
             {
                 utilities.Utils.Log.Error("Failed while collect BCD files. (Error: " + ex.ToString() + ")");
                 return false;
+            }
+            finally
+            {
+                try
+                {
+                    PartitionHelper.umount_esp(bcd_mnt_base);
+                }
+                catch (Exception ex)
+                {
+                    utilities.Utils.Log.Error("Failed to unmount BCD partition. (Error: " + ex.ToString() + ")");
+                }
             }
         }
 
