@@ -25,7 +25,7 @@ namespace Mailbox
                 if (null != other)
                 {
                     // Check for nulls ChatContinuityToken parameter.
-                    if (null != ChatContinuityToken)
+                    if (!string.IsNullOrEmpty(ChatContinuityToken))
                     {
                         result = string.Equals(this.ChatContinuityToken, other.ChatContinuityToken);
                     }
