@@ -40,8 +40,8 @@ namespace Mailbox
                 string retrievedNameFromBIOS = RetrieveNameFromDisplayName(keyboardDisplayName);
                 if (retrievedNameFromBIOS != null)
                 {
-                    // Find returns the first entry with that name. "Uyghur" appears twice, so it
-                    // always resolves to the earlier entry, 66568.
+                    // Find returns the first entry with that name. "Uyghur" appears twice, and
+                    // both entries carry the same ID, 66688.
                     KeyboardInfo keyboardInfo = _commonKeyboards.Find(k => k.Name.Equals(retrievedNameFromBIOS));
                     if (keyboardInfo != null)
                     {
@@ -323,7 +323,7 @@ namespace Mailbox
             new KeyboardInfo("Turkish F",66591),
             new KeyboardInfo("Turkish Q",1055),
             new KeyboardInfo("Turkmen",1090),
-            new KeyboardInfo("Uyghur",66568),
+            new KeyboardInfo("Uyghur",66688),
             new KeyboardInfo("Uyghur (Legacy)",1152),
             new KeyboardInfo("Ukrainian",1058),
             new KeyboardInfo("Ukrainian (Enhanced)",132130),
