@@ -185,7 +185,7 @@ namespace Mailbox
                     fileStream.Close();
                     fileStream = null;
                 }
-                retValue = true;
+                retValue = (null != decrytedData);
             }
             catch (Exception e)
             {
@@ -253,7 +253,7 @@ namespace Mailbox
                     fileStream.Close();
                     fileStream = null;
                 }
-                retValue = true;
+                retValue = (null != encrytedData);
             }
             catch (Exception e)
             {
