@@ -1182,7 +1182,7 @@ namespace Mailbox
             //clear previous data.
             if (ipv4s == null || ipv4s.Count() == 0)
             {
-                netConfig.wiredIPv4.Clear();
+                netConfig.wiredIPv4 = new List<IPV4AdderssConfig>();
                 return Results.Success;
             }
             if (2 < ipv4s.Count)
@@ -1290,7 +1290,7 @@ namespace Mailbox
         {
             if (settings == null || settings.Count() ==0)
             {
-                netConfig.WIFIConnection.Clear();
+                netConfig.WIFIConnection = new List<WifiAccess>();
                 return Results.Success;
 
             }
@@ -1487,8 +1487,8 @@ namespace Mailbox
         }
 
         /// <summary>
-        /// Session values live in _sosRepairSessionInfo. That member is optional on load, yet these
-        /// accessors use it without a null check.
+        /// Session values live in _sosRepairSessionInfo. That member is optional on load, so
+        /// OnMailboxDeserialized gives a file without it a fresh object.
         /// </summary>
         public UInt32 GetLastPassedRepairSessionID()
         {
@@ -2019,10 +2019,19 @@ namespace Mailbox
         private MainOSProfileInfo _mainOSProfile = new MainOSProfileInfo();
         /// <summary>
         /// Optional, so this initializer is the only source of the object for new instances. A file
-        /// without this member leaves it null after load.
+        /// without this member gets a fresh object after load.
         /// </summary>
         [DataMember(Name = "sosRepairSessionInfo", IsRequired = false)]
         private SosRepairSessionInfo _sosRepairSessionInfo = new SosRepairSessionInfo();
+
+        [OnDeserialized]
+        private void OnMailboxDeserialized(StreamingContext context)
+        {
+            if (_sosRepairSessionInfo == null)
+            {
+                _sosRepairSessionInfo = new SosRepairSessionInfo();
+            }
+        }
 
         public interface IDataAccountInfo
         {
