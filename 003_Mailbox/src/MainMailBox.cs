@@ -168,9 +168,10 @@ namespace Mailbox
                         // The seeds must be set before Init, because Init loads and decrypts the
                         // stored data.
                         setCipherSeeds();
-                        _mainmailbox = new MainMailBox();
+                        MainMailBox instance = new MainMailBox();
 
-                        _mainmailbox.Init();
+                        instance.Init();
+                        _mainmailbox = instance;
                     }
                 }
             }
@@ -465,9 +466,12 @@ namespace Mailbox
                         {
                             result = FlushData(dest, type, excludePrivateFields);
                             Utils.Log.Info("MainMailbox.Save FlushData ret:" + result.ToString());
-                            // The counter is cleared even when FlushData fails, so IsDirty reports
-                            // false after a failed immediate save.
-                            _updateCounter = 0;
+                            // When dest is the configured target, the counter is cleared even when
+                            // FlushData fails, so IsDirty reports false after a failed immediate save.
+                            if (dest == _flushTargetStorage)
+                            {
+                                _updateCounter = 0;
+                            }
                         }
                     }
                     else
@@ -1263,7 +1267,7 @@ namespace Mailbox
         {
             Results result = Results.Failure;
 
-            if (token.Equals(GetMyAccountRefreshToken()))
+            if (string.Equals(token, GetMyAccountRefreshToken()))
             {
                 result = Results.Success;
                 Utils.Log.TempLog("MainMailBox Leave SetLocale equal");
@@ -1477,7 +1481,7 @@ namespace Mailbox
         {
             Results result = Results.Failure;
             
-            if (path.Equals(GetUserActivityLogPath()))
+            if (string.Equals(path, GetUserActivityLogPath()))
             {
                 result = Results.Success;
                 Utils.Log.TempLog("MainMailBox Leave SetUserActivityLogPath equal, path:" + path);
@@ -1512,7 +1516,7 @@ namespace Mailbox
         {
             Results result = Results.Failure;
 
-            if (url.Equals(GetWebPortalURL()))
+            if (string.Equals(url, GetWebPortalURL()))
             {
                 result = Results.Success;
                 Utils.Log.TempLog("MainMailBox Leave SetWebPortalURL equal, url:" + url);
