@@ -99,7 +99,7 @@ namespace Mailbox
 			byte[] bytes = GetBytes();
 
 			Utils.Log.Info("Storage.Save() GetBytes(). bytes len:" + (bytes == null ? "null" : bytes.Length.ToString()));
-			if (bytes != null)
+			if (bytes != null && bytes.Count() >= 64)
 			{
                 // A failed check is only logged here; the new mailbox is still built and saved
                 // over the existing data.
