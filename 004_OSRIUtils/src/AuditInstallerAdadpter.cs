@@ -56,8 +56,8 @@ namespace OSRIUtils
             Mutex mu = null;
             try
             {
-                // Constructing the Mutex does not acquire it. An abandoned-mutex case would
-                // instead surface from WaitOne below, which this try does not cover.
+                // Constructing the Mutex does not acquire it. An abandoned-mutex case surfaces
+                // from the wait instead, which WaitForMutex handles.
                 mu = new Mutex(false, FM_MUTEXT_TEXT_NAME);
             }
             catch (AbandonedMutexException)
@@ -66,34 +66,39 @@ namespace OSRIUtils
 
             if (mu != null)
             {
-                if (mu.WaitOne(TIMEOUT_FM_INIT_MS))
+                if (WaitForMutex(mu))
                 {
                     bool opRes = false;
 
-                    AuditInstallerStatusDatum auditStatusDatum = new AuditInstallerStatusDatum();
-
-                    // The read, the append and the write all happen under one hold of the lock, so
-                    // no other writer can slip in between.
-                    if (GetStatusData(ref auditStatusDatum, out errorMessage))
+                    try
                     {
-                        // The stored index always points at the next installer to run, one past
-                        // the index just finished.
-                        auditStatusDatum.CurrentInstallerIndex = argCurrentIndex + 1;
+                        AuditInstallerStatusDatum auditStatusDatum = new AuditInstallerStatusDatum();
 
-                        bool[] arrayInstallationResults = auditStatusDatum.InstallationResults;
-                        // Array.Resize copies the array into a new one, so it must be assigned
-                        // back to the datum before saving.
-                        Array.Resize<bool>(ref arrayInstallationResults, arrayInstallationResults.Length + 1);
-                        arrayInstallationResults[arrayInstallationResults.Length - 1] = argInstallationSucceed;
+                        // The read, the append and the write all happen under one hold of the lock, so
+                        // no other writer can slip in between.
+                        if (GetStatusData(ref auditStatusDatum, out errorMessage))
+                        {
+                            // The stored index always points at the next installer to run, one past
+                            // the index just finished.
+                            auditStatusDatum.CurrentInstallerIndex = argCurrentIndex + 1;
 
-                        auditStatusDatum.InstallationResults = arrayInstallationResults;
+                            bool[] arrayInstallationResults = auditStatusDatum.InstallationResults;
+                            // Array.Resize copies the array into a new one, so it must be assigned
+                            // back to the datum before saving.
+                            Array.Resize<bool>(ref arrayInstallationResults, arrayInstallationResults.Length + 1);
+                            arrayInstallationResults[arrayInstallationResults.Length - 1] = argInstallationSucceed;
 
-                        opRes = SaveStatusData(auditStatusDatum, out errorMessage);
+                            auditStatusDatum.InstallationResults = arrayInstallationResults;
+
+                            opRes = SaveStatusData(auditStatusDatum, out errorMessage);
+                        }
                     }
-
-                    // The lock is released on every path that acquired it before returning. An
-                    // exception thrown inside would skip this release.
-                    mu.ReleaseMutex();
+                    finally
+                    {
+                        // The lock is released on every path that acquired it before returning,
+                        // even when an exception is thrown inside.
+                        mu.ReleaseMutex();
+                    }
 
                     return opRes;
                 }
@@ -142,31 +147,36 @@ namespace OSRIUtils
 
             if (mu != null)
             {
-                if (mu.WaitOne(TIMEOUT_FM_INIT_MS))
+                if (WaitForMutex(mu))
                 {
                     InitializeStatusDataPath();
 
                     AuditInstllationStatus opRes = AuditInstllationStatus.Failed;
+                    try
+                    {
 
-                    if (!File.Exists(s_statusDataPath))
-                    {
-                        opRes = AuditInstllationStatus.Unstarted;
-                    }
-                    else
-                    {
-                        AuditInstallerStatusDatum auditStatusDatum = new AuditInstallerStatusDatum();
-                        if (GetStatusData(ref auditStatusDatum, out errorMessage))
+                        if (!File.Exists(s_statusDataPath))
                         {
-                            argCurrentStatusIndex = auditStatusDatum.CurrentInstallerIndex;
-                            opRes = AuditInstllationStatus.Succeed;
+                            opRes = AuditInstllationStatus.Unstarted;
                         }
                         else
                         {
-                            opRes = AuditInstllationStatus.Failed;
+                            AuditInstallerStatusDatum auditStatusDatum = new AuditInstallerStatusDatum();
+                            if (GetStatusData(ref auditStatusDatum, out errorMessage))
+                            {
+                                argCurrentStatusIndex = auditStatusDatum.CurrentInstallerIndex;
+                                opRes = AuditInstllationStatus.Succeed;
+                            }
+                            else
+                            {
+                                opRes = AuditInstllationStatus.Failed;
+                            }
                         }
                     }
-
-                    mu.ReleaseMutex();
+                    finally
+                    {
+                        mu.ReleaseMutex();
+                    }
 
                     return opRes;
                 }
@@ -204,35 +214,40 @@ namespace OSRIUtils
 
             if (mu != null)
             {
-                if (mu.WaitOne(TIMEOUT_FM_INIT_MS))
+                if (WaitForMutex(mu))
                 {
                     InitializeStatusDataPath();
 
                     AuditInstllationStatus opRes = AuditInstllationStatus.Failed;
-                    if (!File.Exists(s_statusDataPath))
+                    try
                     {
-                        opRes = AuditInstllationStatus.Unstarted;
-                    }
-                    else
-                    {
-                        AuditInstallerStatusDatum auditStatusDatum = new AuditInstallerStatusDatum();
-                        if (GetStatusData(ref auditStatusDatum, out errorMessage))
+                        if (!File.Exists(s_statusDataPath))
                         {
-                            // The check accepts 0 through Length-1. With three recorded results,
-                            // index 3 is rejected.
-                            if (argInstallerIndex < 0 || argInstallerIndex >= auditStatusDatum.InstallationResults.Length)
+                            opRes = AuditInstllationStatus.Unstarted;
+                        }
+                        else
+                        {
+                            AuditInstallerStatusDatum auditStatusDatum = new AuditInstallerStatusDatum();
+                            if (GetStatusData(ref auditStatusDatum, out errorMessage))
                             {
-                                errorMessage = @"Index of installer is out of the range of the installer list.";
-                            }
-                            else
-                            {
-                                argInstallerResult = auditStatusDatum.InstallationResults[argInstallerIndex];
-                                opRes = AuditInstllationStatus.Succeed;
+                                // The check accepts 0 through Length-1. With three recorded results,
+                                // index 3 is rejected.
+                                if (argInstallerIndex < 0 || argInstallerIndex >= auditStatusDatum.InstallationResults.Length)
+                                {
+                                    errorMessage = @"Index of installer is out of the range of the installer list.";
+                                }
+                                else
+                                {
+                                    argInstallerResult = auditStatusDatum.InstallationResults[argInstallerIndex];
+                                    opRes = AuditInstllationStatus.Succeed;
+                                }
                             }
                         }
                     }
-
-                    mu.ReleaseMutex();
+                    finally
+                    {
+                        mu.ReleaseMutex();
+                    }
 
                     return opRes;
                 }
@@ -265,7 +280,7 @@ namespace OSRIUtils
 
             if (mu != null)
             {
-                if (mu.WaitOne(TIMEOUT_FM_INIT_MS))
+                if (WaitForMutex(mu))
                 {
                     InitializeStatusDataPath();
 
@@ -319,6 +334,21 @@ namespace OSRIUtils
                 {
                     Utils.Log.Error(@"System failed to initialize audit installer status. Error: " + errorMessage);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Waits for the mutex; an abandoned mutex is still acquired by the caller.
+        /// </summary>
+        private static bool WaitForMutex(Mutex argMutex)
+        {
+            try
+            {
+                return argMutex.WaitOne(TIMEOUT_FM_INIT_MS);
+            }
+            catch (AbandonedMutexException)
+            {
+                return true;
             }
         }
 
