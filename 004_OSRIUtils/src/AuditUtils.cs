@@ -265,7 +265,7 @@ namespace OSRIUtils
 
         /// <summary>
         /// Unpacks every .zip directly in sourcePath into that same folder. The first .msi found
-        /// anywhere below then takes over the description entry keyed by the zip's name. Example:
+        /// in that zip then takes over the description entry keyed by the zip's name. Example:
         /// A.zip holding B.msi moves the entry for "A" to the key "B".
         /// </summary>
         public static bool ExtractMSIZipFile(string sourcePath)
@@ -288,10 +288,9 @@ namespace OSRIUtils
                             {
                                 string zipFileName = Path.GetFileNameWithoutExtension(file);
                                 zip.ExtractAll(sourcePath, ExtractExistingFileAction.OverwriteSilently);
-                                // This scans all files under sourcePath, including earlier
-                                // extractions, so the first .msi found may have come from another
-                                // zip.
-                                var portalArray = Directory.GetFiles(sourcePath, "*", SearchOption.AllDirectories);
+                                // This scans only the entries of the current zip, so the .msi
+                                // found belongs to this zip.
+                                var portalArray = zip.Entries.Where(e => !e.IsDirectory).Select(e => e.FileName).ToArray();
                                 foreach (var item in portalArray)
                                 {
                                     if (Path.GetExtension(item).ToLower() == ".msi")
@@ -302,9 +301,8 @@ namespace OSRIUtils
                                             break;
                                         var desc = AuditInstallerConsts.APPS_INSTALLER_Description_Dicts[zipFileName];
                                         AuditInstallerConsts.APPS_INSTALLER_Description_Dicts.Remove(zipFileName);
-                                        // Add throws if the new key already exists. The catch then
-                                        // returns false after the old entry was already removed.
-                                        AuditInstallerConsts.APPS_INSTALLER_Description_Dicts.Add(Path.GetFileNameWithoutExtension(item),desc);
+                                        // If the new key already exists, its entry is replaced.
+                                        AuditInstallerConsts.APPS_INSTALLER_Description_Dicts[Path.GetFileNameWithoutExtension(item)] = desc;
                                         break;
                                     }
                                 }
