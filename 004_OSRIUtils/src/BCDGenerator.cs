@@ -447,9 +447,9 @@ namespace OSRIUtils
             //Application: Boot Loader
             objout = null;
 
-            // OpenObject looks up a fixed GUID, while CreateObject uses Reguid. When the fixed
-            // object exists, it is reused, and Reguid is then overwritten with that object's Id.
-            result = BCDStore.OpenObject("{1CAE1EB7-A0DF-4D4D-9851-4860E34EF535}", ref objout);
+            // OpenObject and CreateObject both use Reguid. When that object exists, it is reused,
+            // and Reguid is then set to that object's Id.
+            result = BCDStore.OpenObject(bCDGeneratorParameter.Reguid, ref objout);
             if (!result)
             {
                 result = BCDStore.CreateObject(bCDGeneratorParameter.Reguid,
