@@ -158,7 +158,8 @@ namespace OSRIUtils
                     Path = strSAPatchInstallerPath,
                     WillReboot = WillReboot.Never
                 };
-                runsynccmds.Add(patchInstaller);
+                if (!string.IsNullOrEmpty(strSAPatchInstallerPath))
+                    runsynccmds.Add(patchInstaller);
 
                 // clear installation directory
                 string strClearUpPath = BuildInstallerDirClearnUpPath();
@@ -529,6 +530,8 @@ namespace OSRIUtils
         {
             string strMainOSDrive = m_mainOSDriveName;
             // Only the first .msp file found, searching subfolders, is used.
+            if (!Directory.Exists(argIntallerDir))
+                return string.Empty;
             string[] files = Directory.GetFiles(argIntallerDir, "*", SearchOption.AllDirectories);
             foreach (string fileItem in files)
             {
