@@ -6,6 +6,7 @@ namespace OSRIUtils
     {
         private string m_parameterName;
         private string m_kindName;
+        private string m_message;
 
         /// <summary>
         /// Blank schema excepction information.
@@ -19,6 +20,7 @@ namespace OSRIUtils
         public OSRIBlankSchemaException(string argMessage, string argParameterName, string argKindName)
             : base(argMessage)
         {
+            this.m_message = argMessage;
             this.m_parameterName = argParameterName;
             this.m_kindName = argKindName;
         }
@@ -47,7 +49,7 @@ namespace OSRIUtils
         {
             get
             {
-                if (string.IsNullOrEmpty(base.Message))
+                if (string.IsNullOrEmpty(this.m_message))
                 {
                     if (string.IsNullOrEmpty(this.m_kindName))
                     {
