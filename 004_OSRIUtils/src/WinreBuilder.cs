@@ -44,6 +44,8 @@ namespace OSRIUtils
                 return false;
             }
             
+            string mountedPath = null;
+            string tempAppsPath = null;
             try
             {
                 // verify winre tools
@@ -67,9 +69,12 @@ namespace OSRIUtils
                 string sdiFileName = "boot.sdi";
                 string boot_sdi = Path.Combine(imageDrive,  @"sources", sdiFileName);
                 string dest_boot_sdi = Path.Combine(_partitions.csWinrePartition, winreReImagePath, sdiFileName);
-                // The result of this copy is not checked, so the build keeps going without
-                // boot.sdi.
-                FileUtils.CopyFileQuietly(boot_sdi, dest_boot_sdi);
+                // The recovery image cannot boot without boot.sdi.
+                if (!FileUtils.CopyFileQuietly(boot_sdi, dest_boot_sdi))
+                {
+                    Utils.Log.Error("Copy boot.sdi file failed.");
+                    return false;
+                }
 
                 // Create mount folder 
                 string winreAppsPath = Path.Combine(_partitions.csOsPartition, 
@@ -88,11 +93,14 @@ namespace OSRIUtils
                     FileUtils.DeleteDirQuietly(winreAppsPath);
                     return false;
                 }
+                mountedPath = winreMountPath;
+                tempAppsPath = winreAppsPath;
 
                 string winreZipExtractPath = Path.Combine(winreAppsPath, "winre_util");
                 if (!FileUtils.CreateDirQuietly(winreZipExtractPath, false))
                 {
                     Utils.Log.Error("Failed to create folder for winre util.");
+                    DismUtils.Instance.UnmountImage(winreMountPath, false, theProgressCallback: null);
                     FileUtils.DeleteDirQuietly(winreAppsPath);
                     return false;
                 }
@@ -107,6 +115,8 @@ namespace OSRIUtils
                 if (!FileUtils.CopyDirectory(winreZipExtractPath, winreMountPath))
                 {
                     Utils.Log.Error("Failed to copy winre stuffs.");
+                    DismUtils.Instance.UnmountImage(winreMountPath, false, theProgressCallback: null);
+                    FileUtils.DeleteDirQuietly(winreAppsPath);
                     return false;
                 }
 
@@ -116,6 +126,7 @@ namespace OSRIUtils
                     FileUtils.DeleteDirQuietly(winreAppsPath);
                     return false;
                 }                
+                mountedPath = null;
 
                 // bcdedit stuffs
                 string winreTool = Path.Combine(new string[]{_partitions.csOsPartition + @"Windows\System32\reagentc.exe"});
@@ -151,6 +162,14 @@ namespace OSRIUtils
             catch (Exception ex)
             {
                 Utils.Log.Info("Build winre exception: " + ex);
+                if (mountedPath != null)
+                {
+                    DismUtils.Instance.UnmountImage(mountedPath, false, theProgressCallback: null);
+                }
+                if (tempAppsPath != null)
+                {
+                    FileUtils.DeleteDirQuietly(tempAppsPath);
+                }
                 return false;
             }
             return true;
