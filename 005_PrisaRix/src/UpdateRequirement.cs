@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Xml;
 using utilities;
 using Excal;
@@ -97,18 +98,32 @@ namespace PrisaRix
             // signature namespace or none will match.
             nsmgr.AddNamespace("ns", "http://www.w3.org/2000/09/xmldsig#");
 
+            string verifiedCopy = null;
             try
             {
-                xmldoc.Load(propertyFile);
+                verifiedCopy = Path.GetTempFileName();
+                File.Copy(propertyFile, verifiedCopy, true);
+                xmldoc.Load(verifiedCopy);
                 Utils.Log.Debug("Load " + propertyFile + " successfully");
             }
             catch
             {
                 Utils.Log.Error("Load " + propertyFile + " failed.");
+                if (verifiedCopy != null)
+                    File.Delete(verifiedCopy);
                 return null;
             }
 
-            if (!UpdateChecker.verifyManifest(propertyFile))
+            bool signed;
+            try
+            {
+                signed = UpdateChecker.verifyManifest(verifiedCopy);
+            }
+            finally
+            {
+                File.Delete(verifiedCopy);
+            }
+            if (!signed)
             {
                 Utils.Log.Error("UpdateRequirement Signature error for property_overrides.xml");
                 return null;
