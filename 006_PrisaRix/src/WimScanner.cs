@@ -303,14 +303,21 @@ namespace PrisaRix
                 utilities.Utils.Log.Error(string.Format("Exception on generating WIM manifest:{0}", e.Message));
             }
 
-            // The unmount discards changes. The non-recursive delete below throws if the folder is
-            // not empty, for example after a failed unmount.
+            // The unmount discards changes. The non-recursive delete below fails if the folder is
+            // not empty, for example after a failed unmount; that is logged.
             if (Directory.Exists(wimMP))
                 if (!utilities.DismUtils.Instance.UnmountImage(wimMP, false))
                     utilities.Utils.Log.Error(string.Format("Failed to unmount WIM"));
 
             //delete mount point
-            if (Directory.Exists(wimMP)) Directory.Delete(wimMP);
+            try
+            {
+                if (Directory.Exists(wimMP)) Directory.Delete(wimMP);
+            }
+            catch (Exception e)
+            {
+                utilities.Utils.Log.Error(string.Format("Failed to delete mount point {0}: {1}", wimMP, e.Message));
+            }
         }
 
         public static bool isManifestExpired(CompID comp)
