@@ -62,9 +62,13 @@ namespace Excal.Telemetry
                 // every Status event.
                 lastStautsCompare = new LastStatus(last_event_path);
                 Utils.Log.Info(string.Format("EventManager.Init(): EventPath={0} last_event_path={1}", EventPath, last_event_path));
-                // Makes sure the directory of the chosen path exists, so a later Dump can write
-                // there.
-                Directory.CreateDirectory(Path.GetDirectoryName(EventPath));
+                // When a path was chosen, makes sure its directory exists, so a later Dump can
+                // write there.
+                string eventDir = string.IsNullOrWhiteSpace(EventPath) ? null : Path.GetDirectoryName(EventPath);
+                if (!string.IsNullOrEmpty(eventDir))
+                {
+                    Directory.CreateDirectory(eventDir);
+                }
 
                 //初始化 event的内存空间
                 _events = new EventQueue();
