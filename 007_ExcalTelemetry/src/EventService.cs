@@ -14,6 +14,7 @@ namespace Excal.Telemetry
         /// Static, so every instance shares one timer. Only the first constructor creates it.
         /// </summary>
         private static Timer NetworkChangeTimer;
+        private static int instanceCount;
         private bool disposed = false;
 
         protected EventService()
@@ -31,6 +32,7 @@ namespace Excal.Telemetry
             // Every instance subscribes the same static callback. Dispose or the finalizer removes
             // it.
             Network.AddressChanged.Subscribe(NetworkAddressChangedCb);
+            System.Threading.Interlocked.Increment(ref instanceCount);
         }
 
         protected static void NetworkAddressChangedCb(object sender, EventArgs ev)
@@ -98,9 +100,12 @@ namespace Excal.Telemetry
                     Network.AddressChanged.Unsubscribe(NetworkAddressChangedCb);
                 }
 
-                // Clears the shared timer for all instances. The next constructor builds a new
-                // one.
-                NetworkChangeTimer = null;
+                // Clears the shared timer once the last instance is disposed. The next constructor
+                // builds a new one.
+                if (System.Threading.Interlocked.Decrement(ref instanceCount) == 0)
+                {
+                    NetworkChangeTimer = null;
+                }
                 this.disposed = true;
             }
        }
