@@ -253,8 +253,11 @@ namespace Excal.Telemetry
                 }
             }
             // doc.LastChild must be the root element. A new document made here has no children, so
-            // LastChild is null and this throws.
-            doc.LastChild.AppendChild(rootNode);
+            // the event element becomes its root.
+            if (doc.LastChild == null)
+                doc.AppendChild(rootNode);
+            else
+                doc.LastChild.AppendChild(rootNode);
         }
 
         /// <summary>
