@@ -523,8 +523,9 @@ namespace utilities
                             try
                             {
                                 // Only the first character is kept, uppercased, so "c:" becomes
-                                // 'C'. A volume with no drive letter throws here, which aborts the
-                                // whole refresh.
+                                // 'C'. A volume with no drive letter is skipped.
+                                if (null == win32_ev_obj["DriveLetter"] || 0 == win32_ev_obj["DriveLetter"].ToString().Length)
+                                    continue;
                                 char drive = char.ToUpper(win32_ev_obj["DriveLetter"].ToString()[0]);
                                 int protectionStatus;
                                 if (int.TryParse(win32_ev_obj["ProtectionStatus"].ToString(), out protectionStatus))
@@ -695,6 +696,8 @@ namespace utilities
                         {
                             try
                             {
+                                if (null == win32_ev_obj["DriveLetter"] || 0 == win32_ev_obj["DriveLetter"].ToString().Length)
+                                    continue;
                                 // The drive letter read here is uppercased, but volLetter is
                                 // compared as given, so a lowercase argument never matches and
                                 // ENC_NONE is returned.
