@@ -128,10 +128,11 @@ namespace utilities {
         public DirNode(string root)
         {
             Root = root.TrimEnd(Path.DirectorySeparatorChar);
+            string scanPath = Root.EndsWith(Path.VolumeSeparatorChar.ToString()) ? Root + Path.DirectorySeparatorChar : Root;
             subDirectories = new List<DirNode>();
             subFiles = new List<FileNode>();
-            subFiles.AddRange(GetFiles(Root));
-            subDirectories.AddRange(GetDirectories(Root));
+            subFiles.AddRange(GetFiles(scanPath));
+            subDirectories.AddRange(GetDirectories(scanPath));
         }
         /// <summary>
         ///  /找到子目录
@@ -147,7 +148,8 @@ namespace utilities {
 
             foreach (var subdir in subDirectories)
             {
-                if (subdirpath.Contains(subdir.Root))
+                if (subdirpath.Equals(subdir.Root, StringComparison.OrdinalIgnoreCase)
+                    || subdirpath.StartsWith(subdir.Root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     return subdir.WalksubDirTree(subdirpath);
                 }
