@@ -26,11 +26,11 @@ namespace utilities
             {
                 if (File.Exists(sourceFile))
                 {
-                    // For a bare file name such as "a.txt" this is "", and CreateDirectory throws
-                    // on "", so the copy fails through the catch below.
+                    // For a bare file name such as "a.txt" this is "", which means the current
+                    // directory, so nothing needs to be created.
                     var targetDir = Path.GetDirectoryName(targetFile);
 
-                    if (!Directory.Exists(targetDir))
+                    if (!string.IsNullOrEmpty(targetDir) && !Directory.Exists(targetDir))
                     {
                         Directory.CreateDirectory(targetDir);
                     }
@@ -266,18 +266,18 @@ namespace utilities
                     {
                         if (shouldFlush)
                         {
-                            // FileMode.Create truncates an existing target before the source is
-                            // opened, so if opening the source fails the target is left empty.
-                            using (var target = new FileStream(targetFile, FileMode.Create))
+                            // The source is opened for reading before FileMode.Create truncates an
+                            // existing target, so if opening the source fails the target is kept.
+                            using (var source = new FileStream(sourceFile, FileMode.Open, FileAccess.Read))
                             {
-                                using (var source = new FileStream(sourceFile, FileMode.Open))
+                                using (var target = new FileStream(targetFile, FileMode.Create))
                                 {
                                     source.CopyTo(target);
+                                    // Flush(true) also flushes the OS buffers to disk, so the data
+                                    // is on the device before the method returns.
+                                    target.Flush(true);
+                                    Utils.Log.Debug($"Copy File \"{sourceFile}\" to File \"{targetFile}\" with forced flushing.");
                                 }
-                                // Flush(true) also flushes the OS buffers to disk, so the data is
-                                // on the device before the method returns.
-                                target.Flush(true);
-                                Utils.Log.Debug($"Copy File \"{sourceFile}\" to File \"{targetFile}\" with forced flushing.");
                             }
                         }
                         else
@@ -353,22 +353,24 @@ namespace utilities
                     Directory.CreateDirectory(destDirPath);
                 }
 
+                var allCopied = true;
+
                 //- Copy files in current directory.
                 foreach (var srcFile in Directory.GetFiles(srcDirPath))
                 {
-                    // The result of each CopyFile is ignored. A file that fails to copy is only
-                    // logged and the directory still reports success.
-                    CopyFile(srcFile, Path.Combine(destDirPath, Path.GetFileName(srcFile)));
+                    // The result of each CopyFile is kept. A file that fails to copy is logged,
+                    // the remaining files are still copied and the directory reports failure.
+                    allCopied &= CopyFile(srcFile, Path.Combine(destDirPath, Path.GetFileName(srcFile)));
                 }
                 //- Recursively copy files.
                 foreach (var srcSubDir in Directory.GetDirectories(srcDirPath))
                 {
-                    // The recursive result is ignored too. Only an exception, such as a missing
-                    // source directory, makes the top call return false.
-                    CopyDirectory(srcSubDir, Path.Combine(destDirPath, Path.GetFileName(srcSubDir)));
+                    // The recursive result is kept too, so a failure anywhere in the tree makes
+                    // the top call return false.
+                    allCopied &= CopyDirectory(srcSubDir, Path.Combine(destDirPath, Path.GetFileName(srcSubDir)));
                 }
 
-                result = true;
+                result = allCopied;
             }
             catch (Exception exp)
             {
