@@ -22,7 +22,7 @@ namespace utilities {
 				res = "{";
 
 				if (0 < list.Count)
-					list.ForEach(l => { res += l.ToString() + ", "; });
+					list.ForEach(l => { res += l?.ToString() + ", "; });
 
 				res += "}";
 			}
