@@ -14,11 +14,12 @@ namespace utilities
         private static readonly string EXCALIBUR_TORRITIX_NAME = "Torritix";
 
         /// <summary>
-        /// ProgramW6432 is defined only on 64-bit Windows. If it is missing, Path.Combine throws
-        /// and the type initializer fails on first use.
+        /// ProgramW6432 is defined only on 64-bit Windows. If it is missing, the Program Files
+        /// folder of the running process is used.
         /// </summary>
         private static readonly string EXCALIBUR_PROGRAMFILES_FOLDER =
-            Path.Combine(Environment.GetEnvironmentVariable("ProgramW6432"), EXCALIBUR_TORRITIX_NAME);
+            Path.Combine(Environment.GetEnvironmentVariable("ProgramW6432")
+                         ?? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), EXCALIBUR_TORRITIX_NAME);
 
         private static readonly string EXCALIBUR_PROMGRAMDATA_FOLDER =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), EXCALIBUR_TORRITIX_NAME);
@@ -69,9 +70,8 @@ namespace utilities
             // call IsVaildMainOSFile first.
             if (target.StartsWith(EXCALIBUR_PROMGRAMDATA_NAME, StringComparison.CurrentCultureIgnoreCase))
             {
-                // Replace removes every occurrence of the prefix, not only the leading one, and
-                // does so case-sensitively, unlike the StartsWith test above.
-                target = target.Replace(EXCALIBUR_PROMGRAMDATA_NAME, string.Empty);
+                // Only the leading prefix is removed, as matched by the StartsWith test above.
+                target = target.Substring(EXCALIBUR_PROMGRAMDATA_NAME.Length);
                 if (target.StartsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     // The leading separator is removed, because Path.Combine would treat "\\x" as
@@ -82,8 +82,14 @@ namespace utilities
             }
             else // EXCALIBUR_PROGRAMFILES_NAME or EXCALIBUR_PROGRAMFILES_EN_NAME
             {
-                target = target.Replace(EXCALIBUR_PROGRAMFILES_NAME, string.Empty)
-                         .Replace(EXCALIBUR_PROGRAMFILES_EN_NAME, string.Empty);
+                if (target.StartsWith(EXCALIBUR_PROGRAMFILES_NAME, StringComparison.CurrentCultureIgnoreCase))
+                {
+                    target = target.Substring(EXCALIBUR_PROGRAMFILES_NAME.Length);
+                }
+                else if (target.StartsWith(EXCALIBUR_PROGRAMFILES_EN_NAME, StringComparison.CurrentCultureIgnoreCase))
+                {
+                    target = target.Substring(EXCALIBUR_PROGRAMFILES_EN_NAME.Length);
+                }
                 if (target.StartsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     target = target.Substring(1);
