@@ -613,9 +613,11 @@ namespace utilities
         {
             ProcessHelper.AdjustProcessTokenPrivileges(WinAPI.GetCurrentProcess(), "SeSystemEnvironmentPrivilege");
 
-            // Always writes 200 bytes, whatever the size of byteArray; a shorter array makes the
-            // native call read past its end.
-            bool result = WinAPI.SetFirmwareEnvironmentVariable(UefiVar_User, UefiVar_User_Guid, byteArray, 200);
+            // Always writes 200 bytes, whatever the size of byteArray; a shorter array is padded
+            // with zeros.
+            byte[] data = new byte[UefiVar_User_LengthMax];
+            Array.Copy(byteArray, data, Math.Min(byteArray.Length, data.Length));
+            bool result = WinAPI.SetFirmwareEnvironmentVariable(UefiVar_User, UefiVar_User_Guid, data, 200);
 
             if (result)
             {
@@ -680,8 +682,10 @@ namespace utilities
 
             try
             {
-                // Writes a fixed 2048 bytes, so byteArray must be at least that long.
-                result = WinAPI.SetFirmwareEnvironmentVariable(UefiVar_BcURL, UefiVar_BcURL_Guid, byteArray, 2048);
+                // Writes a fixed 2048 bytes; a shorter byteArray is padded with zeros.
+                byte[] data = new byte[UefiVar_BcURL_LengthMax];
+                Array.Copy(byteArray, data, Math.Min(byteArray.Length, data.Length));
+                result = WinAPI.SetFirmwareEnvironmentVariable(UefiVar_BcURL, UefiVar_BcURL_Guid, data, 2048);
 
                 if (!result)
                 {
