@@ -145,8 +145,7 @@ namespace utilities
                 switch (part)
                 {
                     case CompID.SOS:
-                        mount_dellsupport(path, null, true, targetKeyFiles);
-                        retVal = true;
+                        retVal = mount_dellsupport(path, null, true, targetKeyFiles);
                         break;
                     case CompID.WRE:
                         mount_wre(path, targetKeyFiles);
@@ -287,7 +286,10 @@ namespace utilities
         // mount volume via volume info
         public static string mount_by_label(string keyword, string mountpoint)
         {
-            return mount(find_by_label(keyword), mountpoint);
+            ManagementObject vol = find_by_label(keyword);
+            if (vol == null)
+                throw new FailedToMountException("No partition found");
+            return mount(find_by_guid(Convert.ToString(vol[vol_prop_Path])), mountpoint);
         }
 
         // mount volume via volume guid info
@@ -407,7 +409,7 @@ namespace utilities
             while (true)
             {
                 mp = get_mp_by_guid(keyword);
-                if (mp == null)
+                if (mp == null || !isMounted(mp))
                     break;
                 umount(mp);
             }
