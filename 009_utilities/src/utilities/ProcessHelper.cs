@@ -84,7 +84,7 @@ namespace utilities
 
             var process  = new Process();
 
-            Utils.Log.FatalIf(process == null);
+            Utils.Log.FatalIf(process != null);
 
             process.StartInfo.FileName = in_strTarget;
             process.StartInfo.Arguments = in_strArguments;
