@@ -57,7 +57,7 @@ namespace utilities {
                 RegistryKey sp = subKeys.OpenSubKey(sKey);
                 string displayName = (string)sp.GetValue(@"DisplayName");
                 string publisher = (string)sp.GetValue(@"Publisher");
-                string displayVersion = (string)sp.GetValue(@"DisplayVersion");
+                string displayVersion = sp.GetValue(@"DisplayVersion")?.ToString();
                 sp.Close();
                 if (DisplayName.Equals(displayName) && Publisher.Equals(publisher))
                 {
