@@ -467,7 +467,7 @@ namespace utilities
                 {
                     // DWord must fit 0..4294967295. A negative or malformed value throws and
                     // returns false.
-                    registryKey.SetValue(name, uint.Parse(value), RegistryValueKind.DWord);
+                    registryKey.SetValue(name, unchecked((int)uint.Parse(value)), RegistryValueKind.DWord);
                 }
                 else if (string.Compare(kind, @"MultiString", true) == 0)
                 {
@@ -507,7 +507,7 @@ namespace utilities
             {
                 // A missing valueName makes GetValueKind throw, so the method returns false before
                 // writing anything.
-                object value = registryKey.GetValue(valueName);
+                object value = registryKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 RegistryValueKind kind = registryKey.GetValueKind(valueName);
                 // The new value is written before the old one is deleted, so a failure here leaves
                 // the original in place.
@@ -537,13 +537,14 @@ namespace utilities
 
             try
             {
-                // The old tree is deleted only after a successful copy. A failed copy still
-                // returns true, and the new subkey may already exist.
+                // The old tree is deleted only after a successful copy. A failed copy
+                // returns false, and the new subkey may already exist.
                 if (CopyKey(registryKey, subKeyName, newSubKeyName))
                 {
                     registryKey.DeleteSubKeyTree(subKeyName);
+                    return true;
                 }
-                return true;
+                return false;
             }
             catch (Exception)
             {
@@ -588,7 +589,7 @@ namespace utilities
             {
                 foreach (var valueName in sourceKey.GetValueNames())
                 {
-                    object objValue = sourceKey.GetValue(valueName);
+                    object objValue = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                     RegistryValueKind valKind = sourceKey.GetValueKind(valueName);
                     destinationKey.SetValue(valueName, objValue, valKind);
                 }
