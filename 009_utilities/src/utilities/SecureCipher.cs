@@ -171,7 +171,10 @@ namespace utilities
             Byte[] bytRet = null;
             try
             {
-                bytRet = _encryptor.TransformFinalBlock(data, 0, data.Length);
+                lock (_syncRoot)
+                {
+                    bytRet = _encryptor.TransformFinalBlock(data, 0, data.Length);
+                }
             }
             catch (Exception ex)
             {
@@ -189,7 +192,10 @@ namespace utilities
             Byte[] bytRet = null;
             try
             {
-                bytRet = _decryptor.TransformFinalBlock(data, 0, data.Length);
+                lock (_syncRoot)
+                {
+                    bytRet = _decryptor.TransformFinalBlock(data, 0, data.Length);
+                }
             }
             catch (Exception ex)
             {
