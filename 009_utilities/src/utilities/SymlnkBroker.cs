@@ -242,12 +242,12 @@ namespace utilities
             {
                 Byte[] strFileNameByte = null;
                 string strFileName = string.Empty;
-                if ((FileAttributes.Directory == findFileData.dwFileAttributes) == isDir)
+                if ((FileAttributes.Directory == (findFileData.dwFileAttributes & FileAttributes.Directory)) == isDir)
                 {
                     if (findFileData.dwFileAttributes != FileAttributes.Directory || isDir)
                     {
                         strFileNameByte = System.Text.Encoding.Unicode.GetBytes(findFileData.cFileName);
-                        strFileName = System.Text.Encoding.Default.GetString(strFileNameByte);
+                        strFileName = System.Text.Encoding.Unicode.GetString(strFileNameByte);
                         if (!string.IsNullOrEmpty(strFileName) && !strFileName.StartsWith("."))
                         {
                             file_list.Add(strFileName.TrimEnd(new char[] { '\u0000' }));
