@@ -152,11 +152,12 @@ namespace utilities {
             // Subfolders are handled first, recursing depth-first before this folder's own files
             // are added.
             foreach (string dir in dirs) {
-                if (ZipDirectory(zipName, dir) != 0) {
+                int subResult = ZipDirectory(zipName, dir);
+                if (subResult != 0) {
                     if (File.Exists(zipName)){
-                        // A failing subfolder is skipped whenever the archive file exists, so the
-                        // whole run can still return 0.
-                        continue;//maybe the folder is already zipped, current folder will be emtpy
+                        // A failing subfolder stops the run and its error code is passed up to
+                        // the caller.
+                        return subResult;
                     }
                     MBLog.Logger.Info("Failed to write zip file");
                     return (-1);
