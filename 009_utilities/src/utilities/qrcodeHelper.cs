@@ -152,17 +152,19 @@ namespace utilities
             {
                 // The target directory is created first so that Save does not fail on a missing
                 // folder.
-                if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(fileName)))
+                if (!string.IsNullOrEmpty(System.IO.Path.GetDirectoryName(fileName)) && !System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(fileName)))
                 {
                     System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(fileName));
                 }
-                Image img = GenerateQRCodeToImage(text, width, height, margin, characterSet, disableECI, errorLevel);
-                if(img == null)
+                using (Image img = GenerateQRCodeToImage(text, width, height, margin, characterSet, disableECI, errorLevel))
                 {
-                   return false;
+                    if(img == null)
+                    {
+                       return false;
+                    }
+                    img.Save(fileName, ImageFormat.Bmp);
+                    return true;
                 }
-                img.Save(fileName, ImageFormat.Bmp);
-                return true;
             }
             catch (Exception ex)
             {
