@@ -115,8 +115,8 @@ namespace xmlhelper
                 System.Xml.Linq.XElement root = doc.Root;
                 System.Xml.Linq.XNamespace ns = root.GetDefaultNamespace();
 
-                // The query is lazy; the missing-element and cast errors it can throw only surface
-                // at ToList below, outside this try.
+                // The query is lazy; the missing-element and cast errors it can throw surface
+                // at the ToList inside this try.
                 enumerable = from e in doc.Root.Element(ns + "Object").Element(ns + "osmap").Elements(ns + "os")
                              select new OSInfo()
                              {
@@ -129,6 +129,7 @@ namespace xmlhelper
                                  Wim = (from r in e.Elements(ns + "url")
                                         select new WimInfo { Signature = (string)r.Attribute("signature"), Url = r.Value }).ToList()
                              };
+                enumerable = enumerable.ToList();
 
             }
             catch (Exception ex)
