@@ -154,7 +154,8 @@ namespace xmlhelper
         }
 
         /// <summary>
-        /// Returns false only when the parent or the windows_installers element is missing; an
+        /// Returns false when the parent or the windows_installers element is missing, or when an
+        /// installer's program or file node fails to parse (that installer is skipped); an
         /// installer element with no installer children returns true with installerInfos left null.
         /// </summary>
         public static bool Parse(XElement installersParentNode, out List<InstallerInfo> installerInfos)
@@ -200,9 +201,16 @@ namespace xmlhelper
                     foreach (XElement customUpdate in installerNodeList)
                     {
                         //program
-                        Utils.Log.FatalIf(Common.ProgramNodeConfig.ParseByParentElement(customUpdate, out program), null);
+                        bool programParsed = Common.ProgramNodeConfig.ParseByParentElement(customUpdate, out program);
+                        Utils.Log.FatalIf(programParsed, null);
                         //stpack full file info
-                        Utils.Log.FatalIf(Common.LeafFileNodeConfig.ParseByParentElement(customUpdate, out stPack_Ffi), null);
+                        bool fileParsed = Common.LeafFileNodeConfig.ParseByParentElement(customUpdate, out stPack_Ffi);
+                        Utils.Log.FatalIf(fileParsed, null);
+                        if (!programParsed || !fileParsed)
+                        {
+                            isSuccessful = false;
+                            continue;
+                        }
                         //arguments
                         innerNode = customUpdate.Element(NodeTag_installer_arguments);
                         // A missing arguments element gives null, while an empty one gives an
