@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using Mailbox;
 using Microsoft.Win32;
 using utilities;
@@ -148,12 +149,28 @@ namespace Tests.Mailbox
         }
 
         [Fact]
+        public void MailboxSavedWithoutRepairSessionLoadsAnEmptySession()
+        {
+            // The JSON store's own serializer, as JsonPersistableMailbox uses it.
+            Type data = typeof(MainMailBox).Assembly.GetType("Mailbox.MailboxData");
+            string saved = Encoding.UTF8.GetString(Utils.AsJSONBytes(Activator.CreateInstance(data, true)));
+            Assert.Contains("\"sosRepairSessionInfo\"", saved);
+            saved = Regex.Replace(saved, ",?\"sosRepairSessionInfo\":\\{[^}]*\\}", "");
+            IMailBox loaded = (IMailBox)Utils.AsJSONObject(Encoding.UTF8.GetBytes(saved), data);
+            Assert.Equal(0u, loaded.GetSOSRepairSessionID());
+        }
+
+        [Fact]
         public void ExportWithoutPrivateFieldsKeepsLiveMailbox()
         {
             string json = Path.Combine(Root, "export.json");
             using (MainMailBox mb = Open(false))
             {
                 Fill(mb);
+                Assert.True(mb.Save(false, false));
+                Assert.True(mb.Export2LocalFile(json, MailboxType.Json, true));
+                // A one-off export leaves the change to the periodic flush.
+                Assert.True(mb.IsDirty());
                 Assert.True(mb.Save(true, false));
                 Assert.True(mb.Export2LocalFile(json, MailboxType.Json, true));
                 Assert.True(mb.Export2LocalFile(MainMailBox.Local_Flush_Mailbox_File_FullPath, MailboxType.ProtoBuffer, true));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using DorviNorWinRE;
 using Ionic.Zip;
 using Microsoft.WMI.Storage;
@@ -267,9 +268,15 @@ namespace OSRIUtilsTests
             Assert.False(result);
             Assert.Equal(AuditInstllationStatus.Failed, AuditInstallerAdadpter.GetInstallationResult(2, out result, out error));
             Assert.NotEmpty(error);
-            Assert.True(File.Exists(Path.Combine(folder, "sys", @"torritix\audit", "status.json")));
+            string statusFile = Path.Combine(folder, "sys", @"torritix\audit", "status.json");
+            Assert.True(File.Exists(statusFile));
 
-            AuditInstallerAdadpter.RemoveStatusData();
+            // A malformed file fails the update and leaves the lock free for other threads and processes.
+            File.WriteAllText(statusFile, "{");
+            Assert.ThrowsAny<Exception>(() => adapter.UpdateInstallationStatus(2, true, out error));
+            Thread other = new Thread(AuditInstallerAdadpter.RemoveStatusData);
+            other.Start();
+            other.Join();
             Assert.Equal(AuditInstllationStatus.Unstarted, AuditInstallerAdadpter.GetCurrentStatusIndex(out index, out error));
             Assert.Equal(AuditInstllationStatus.Unstarted, AuditInstallerAdadpter.GetInstallationResult(0, out result, out error));
         }
