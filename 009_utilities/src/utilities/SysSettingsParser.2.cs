@@ -210,6 +210,8 @@ namespace utilities
                                         Url = url.Value
                                     }).ToList(),
                         };
+                // The query is lazy; ToList runs it here, so its errors reach the catch below.
+                osmaps = osmaps.ToList();
             }
             catch (Exception e)
             {
