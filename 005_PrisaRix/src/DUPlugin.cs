@@ -1628,12 +1628,12 @@ namespace PrisaRix
                 bool isSuccessful = false;
                 string retryCode = "";
                 List<InstallResultInfo> deployResults = null;
-                bool bRestartSystem = deployResultWrapper.Parse(downloadDir
+                bool bResultParsed = deployResultWrapper.Parse(downloadDir
                     , out retryCode, out deployResults);
-                Utils.Log.WarningIf(bRestartSystem, "deployResultWrapper.Parse failed");
-                // Despite its name, bRestartSystem is the parse result. When it is true, a retry
-                // code takes precedence; otherwise each deploy result becomes an install result.
-                if (bRestartSystem) // bug 450261, failed result parsed or file error
+                Utils.Log.WarningIf(bResultParsed, "deployResultWrapper.Parse failed");
+                // When the results were parsed, a retry code takes precedence; otherwise each
+                // deploy result becomes an install result.
+                if (bResultParsed) // failed result parsed or file error
                 {
                     if (!(string.IsNullOrEmpty(retryCode)))
                     {

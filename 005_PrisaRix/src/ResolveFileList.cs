@@ -617,7 +617,7 @@ namespace PrisaRix
                             // The raw TargetPath is passed unchanged as the key, next to the
                             // unified destination path.
                             SOSCopyItem item = new SOSCopyItem(Utils.UnifyFileFullName(prefSubPath + f.FileInfo.TargetPath),
-                                // Important!!!  See Issue 311 in Mantis. The original key doesn't support "/" in file name! So no operations should be done between Backend manifest and it.
+                                // Important!!!  The original key doesn't support "/" in file name! So no operations should be done between Backend manifest and it.
                                 scope, f.FileInfo.TargetPath, f.FileInfo.Container, f.FileInfo.DriverInject, true);
                             copyFiles.Add(item);
                         }

@@ -75,7 +75,7 @@ namespace utilities
             if (volume != null)
             {
                 Utils.Log.Info("IsRemovableDriver for volume " + volume.volumeName);
-                // Fix Issue 634941 use a better method to verify if a USB volume
+                // Use a better method to verify if a USB volume
                 foreach (Partition partition in volume.partitions)
                 {
                     foreach (DiskDrive driver in partition.Drives)

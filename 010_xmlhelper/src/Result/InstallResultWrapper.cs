@@ -35,7 +35,7 @@ namespace xmlhelper.Result
             {
                 // Only one installer result is expected; if there are more, the extras are ignored
                 // after logging.
-                Utils.Log.FatalIf(1 == resultList.Count); // 47: disable multiple installers by 20160330
+                Utils.Log.FatalIf(1 == resultList.Count); // disable multiple installers by 20160330
 
                 resultInfo = resultList[0];
             }
