@@ -53,7 +53,7 @@ namespace Mailbox
         public const int MaxStringLengthEmail = 254;  // check MSDN System.Net.Mail.MailAddress
         public const int MaxStringLengthMSAUserID = 32;
         public const int MaxStringLengthWIFISSID = 32; // WLAN_MAX_NAME_LENGTH, check MSDN WlanConnect
-        public const int MaxStringLengthWIFIPassword = 64; // Check bugzilla 7722 "Password can contain up to 64 characters"
+        public const int MaxStringLengthWIFIPassword = 64; // "Password can contain up to 64 characters"
         public const int MaxStringLengthWIFIUserName = 64;
         public const int MaxStringLengthMyAccountRefreshToken = 256;
         public const int MaxStringLengthUserActivityLogPath = 64;

@@ -957,7 +957,7 @@ namespace Mailbox
                 set
                 {
                     String hostName = (value == null) ? String.Empty : value.Trim();
-                    if (hostName.Length > 255)
+                    if (hostName.Length > Constants.MaxStringLengthHostName)
                     {
                         Utils.Log.Warning("Invalid host name (too long!). Skip the name: " + hostName);
                     }
@@ -1092,9 +1092,9 @@ namespace Mailbox
                 userPreferences.Clear();
                 return Results.Success;
             }
-            if (users.Count() > 12)
+            if (users.Count() > Constants.MaxCountUsers)
             {
-                Utils.Log.Error("users.Count(" + users.Count() + ") exceeds limit " + 12);
+                Utils.Log.Error("users.Count(" + users.Count() + ") exceeds limit " + Constants.MaxCountUsers);
                 return Results.Overflow;
             }
             //Duplicate data check.
@@ -1185,9 +1185,9 @@ namespace Mailbox
                 netConfig.wiredIPv4 = new List<IPV4AdderssConfig>();
                 return Results.Success;
             }
-            if (2 < ipv4s.Count)
+            if (Constants.MaxCountIPv4Settings < ipv4s.Count)
             {
-                Utils.Log.Fatal("ipv4s.Count(" + ipv4s.Count + ") exceeds limit " + 2);
+                Utils.Log.Fatal("ipv4s.Count(" + ipv4s.Count + ") exceeds limit " + Constants.MaxCountIPv4Settings);
                 return Results.Overflow;
             }
             //save result.
@@ -1196,10 +1196,10 @@ namespace Mailbox
             List<IPV4AdderssConfig> tmp = new List<IPV4AdderssConfig>();
             foreach (IPV4Configuration cfg in ipv4s)
             {
-                if (cfg.DNSs != null && 2 < cfg.DNSs.Count)
+                if (cfg.DNSs != null && Constants.MaxCountDns < cfg.DNSs.Count)
                 {
                     ret = Results.Overflow;
-                    Utils.Log.Fatal("DNS.Count(" + cfg.DNSs.Count + ") exceeds limit " + 2);
+                    Utils.Log.Fatal("DNS.Count(" + cfg.DNSs.Count + ") exceeds limit " + Constants.MaxCountDns);
                     break;
                 }
                 IPV4AdderssConfig newIpAddress = new IPV4AdderssConfig(cfg.DHCP, cfg.IP, cfg.Mask, cfg.Gateway, cfg.MacAddress, cfg.DNSs);
@@ -1295,9 +1295,9 @@ namespace Mailbox
 
             }
 
-            if (10 < settings.Count())
+            if (Constants.MaxCountWifiSettings < settings.Count())
             {
-                Utils.Log.Error("settings.Count(" + settings.Count() + ") exceeds limit " + 10);
+                Utils.Log.Error("settings.Count(" + settings.Count() + ") exceeds limit " + Constants.MaxCountWifiSettings);
                 return Results.Overflow;
             }
             List<WifiAccess> tmpRet = new List<WifiAccess>();
@@ -1310,8 +1310,8 @@ namespace Mailbox
                 // Lengths are checked before WifiAccess trims the SSID. Padding therefore counts
                 // toward the 32-character limit, and the duplicate check compares the untrimmed
                 // text.
-                if (wifiSettings.SSID.Length > 32 
-                    || (wifiSettings.Password != null && wifiSettings.Password.Length > 64))
+                if (wifiSettings.SSID.Length > Constants.MaxStringLengthWIFISSID 
+                    || (wifiSettings.Password != null && wifiSettings.Password.Length > Constants.MaxStringLengthWIFIPassword))
                 {
                     return Results.StringOverflow;
                 }
@@ -1444,14 +1444,14 @@ namespace Mailbox
                 Utils.Log.Warning("settings == null");
                 return Results.BadParameter;
             }
-            if ((settings.ChatContinuityToken != null) && (settings.ChatContinuityToken.Length > 64))
+            if ((settings.ChatContinuityToken != null) && (settings.ChatContinuityToken.Length > Constants.MaxStringLengthChatContinuityToken))
             {
-                Utils.Log.Error("settings.ChatContinuityToken.Length(" + settings.ChatContinuityToken.Length + " exceeds limit " + 64);
+                Utils.Log.Error("settings.ChatContinuityToken.Length(" + settings.ChatContinuityToken.Length + " exceeds limit " + Constants.MaxStringLengthChatContinuityToken);
                 return Results.StringOverflow;
             }
-            if ((settings.ChatSpecURL != null) && (settings.ChatSpecURL.Length > 128))
+            if ((settings.ChatSpecURL != null) && (settings.ChatSpecURL.Length > Constants.MaxStringLengthURLChatSpec))
             {
-                Utils.Log.Error("settings.ChatSpecURL.Length(" + settings.ChatSpecURL.Length + " exceeds limit " + 128);
+                Utils.Log.Error("settings.ChatSpecURL.Length(" + settings.ChatSpecURL.Length + " exceeds limit " + Constants.MaxStringLengthURLChatSpec);
                 return Results.StringOverflow;
             }
             this.ChatContinuityToken = settings.ChatContinuityToken;
@@ -1619,9 +1619,9 @@ namespace Mailbox
                 MyAccountRefreshToken = String.Empty;
                 return Results.Success;
             }
-            if (myAccountRefreshToken.Length > 256)
+            if (myAccountRefreshToken.Length > Constants.MaxStringLengthMyAccountRefreshToken)
             {
-                Utils.Log.Info("myAccountRefreshToken.Length(" + myAccountRefreshToken.Length + ") exceeds limit " + 256);
+                Utils.Log.Info("myAccountRefreshToken.Length(" + myAccountRefreshToken.Length + ") exceeds limit " + Constants.MaxStringLengthMyAccountRefreshToken);
                 return Results.StringOverflow;
             }
             MyAccountRefreshToken = myAccountRefreshToken;
@@ -1661,9 +1661,9 @@ namespace Mailbox
                 DDVAlterCodes.Clear();
                 return Results.Success;
             }
-            if (alerts.Count() > 5)
+            if (alerts.Count() > Constants.MaxCountDDVAlertCodes)
             {
-                Utils.Log.Info("alerts.Count(" + alerts.Count() + ") exceeds limit " + 5);
+                Utils.Log.Info("alerts.Count(" + alerts.Count() + ") exceeds limit " + Constants.MaxCountDDVAlertCodes);
                 return Results.Overflow;
             }
             Results ret = Results.Success;
@@ -1675,10 +1675,10 @@ namespace Mailbox
                     Utils.Log.Error("null == alert");
                     break;
                 }
-                if (tmp.Length > 18)
+                if (tmp.Length > Constants.MaxStringLengthDDVAlertCode)
                 {
                     ret = Results.StringOverflow;
-                    Utils.Log.Error("alert.Length(" + tmp.Length + ") exceeds limit " + 18);
+                    Utils.Log.Error("alert.Length(" + tmp.Length + ") exceeds limit " + Constants.MaxStringLengthDDVAlertCode);
                     break;
                 }
             }
@@ -1726,9 +1726,9 @@ namespace Mailbox
                 SOSReasonCodes.Clear();
                 return Results.Success;
             }
-            if (codes.Count() > 5)
+            if (codes.Count() > Constants.MaxCountSOSReasonCodes)
             {
-                Utils.Log.Info("codes.Count(" + codes.Count() + ") exceeds limit " + 5);
+                Utils.Log.Info("codes.Count(" + codes.Count() + ") exceeds limit " + Constants.MaxCountSOSReasonCodes);
                 return Results.Overflow;
             }
             SOSReasonCodes.Clear();
@@ -1815,9 +1815,9 @@ namespace Mailbox
                 UserActivityLogPath = String.Empty;
                 return Results.Success;
             }
-            if (path.Length > 64)
+            if (path.Length > Constants.MaxStringLengthUserActivityLogPath)
             {
-                Utils.Log.Error("path.Length(" + path.Length + ") exceeds limit " + 64);
+                Utils.Log.Error("path.Length(" + path.Length + ") exceeds limit " + Constants.MaxStringLengthUserActivityLogPath);
                 return Results.StringOverflow;
             }
             UserActivityLogPath = path;
@@ -1862,9 +1862,9 @@ namespace Mailbox
                 return Results.Success;
             }
 
-            if (url.Length > 128)
+            if (url.Length > Constants.MaxStringLengthURLWebPortal)
             {
-                Utils.Log.Error("url.Length(" + url.Length + ") exceeds limit " + 128);
+                Utils.Log.Error("url.Length(" + url.Length + ") exceeds limit " + Constants.MaxStringLengthURLWebPortal);
                 return Results.StringOverflow;
             }
             WebPortalURL = url;
@@ -1916,7 +1916,7 @@ namespace Mailbox
         /// </summary>
         public Results SetDiagsLogNumber(String nr)
         {
-            if (nr == null || 10 < nr.Length)
+            if (nr == null || Constants.MaxDiagsLogNumLen < nr.Length)
                 return Results.Failure;
             DiagsLogNumber = nr;
             return Results.Success;

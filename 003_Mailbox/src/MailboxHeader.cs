@@ -42,10 +42,10 @@ namespace Mailbox
         public bool InitFromHeader(byte[] buffer)
         {
             Utils.Log.Info($"MailboxHeader. {nameof(InitFromHeader)}(). buffer.Count():{buffer?.Count()}");
-            if (buffer == null || buffer.Count() > 64)
+            if (buffer == null || buffer.Count() > Constants.MaxStringLengthMailboxHeader)
             {
                 Utils.Log.Error($"MailboxHeader. {nameof(InitFromHeader)}(). Invalid buffer.Count():{buffer?.Count()}, "
-                    + $"is longer than {64}");
+                    + $"is longer than {Constants.MaxStringLengthMailboxHeader}");
                 return false;
             }
 
@@ -89,7 +89,7 @@ namespace Mailbox
         public byte[] AsByteArray()
         {
             Utils.Log.Info($"MailboxHeader. {nameof(AsByteArray)}().");
-            var retVal = new byte[64];
+            var retVal = new byte[Constants.MaxStringLengthMailboxHeader];
 
             var s =  FormatString;
             s += FieldDelimitter;
@@ -102,10 +102,10 @@ namespace Mailbox
             s += SecureNo.ToString();
             var bytes = Encoding.Default.GetBytes(s);
             
-            Array.Clear(retVal, 0, 64);
+            Array.Clear(retVal, 0, Constants.MaxStringLengthMailboxHeader);
             var length = bytes.Count();
 
-            var actualLength = (64 > length) ? length : 64;
+            var actualLength = (Constants.MaxStringLengthMailboxHeader > length) ? length : Constants.MaxStringLengthMailboxHeader;
             Array.Copy(bytes, retVal, actualLength); 
 
             return retVal;

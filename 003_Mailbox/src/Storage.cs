@@ -52,7 +52,7 @@ namespace Mailbox
 			Utils.Log.Info("Storage.Extract() GetBytes(). bytes len:" + (bytes == null? "null": bytes.Length.ToString()));
 			// The 64-byte minimum must be checked before CanRead, because DataCheck copies 64
 			// bytes unconditionally and would throw on a shorter array.
-			if (bytes != null && bytes.Count() >= 64)
+			if (bytes != null && bytes.Count() >= Constants.MaxStringLengthMailboxHeader)
 			{
                 if (!CanRead(bytes))
 				{
@@ -60,8 +60,8 @@ namespace Mailbox
 					return null;
 				}
                 MailboxHeader mbHeader = new MailboxHeader();
-				byte[] headerP = new byte[64];
-				Array.Copy(bytes, headerP, 64);
+				byte[] headerP = new byte[Constants.MaxStringLengthMailboxHeader];
+				Array.Copy(bytes, headerP, Constants.MaxStringLengthMailboxHeader);
 
                 mbHeader.InitFromHeader(headerP);
 
@@ -69,7 +69,7 @@ namespace Mailbox
                 // copy stays within the data.
                 byte[] dataPayload = new byte[mbHeader.PayloadLength];
 
-                Buffer.BlockCopy(bytes, 64, dataPayload, 0, mbHeader.PayloadLength);
+                Buffer.BlockCopy(bytes, Constants.MaxStringLengthMailboxHeader, dataPayload, 0, mbHeader.PayloadLength);
 				format = mbHeader.MailboxType;
                 // The header decides the deserializer, so data saved as JSON is read back as JSON
                 // whatever the caller expects.
@@ -78,7 +78,7 @@ namespace Mailbox
 			else
 			{
 				Utils.Log.Error(bytes == null ? "The Bytes return null when Extract the data" : "The Extracted bytes length("+
-					bytes.Count() +") is less than the max len of MailBox Header:"+64); 
+					bytes.Count() +") is less than the max len of MailBox Header:"+Constants.MaxStringLengthMailboxHeader); 
 			}
 
 			// Null means the data was missing, too short or failed the check.
@@ -99,7 +99,7 @@ namespace Mailbox
 			byte[] bytes = GetBytes();
 
 			Utils.Log.Info("Storage.Save() GetBytes(). bytes len:" + (bytes == null ? "null" : bytes.Length.ToString()));
-			if (bytes != null && bytes.Count() >= 64)
+			if (bytes != null && bytes.Count() >= Constants.MaxStringLengthMailboxHeader)
 			{
                 // A failed check is only logged here; the new mailbox is still built and saved
                 // over the existing data.
@@ -202,8 +202,8 @@ namespace Mailbox
 
 			// Extract the Mailbox-header firstly
             MailboxHeader mailBoxHeader = new MailboxHeader();
-            byte[] headerP = new byte[64];
-			Array.Copy(bytes,headerP, 64);
+            byte[] headerP = new byte[Constants.MaxStringLengthMailboxHeader];
+			Array.Copy(bytes,headerP, Constants.MaxStringLengthMailboxHeader);
 
             if (!mailBoxHeader.InitFromHeader(headerP))
             {
@@ -219,7 +219,7 @@ namespace Mailbox
             }
 
             // verify signature
-            if ((bytes.Length - 64) < mailBoxHeader.PayloadLength)
+            if ((bytes.Length - Constants.MaxStringLengthMailboxHeader) < mailBoxHeader.PayloadLength)
             {
 				Utils.Log.Error("The bytes data length is less than the expected PayloadLength");
                 return false;
@@ -230,7 +230,7 @@ namespace Mailbox
             byte[] secureNoData = System.Text.Encoding.Default.GetBytes(mailBoxHeader.SecureNo.ToString());
             byte[] rawData = new byte[secureNoData.Length+mailBoxHeader.PayloadLength];
             byte[] rawDataP = new byte[mailBoxHeader.PayloadLength];
-            Buffer.BlockCopy(bytes, 64, rawDataP, 0, mailBoxHeader.PayloadLength);
+            Buffer.BlockCopy(bytes, Constants.MaxStringLengthMailboxHeader, rawDataP, 0, mailBoxHeader.PayloadLength);
             Buffer.BlockCopy(secureNoData, 0, rawData, 0, secureNoData.Length);
             Buffer.BlockCopy(rawDataP, 0, rawData, secureNoData.Length, rawDataP.Length);
 

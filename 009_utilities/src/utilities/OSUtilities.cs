@@ -617,7 +617,7 @@ namespace utilities
             // with zeros.
             byte[] data = new byte[UefiVar_User_LengthMax];
             Array.Copy(byteArray, data, Math.Min(byteArray.Length, data.Length));
-            bool result = WinAPI.SetFirmwareEnvironmentVariable(UefiVar_User, UefiVar_User_Guid, data, 200);
+            bool result = WinAPI.SetFirmwareEnvironmentVariable(UefiVar_User, UefiVar_User_Guid, data, UefiVar_User_LengthMax);
 
             if (result)
             {
@@ -685,7 +685,7 @@ namespace utilities
                 // Writes a fixed 2048 bytes; a shorter byteArray is padded with zeros.
                 byte[] data = new byte[UefiVar_BcURL_LengthMax];
                 Array.Copy(byteArray, data, Math.Min(byteArray.Length, data.Length));
-                result = WinAPI.SetFirmwareEnvironmentVariable(UefiVar_BcURL, UefiVar_BcURL_Guid, data, 2048);
+                result = WinAPI.SetFirmwareEnvironmentVariable(UefiVar_BcURL, UefiVar_BcURL_Guid, data, UefiVar_BcURL_LengthMax);
 
                 if (!result)
                 {
