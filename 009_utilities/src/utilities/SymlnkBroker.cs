@@ -240,14 +240,12 @@ namespace utilities
             List<string> file_list = new List<string>();
             do
             {
-                Byte[] strFileNameByte = null;
                 string strFileName = string.Empty;
                 if ((FileAttributes.Directory == (findFileData.dwFileAttributes & FileAttributes.Directory)) == isDir)
                 {
                     if (findFileData.dwFileAttributes != FileAttributes.Directory || isDir)
                     {
-                        strFileNameByte = System.Text.Encoding.Unicode.GetBytes(findFileData.cFileName);
-                        strFileName = System.Text.Encoding.Unicode.GetString(strFileNameByte);
+                        strFileName = findFileData.cFileName;
                         if (!string.IsNullOrEmpty(strFileName) && !strFileName.StartsWith("."))
                         {
                             file_list.Add(strFileName.TrimEnd(new char[] { '\u0000' }));
