@@ -180,8 +180,8 @@ namespace xmlhelper
             //installers
             IEnumerable<XElement> installerNodes =
                      windows_installersNode.Elements(NodeTag_installer);
-            // This logs when the sequence is not null, the opposite of its message; Elements never
-            // returns null.
+            // InfoIf logs when its condition is false, so this logs only for a null sequence, which
+            // Elements never returns.
             Utils.Log.InfoIf(installerNodes != null, "windows installerNodes is null");
 
             if (installerNodes != null)
