@@ -360,60 +360,94 @@ namespace Mailbox
         public bool IsSosEnabled()
         {
             _mut.WaitOne();
-            var result = factory?.BiosInterop?.IsSosEnabled()??false;
-            _mut.ReleaseMutex();
-            return result;
+            try
+            {
+                return factory?.BiosInterop?.IsSosEnabled()??false;
+            }
+            finally
+            {
+                _mut.ReleaseMutex();
+            }
         }
 
         /// <summary>
-        /// This method and the mutex-guarded methods below have no try/finally. If the firmware
-        /// call throws, the mutex is not released by this thread.
+        /// This method and the mutex-guarded methods below release the mutex in a finally block,
+        /// so a firmware call that throws does not leave it held.
         /// </summary>
         public bool SetSosEnabled(bool enabled)
         {
             _mut.WaitOne();
-            bool success = factory.BiosInterop.SetSosEnabled(enabled);
-            utilities.Utils.Log.Info("Sos status is set to:" + enabled);
-            _mut.ReleaseMutex();
-            return success;
+            try
+            {
+                bool success = factory.BiosInterop.SetSosEnabled(enabled);
+                utilities.Utils.Log.Info("Sos status is set to:" + enabled);
+                return success;
+            }
+            finally
+            {
+                _mut.ReleaseMutex();
+            }
         }
         
         public bool IsBIOSConnectEnabled()
         {
             bool connected = false;
             _mut.WaitOne();
-            connected = factory.BiosInterop.IsBiosConnectedEnabled();
-            _mut.ReleaseMutex();
+            try
+            {
+                connected = factory.BiosInterop.IsBiosConnectedEnabled();
+            }
+            finally
+            {
+                _mut.ReleaseMutex();
+            }
             utilities.Utils.Log.Info("BiosConnected status is set to:" + connected);
             return connected;
         }
 
         /// <summary>
-        /// The set result is only logged. The value returned is read from IsSosEnabled.
+        /// The set result is only logged. The value returned is the BIOS Connect state read back.
         /// </summary>
         public bool EanbleBIOSConnected(bool enabled)
         {
             _mut.WaitOne();
-            utilities.Utils.Log.Debug(factory.BiosInterop.SetBiosConnectedEnabled(enabled) ? "SetBiosConnectedEnabled success" : "SetBiosConnectedEnabled failure");
-            bool result = factory.BiosInterop.IsSosEnabled();
-            utilities.Utils.Log.Info("BiosConnected status is set to:" + enabled);
-            _mut.ReleaseMutex();
-            return result;
+            try
+            {
+                utilities.Utils.Log.Debug(factory.BiosInterop.SetBiosConnectedEnabled(enabled) ? "SetBiosConnectedEnabled success" : "SetBiosConnectedEnabled failure");
+                bool result = factory.BiosInterop.IsBiosConnectedEnabled();
+                utilities.Utils.Log.Info("BiosConnected status is set to:" + enabled);
+                return result;
+            }
+            finally
+            {
+                _mut.ReleaseMutex();
+            }
         }
 
         public BCActivateState GetBCActivateState()
         {
             _mut.WaitOne();
-            var state = factory.BiosInterop.GetBCActivateState();
-            _mut.ReleaseMutex();
-            return state;
+            try
+            {
+                return factory.BiosInterop.GetBCActivateState();
+            }
+            finally
+            {
+                _mut.ReleaseMutex();
+            }
         }
 
         public void SetBCActivateState(BCActivateState state)
         {
             _mut.WaitOne();
-            factory.BiosInterop.SetBCActivateState(state);
-            _mut.ReleaseMutex();
+            try
+            {
+                factory.BiosInterop.SetBCActivateState(state);
+            }
+            finally
+            {
+                _mut.ReleaseMutex();
+            }
         }
 
         public string GetBiosVersion()
@@ -488,15 +522,21 @@ namespace Mailbox
         {
             BiosCapsLevel eLevel = BiosCapsLevel.UnsupportedPrebootFlows;
             _mut.WaitOne();
-            if (factory.BiosInterop.IsSupportBootToSOS())
+            try
             {
-                eLevel = BiosCapsLevel.SupportBootToSOS;
+                if (factory.BiosInterop.IsSupportBootToSOS())
+                {
+                    eLevel = BiosCapsLevel.SupportBootToSOS;
+                }
+                else if (factory.BiosInterop.IsSupportExcaliburPreboot())
+                {
+                    eLevel = BiosCapsLevel.SupportPrebootFlows;
+                }
             }
-            else if (factory.BiosInterop.IsSupportExcaliburPreboot())
+            finally
             {
-                eLevel = BiosCapsLevel.SupportPrebootFlows;
+                _mut.ReleaseMutex();
             }
-            _mut.ReleaseMutex();
             return eLevel;
         }
 

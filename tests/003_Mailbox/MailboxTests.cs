@@ -249,6 +249,25 @@ namespace Tests.Mailbox
         }
 
         [Fact]
+        public void FirmwareFlagsAreReadBackAndAFailedCallFreesTheMutex()
+        {
+            DiagDriverBridge bridge = DiagDriverBridge.Instance;
+            Assert.True(bridge.SetSosEnabled(false));
+            Assert.True(bridge.EanbleBIOSConnected(true));
+            Assert.True(bridge.IsBIOSConnectEnabled());
+
+            // A flag the firmware cannot read throws on one thread; the next caller still gets the mutex.
+            string flag = Path.Combine(Environment.GetEnvironmentVariable("STUB_SOS_FLASH_DIR"), "BiosConnectEnabled");
+            File.WriteAllText(flag, "unreadable");
+            Exception thrown = null;
+            System.Threading.Thread caller = new System.Threading.Thread(() => { try { bridge.IsBIOSConnectEnabled(); } catch (Exception ex) { thrown = ex; } });
+            caller.Start();
+            caller.Join();
+            Assert.IsType<FormatException>(thrown);
+            Assert.False(bridge.EanbleBIOSConnected(false));
+        }
+
+        [Fact]
         public void CipherDecryptsOnlyWithTheSeedsItEncryptedWith()
         {
             MainMailBox.GetInstance().Dispose();
