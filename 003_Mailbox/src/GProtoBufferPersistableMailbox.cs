@@ -248,7 +248,9 @@ namespace Mailbox {
                 pbProxyBld.SetAuthFlag(proxyWin.authFlag);
                 if(proxyWin.authFlag) {
                     pbProxyBld.SetUserName(proxyWin.loginName);
-                    pbProxyBld.SetPasswd(proxyWin.passwd);
+                    if(!ShouldExcludePrivateFieldsFromSave) {
+                        pbProxyBld.SetPasswd(proxyWin.passwd);
+                    }
                 }
 
                 netConfigBld.SetWiredProxy(pbProxyBld.Build());
@@ -289,7 +291,9 @@ namespace Mailbox {
                 pbProxyBld.SetAuthFlag(proxyWin.authFlag);
                 if(proxyWin.authFlag) {
                     pbProxyBld.SetUserName(proxyWin.loginName);
-                    pbProxyBld.SetPasswd(proxyWin.passwd);
+                    if(!ShouldExcludePrivateFieldsFromSave) {
+                        pbProxyBld.SetPasswd(proxyWin.passwd);
+                    }
                 }
 
                 netConfigBld.SetWifiProxy(pbProxyBld.Build());

@@ -47,6 +47,18 @@ namespace Mailbox
                 }
                 data.SetWifiNetworks(networkList);
 
+                //clear proxy passwords; a proxy that is not valid without its password is left out
+                ProxyServer proxy = data.GetWiredProxy();
+                if (data.SetWiredProxy(new ProxyServer(proxy.proxyName, proxy.port, proxy.authFlag, proxy.loginName)) != Results.Success)
+                {
+                    data.SetWiredProxy(null);
+                }
+                proxy = data.GetWifiProxy();
+                if (data.SetWifiProxy(new ProxyServer(proxy.proxyName, proxy.port, proxy.authFlag, proxy.loginName)) != Results.Success)
+                {
+                    data.SetWifiProxy(null);
+                }
+
                 //clear local user password
                 var list = data.GetWindowsUsers() ?? new System.Collections.Generic.List<WindowsUserSettings>();
                 var tmpList = new System.Collections.Generic.List<WindowsUserSettings>();

@@ -756,8 +756,8 @@ namespace Mailbox
         }
          
         /// <summary>
-        /// Proxy settings as stored. loginPasswd is a plain data member and is not routed through
-        /// EncryptJSONString, unlike the other secrets in this file.
+        /// Proxy settings as stored. loginPasswd is saved through EncryptJSONString, like the other
+        /// secrets in this file.
         /// </summary>
         [DataContract]
         public class ExcalProxySet
@@ -770,8 +770,16 @@ namespace Mailbox
             public Boolean authFlag;
             [DataMember(Name = "loginName", IsRequired = false)]
             public String loginName;
-            [DataMember(Name = "loginPasswd", IsRequired = false)]
             public String loginPasswd;
+            /// <summary>
+            /// A password saved in plain text before does not decrypt, and is read as it is.
+            /// </summary>
+            [DataMember(Name = "loginPasswd", IsRequired = false)]
+            private String EncryptedLoginPasswd
+            {
+                get { return MailboxData.EncryptJSONString(loginPasswd); }
+                set { loginPasswd = MailboxData.DecryptJSONString(value) ?? value; }
+            }
             /// <summary>
             /// Defaults to empty strings so NetworkConfig.ToString can read proxyName.Length.
             /// Deserialization skips this constructor, however.

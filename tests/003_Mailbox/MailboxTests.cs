@@ -69,7 +69,7 @@ namespace Tests.Mailbox
             Assert.Equal(Results.Success, mb.SetWindowsUsers(Users));
             Assert.Equal(Results.Success, mb.SetWifiNetworks(Wifis));
             Assert.Equal(Results.Success, mb.SetIpv4Configurations(new List<IPV4Configuration> { new IPV4Configuration(false, 0x001122334455, new List<uint> { 0x08080808 }, 0xC0A80102, 0xFFFFFF00, 0xC0A80101) }));
-            Assert.Equal(Results.Success, mb.SetWiredProxy(new ProxyServer("proxy.example", 8080, true, "pu", "pp")));
+            Assert.Equal(Results.Success, mb.SetWiredProxy(new ProxyServer("proxy.example", 8080, true, "pu", "proxy-pass")));
             Assert.Equal(Results.Success, mb.SetChatSettings(new ChatSettings("chat-token", "https://chat.example/x")));
             Assert.Equal(Results.Success, mb.SetWinVersion(new WindowsVersionInfo("Windows 10 Pro", "6.3", "19045", "Professional", "C:\\Windows", "C:\\Windows", "10", "0", "Windows 10")));
             Assert.Equal(Results.Success, mb.SetTimeZone(TimeZoneInfo.Utc));
@@ -95,7 +95,7 @@ namespace Tests.Mailbox
             Assert.Equal(Wifis, mb.GetWifiNetworks());
             Assert.Equal(0xC0A80102u, mb.GetIpv4Configurations().Single().IP);
             Assert.Equal(new List<uint> { 0x08080808 }, mb.GetIpv4Configurations().Single().DNSs);
-            Assert.True(mb.GetWiredProxy().Equal(new ProxyServer("proxy.example", 8080, true, "pu", "pp")));
+            Assert.True(mb.GetWiredProxy().Equal(new ProxyServer("proxy.example", 8080, true, "pu", "proxy-pass")));
             Assert.Equal(new ChatSettings("chat-token", "https://chat.example/x"), mb.GetChatSettings());
             Assert.Equal("19045", mb.GetWinVersion().CurrentBuildNumber);
             Assert.Equal(TimeZoneInfo.Utc.Id, mb.GetTimeZone().Id);
@@ -140,6 +140,8 @@ namespace Tests.Mailbox
             }
             byte[] stored = localFile ? File.ReadAllBytes(MainMailBox.Local_Flush_Mailbox_File_FullPath) : Flash();
             Assert.False(Contains(stored, "wifi-pass-1") || Contains(stored, "secret-1") || Contains(stored, "refresh-token"));
+            // The flash record's proxy password is a plain string field; the JSON file encrypts it.
+            Assert.Equal(format == MailboxType.ProtoBuffer, Contains(stored, "proxy-pass"));
 
             using (MainMailBox mb = Open(localFile))
             {
@@ -190,6 +192,14 @@ namespace Tests.Mailbox
                 Assert.Equal(new[] { "", "" }, mb.GetWifiNetworks().Select(w => w.Password));
                 Assert.True(string.IsNullOrEmpty(((WinAcctLocal)mb.GetWindowsUsers()[0].AccountInfo).Password));
                 Assert.Equal(AccountType.MSA, mb.GetWindowsUsers()[1].GetAcctType());
+                Assert.Equal("pu", mb.GetWiredProxy().loginName);
+                Assert.Equal("", mb.GetWiredProxy().passwd);
+            }
+            File.Copy(json, MainMailBox.Local_Flush_Mailbox_File_FullPath, true);
+            using (MainMailBox mb = Open(true))
+            {
+                Assert.Equal(MailboxType.Json, mb.GetLoadedFormat());
+                Assert.Equal("", mb.GetWiredProxy().passwd);
             }
         }
 
