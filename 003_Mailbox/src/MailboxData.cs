@@ -318,8 +318,8 @@ namespace Mailbox
 
             public IAccountInfo ToWinAccount()
             {
-                // The hash code is not handed back; the rebuilt WinAcctLocal gets null in its
-                // place.
+                // The hash code is not handed back; the rebuilt WinAcctLocal generates it again
+                // from the user name and password.
                 return new WinAcctLocal(UserName, Password, null);
             }
 

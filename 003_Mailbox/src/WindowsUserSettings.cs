@@ -31,7 +31,7 @@ namespace Mailbox
         {
             UserName = (userName == null) ? null : userName.Trim();
             Password = password;
-            CredHashCode = credHashCode;
+            CredHashCode = generateSOSCredential(credHashCode, UserName, password);
 
             IsValid();
         }

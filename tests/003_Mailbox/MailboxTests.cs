@@ -278,6 +278,15 @@ namespace Tests.Mailbox
         }
 
         [Fact]
+        public void LocalAccountCredentialIsCheckedAgainstTheGivenHashOrNameAndPassword()
+        {
+            WinAcctLocal account = new WinAcctLocal(@".\user1", "secret-1");
+            Assert.True(WinAcctLocal.hasSameCredential(account, @".\user1", "secret-1"));
+            Assert.False(WinAcctLocal.hasSameCredential(account, @".\user1", "secret-2"));
+            Assert.True(WinAcctLocal.hasSameCredential(new WinAcctLocal(@".\user1", null, account.CredHashCode), @".\user1", "secret-1"));
+        }
+
+        [Fact]
         public void CipherDecryptsOnlyWithTheSeedsItEncryptedWith()
         {
             MainMailBox.GetInstance().Dispose();
