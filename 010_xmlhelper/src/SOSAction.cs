@@ -82,8 +82,7 @@ namespace xmlhelper
                 foreach (SOSCopyItem copyInfo in copies)
                 {
                     string optFileNodeName = null;
-                    // Directories are written under a different tag, but Parse only reads
-                    // source_file, so a directory entry fails to parse.
+                    // Directories are written under a different tag, and Parse reads either.
                     if (copyInfo.IsFile)
                     {
                         optFileNodeName = NodeTag_copy_source_file;
@@ -232,8 +231,6 @@ namespace xmlhelper
 
                 // save xml file
                 XDocument sosActionDoc = new XDocument(nodesRoot);
-                // isSuccessful is already true here; if saving throws it stays true, so the return
-                // value reflects only whether the directory could be created.
                 try
                 {
                     sosActionDoc.Save(xmlFileFullPath);
@@ -241,6 +238,7 @@ namespace xmlhelper
                 }
                 catch (Exception ex)
                 {
+                    isSuccessful = false;
                     Utils.Log.Fatal("doc.Save exception:" + ex);
                 }
             }
@@ -299,8 +297,9 @@ namespace xmlhelper
                         {
                             try
                             {
-                                //"source_file";
-                                string strSourcePath = node.Element(NodeTag_copy_source_file).Value;
+                                //"source_file" or "source_directory";
+                                XElement xeSource = node.Element(NodeTag_copy_source_file) ?? node.Element(NodeTag_copy_source_directory);
+                                string strSourcePath = xeSource.Value;
                                 XElement xeTarget = node.Element(NodeTag_copy_target_path);
 
                                 string strContainer = node.Element(NodeTag_copy_container).Value;
@@ -322,9 +321,7 @@ namespace xmlhelper
 
                                 string strTargetPath = xeTarget.Value;
                                 string strTargetPartition = xeTarget.Attribute(NodeTag_target_path_attribute_partition).Value;
-                                // The last argument is always true, so every parsed item counts as
-                                // a file.
-                                SOSCopyItem copyInfo = new SOSCopyItem(strSourcePath, strTargetPartition, strTargetPath, strContainer, bDriverInject, true);
+                                SOSCopyItem copyInfo = new SOSCopyItem(strSourcePath, strTargetPartition, strTargetPath, strContainer, bDriverInject, xeSource.Name == NodeTag_copy_source_file);
                                 bDriverInject = false;
                                 copies.Add(copyInfo);
                             }
@@ -347,9 +344,9 @@ namespace xmlhelper
             if (deleteNodes != null)
             {
                 IEnumerable<XElement> readNodes = deleteNodes.Elements(NodeTag_delete_node);
-                // Each later section sets isSuccessful back to true, so an earlier failed section
-                // is hidden when a later one is present.
-                isSuccessful = true;
+                // A later section sets success only when no earlier section was read, so an
+                // earlier failed section is not hidden.
+                isSuccessful = isSuccessful || copyNodes == null;
                 if (readNodes != null)
                 {
                     List<XElement> lstNodes = readNodes.ToList();
@@ -425,7 +422,7 @@ namespace xmlhelper
             if (registryNodes != null)
             {
                 IEnumerable<XElement> readRegistryNodes = registryNodes.Elements(NodeTag_registry_change_node);
-                isSuccessful = true;
+                isSuccessful = isSuccessful || (copyNodes == null && deleteNodes == null);
                 if (readRegistryNodes != null)
                 {
                     List<XElement> lstNodes = readRegistryNodes.ToList();

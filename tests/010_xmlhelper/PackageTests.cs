@@ -186,6 +186,29 @@ namespace XmlHelperTests
         }
 
         [Fact]
+        public void Actions_KeepDirectoryCopies_AndReportFailedSectionsAndSaves()
+        {
+            string sos = Path.Combine(_root, "SOS");
+            var copies = new List<SOSCopyItem> { new SOSCopyItem(@"ESP\fonts", "ESP", @"\EFI\fonts", "", false, false) };
+            Assert.True(SOSAction.Build(sos, copies, null, null));
+            Assert.True(SOSAction.Parse(sos, out List<SOSCopyItem> read, out List<DeleteNodeInfo> delNodes, out List<RegistryChangeInfo> regs));
+            Assert.Equal(new object[] { @"ESP\fonts", false }, new object[] { Assert.Single(read).SourcePath, read[0].IsFile });
+
+            // A copy without its target fails the parse, though the delete nodes after it are read.
+            File.WriteAllText(Path.Combine(sos, "actions.xml"),
+                "<action><copies><copy><source_file>ESP\\a.efi</source_file><container/><driverInject>false</driverInject></copy></copies>" +
+                "<deletenodes><deletenode><partition>ESP</partition><container/><register>False</register><target_path>\\b.efi</target_path><newdata/><ShouldMirror>False</ShouldMirror></deletenode></deletenodes></action>");
+            Assert.False(SOSAction.Parse(sos, out read, out delNodes, out regs));
+            Assert.Null(read);
+            Assert.Single(delNodes);
+
+            // A file that cannot be written fails the build.
+            File.Delete(Path.Combine(sos, "actions.xml"));
+            Directory.CreateDirectory(Path.Combine(sos, "actions.xml"));
+            Assert.False(SOSAction.Build(sos, copies, null, null));
+        }
+
+        [Fact]
         public void CustomAction_SignedManifest_GivesTheAnyPlatformSettings()
         {
             string path = Path.Combine(_root, "BackendManifests", "custom_action.xml");
