@@ -243,7 +243,7 @@ namespace OSRIUtils
                     return false;
                 }
                 // Rewrites Size and FSType in place on each schema; FormatPartitions depends on
-                // that form. The total is used only in the log message below.
+                // that form. The total is the least size the target disk must have.
                 long totalApplySize = FormatPartitionSchemas(partitionSchemas);
                 int? targetDiskNumber = OSRIDiskDetector.CurrentDiskNumber();
                 Disk targetDisk = null;
@@ -263,7 +263,7 @@ namespace OSRIUtils
                     }
                 }
 
-                if (targetDisk == null)
+                if (targetDisk == null || Convert.ToInt64(targetDisk.Size) < totalApplySize)
                 {
                     Utils.Log.Error(string.Format("Unable to find a disk that meets size criteria. (Size >= {0})", totalApplySize));
                     return false;
@@ -708,9 +708,9 @@ namespace OSRIUtils
         }
 
         /// <summary>
-        /// Accepts a plain byte count or a number followed by a binary unit, for example "500MB" =
-        /// 500 * 1048576 = 524288000. An unknown unit leaves the number as bytes, and a failed
-        /// parse gives 0.
+        /// Accepts a plain byte count or a number, which may have a fraction, followed by a binary
+        /// unit, for example "500MB" or "500 MB" = 500 * 1048576 = 524288000. An unknown unit
+        /// leaves the number as bytes, and a failed parse gives 0.
         /// </summary>
         private long ToStorageSize(string argSizeName)
         {
@@ -722,7 +722,7 @@ namespace OSRIUtils
             long size = 0;
             try
             {
-                Regex regex = new Regex(@"[^\d]");
+                Regex regex = new Regex(@"[^\d.]");
                 Match unitMatch = regex.Match(argSizeName);
                 int unitStartIndex = unitMatch.Success ? unitMatch.Index : -1;
                 if (unitStartIndex < 0)
@@ -735,9 +735,9 @@ namespace OSRIUtils
                 else
                 {
                     string sizeValue = argSizeName.Substring(0, unitStartIndex);
-                    string sizeUnit = argSizeName.Substring(unitStartIndex);
+                    string sizeUnit = argSizeName.Substring(unitStartIndex).Trim();
 
-                    double intSize = Convert.ToDouble(sizeValue);
+                    double intSize = Convert.ToDouble(sizeValue, System.Globalization.CultureInfo.InvariantCulture);
                     switch (sizeUnit.ToUpper())
                     {
                         case "G":

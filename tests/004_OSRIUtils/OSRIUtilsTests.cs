@@ -168,12 +168,13 @@ namespace OSRIUtilsTests
             AddPartition(target, 0, StorageMachine.BasicDataGuid, "NTFS", "Old");
             OSRIDiskDetector.ChooseDisk((int)target.Number);
             PartitionManifestParser parser = new PartitionManifestParser();
-            Assert.True(parser.Parse(Signed(Layouts)));
+            // A size may have a fraction and a space before its unit.
+            Assert.True(parser.Parse(Signed(Layouts.Replace("\"16MB\"", "\"16.0 MB\""))));
             // CreatePartitions runs this on the default layout once it has found the manifest by the running
             // program's drive, which a test host has not (it has no entry assembly).
             object[] args = { parser.DisklayoutsData.DisklayoutList.Single(l => l.IsDefault).PartionList, null };
-            Assert.True((bool)typeof(OSRIPartitionWrapper).GetMethod("RecreatePartitions", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(new OSRIPartitionWrapper(), args));
+            MethodInfo recreate = typeof(OSRIPartitionWrapper).GetMethod("RecreatePartitions", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.True((bool)recreate.Invoke(new OSRIPartitionWrapper(), args));
 
             Assert.Equal(new[] { "ESP", null, "OS", "WINRETOOLS", "DATA" }, target.Partitions.Select(p => p.Label));
             Assert.Equal(new[] { "FAT32", null, "NTFS", "NTFS", "NTFS" }, target.Partitions.Select(p => p.FileSystem));
@@ -187,6 +188,14 @@ namespace OSRIUtilsTests
             Assert.Equal(new Dictionary<PartitionType, string> { { PartitionType.ESP, "C" }, { PartitionType.MainOS, "E" }, { PartitionType.WRE, "F" } },
                 (Dictionary<PartitionType, string>)args[1]);
             Assert.Equal('D', other.Partitions.Single().DriveLetter);
+
+            // A disk smaller than the layout's fixed sizes is refused before anything on it is deleted.
+            StorageMachine.MachineDisk small = StorageMachine.AddDisk(GiB);
+            AddPartition(small, 0, StorageMachine.BasicDataGuid, "NTFS", "Old");
+            OSRIDiskDetector.ChooseDisk((int)small.Number);
+            Assert.True(parser.Parse(Signed(Layouts)));
+            Assert.False((bool)recreate.Invoke(new OSRIPartitionWrapper(), new object[] { parser.DisklayoutsData.DisklayoutList.Single(l => l.IsDefault).PartionList, null }));
+            Assert.Equal("Old", small.Partitions.Single().Label);
         }
 
         [Fact]
