@@ -236,6 +236,8 @@ namespace utilities
 
             IntPtr oPtrClientInfo = System.IntPtr.Zero;
             uint uiBytesReturned = 0;
+            // For suppressing CodeCracker warnning - CC1035
+            IntPtr pUserEnvBlock = IntPtr.Zero;
 
             try
             {
@@ -339,8 +341,6 @@ namespace utilities
                 // Make sure to size the processAttributes structure
                 processAttributes.Length = Marshal.SizeOf(processAttributes);
 
-                // For suppressing CodeCracker warnning - CC1035
-                IntPtr pUserEnvBlock = IntPtr.Zero;
                 // FatalIf fires when the condition is false, so this asserts that a user token was
                 // obtained.
                 Utils.Log.FatalIf(hUserTokenDup != IntPtr.Zero);
@@ -414,8 +414,9 @@ namespace utilities
             }
             finally
             {
-                // Both handles from PROCESS_INFORMATION are closed on every path. They stay zero
-                // when creation never ran.
+                // Both handles from PROCESS_INFORMATION, the environment block, the loaded
+                // profile and the user token are released on every path. Each stays zero when
+                // its step never ran.
                 if (processInfo.hProcess != System.IntPtr.Zero)
                 {
                     WinAPI.CloseHandle(processInfo.hProcess);
@@ -424,6 +425,21 @@ namespace utilities
                 if (processInfo.hThread != System.IntPtr.Zero)
                 {
                     WinAPI.CloseHandle(processInfo.hThread);
+                }
+
+                if (pUserEnvBlock != System.IntPtr.Zero)
+                {
+                    WinAPI.DestroyEnvironmentBlock(pUserEnvBlock);
+                }
+
+                if (userProfileInfo.hProfile != System.IntPtr.Zero)
+                {
+                    WinAPI.UnloadUserProfile(hUserTokenDup, userProfileInfo.hProfile);
+                }
+
+                if (hUserTokenDup != System.IntPtr.Zero)
+                {
+                    WinAPI.CloseHandle(hUserTokenDup);
                 }
 
                 Utils.Log.Info("CreateUIProcessFromLocalSystem() exitCode:" + nExitCode + ", Target:" + in_strTarget + ", Args:" + in_strArguments + ", ActiveOnly:" + createOnlyForActiveUser + ", hidden:" + shouldHidden);

@@ -129,6 +129,8 @@ namespace Torritix.Excalibur.NativeWrapper
         public static bool AdjustTokenPrivileges(IntPtr token, bool disableAll, ref TOKEN_PRIVILEGES state, int len, IntPtr prev, IntPtr retLen) { Fail(ERROR_CALL_NOT_IMPLEMENTED); return false; }
         public static bool CreateEnvironmentBlock(ref IntPtr env, IntPtr token, bool inherit) { Fail(ERROR_CALL_NOT_IMPLEMENTED); return false; }
         public static bool LoadUserProfile(IntPtr token, ref PROFILEINFO profile) { Fail(ERROR_CALL_NOT_IMPLEMENTED); return false; }
+        public static bool UnloadUserProfile(IntPtr token, IntPtr profile) { Fail(ERROR_CALL_NOT_IMPLEMENTED); return false; }
+        public static bool DestroyEnvironmentBlock(IntPtr env) { Fail(ERROR_CALL_NOT_IMPLEMENTED); return false; }
         public static bool CreateProcessAsUser(IntPtr token, string app, string cmd, ref SECURITY_ATTRIBUTES pa, ref SECURITY_ATTRIBUTES ta,
             bool inherit, int flags, IntPtr env, string dir, ref STARTUPINFO si, ref PROCESS_INFORMATION pi) { Fail(ERROR_CALL_NOT_IMPLEMENTED); return false; }
         public static uint WaitForSingleObject(IntPtr handle, uint ms) { return 0xFFFFFFFF; }
