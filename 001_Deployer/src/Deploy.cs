@@ -89,8 +89,7 @@ namespace Deployer
                             Utils.Log.Error("More than 1 silent mode parameters were found!\n\nCommandline:\n" + string.Join(" ", args));
                             throw new WrongParameterException("More than 1 silent mode parameters were found!\n\nCommandline:\n" + string.Join(" ", args));
                         }
-                        // Silent mode also means no UI. Only the no-UI value is stored in
-                        // _isSilentMode below.
+                        // Silent mode also means no UI; both flags are stored below.
                         silentMode = true;
                         isNoUIMode = true;
                     }
@@ -133,6 +132,7 @@ namespace Deployer
 
             _downloadRootPath = rootPath;
             _isSilentMode = isNoUIMode;
+            _isNoUIMode |= isNoUIMode;
 
             _xmlWrapper = new XMLWrapper(rootPath);
 
