@@ -1186,9 +1186,9 @@ namespace PrisaRix
         }
 
         /// <summary>
-        /// Silent only when the overrides give at least one bound. An unknown installed SOS version
-        /// counts as silent; otherwise the version must lie within [min, max], and a missing bound
-        /// is open. Example: min 1.2, max 2.0, installed 1.5 gives silent.
+        /// Silent only when the overrides give at least one bound. An unknown installed SOS version,
+        /// or one that is not a plain version, counts as silent; otherwise the version must lie
+        /// within [min, max], and a missing bound is open. Example: min 1.2, max 2.0, installed 1.5 gives silent.
         /// </summary>
         private bool IsSilentUpdateAgent(UpdateRequirement ur)
         {
@@ -1203,13 +1203,13 @@ namespace PrisaRix
             else
             {
                 string oldVer = RetrieveSOSVer();
-                if (string.IsNullOrEmpty(oldVer))
+                Version installedSOSVersion;
+                if (string.IsNullOrEmpty(oldVer) || !SOSVerConfig.TryParseVersion(oldVer, out installedSOSVersion))
                 {
                     silentFlag = true;
                 }
                 else
                 {
-                    Version installedSOSVersion = new Version(oldVer);
                     if (ur.SilentAgentMinVersion != null
                         && installedSOSVersion.CompareTo(ur.SilentAgentMinVersion) < 0)
                     {
@@ -1594,11 +1594,15 @@ namespace PrisaRix
                     lock (_mutex)
                     {
                         _genManifestInProgress = true;
-                        deployeeProcessExitCode = utilities.ProcessHelper.CreateUIProcessFromLocalSystem(deployerProgramName, deployerArguments, true, false);
-                        prisaRixResultFileGenerated = true;
-                        // If CreateUIProcessFromLocalSystem throws, this reset is skipped and the
-                        // flag stays true until a rescan's finally block clears it.
-                        _genManifestInProgress = false;
+                        try
+                        {
+                            deployeeProcessExitCode = utilities.ProcessHelper.CreateUIProcessFromLocalSystem(deployerProgramName, deployerArguments, true, false);
+                            prisaRixResultFileGenerated = true;
+                        }
+                        finally
+                        {
+                            _genManifestInProgress = false;
+                        }
                     }
                 }
 

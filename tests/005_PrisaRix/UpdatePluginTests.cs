@@ -208,6 +208,28 @@ namespace PrisaRixTests
             Assert.True(copy.IsMainOSUpdate());
         }
 
+        [Fact]
+        public void UpdateCheck_CountsAnInstalledSosVersionThatIsNotPlainAsUnknown()
+        {
+            PublishAll(SosManifest());
+            Publish("property_overrides.xml", "<property_overrides><platform><biosids><biosid>any</biosid></biosids></platform>" +
+                "<silentupdate.if.agentminversion>1.0</silentupdate.if.agentminversion></property_overrides>");
+            using (RegistryKey sos = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\TORRITIX\SARemediation\SOS"))
+            {
+                sos.SetValue("version", "1.3.0.0 A00");
+                sos.SetValue("downgrade", "allow");
+            }
+            try
+            {
+                RequestInfo request = CheckForUpdates(out _);
+                Assert.Equal(new[] { "windows/Setup.msi", "sos/mainos/sample.cfg" }, request.RequestItemList.Select(Relative));
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKey(@"SOFTWARE\TORRITIX\SARemediation\SOS");
+            }
+        }
+
         [Theory]
         [InlineData("unsupported platform")]
         [InlineData("plug-in too old")]
