@@ -1188,7 +1188,8 @@ namespace PrisaRix
         /// <summary>
         /// Silent only when the overrides give at least one bound. An unknown installed SOS version,
         /// or one that is not a plain version, counts as silent; otherwise the version must lie
-        /// within [min, max], and a missing bound is open. Example: min 1.2, max 2.0, installed 1.5 gives silent.
+        /// within [min, max], and a missing bound is open. Example: min 1.2, max 2.0, installed 1.5
+        /// gives silent.
         /// </summary>
         private bool IsSilentUpdateAgent(UpdateRequirement ur)
         {
